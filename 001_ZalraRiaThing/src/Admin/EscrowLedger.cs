@@ -1,9 +1,4 @@
 namespace ZalraRia.Thing.Admin {
-    /// <summary>
-    /// Taking and Aborting mark a transfer in progress, Pending and Given the states at either end.
-    /// </summary>
-    public enum EscrowState { Pending, Taking, Given, Aborting }
-
     /// <summary>A durable escrow row owned by the loaded host.</summary>
     public sealed class EscrowRecord {
         /// <summary>

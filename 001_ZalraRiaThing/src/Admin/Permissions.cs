@@ -126,7 +126,8 @@ public enum ThingRole
 {
     SinglePlayer,
     Host,
-    DedicatedServer
+    DedicatedServer,
+    Client
 }
 
 /// <summary>Lifecycle of one inventory take or delete request.</summary>
@@ -395,17 +396,6 @@ public enum EscrowState
 {
     Prepared, CommitRequested, Committed, Released, Cancelled, ClaimRequested, Claimed,
     DeleteRequested, Deleted, DeleteCancelled
-}
-
-/// <summary>The owner side of a controlled inventory deletion.</summary>
-public interface IInventoryDeleteOwner
-{
-    string Receipt { get; set; }
-    bool MatchesReservation();
-    void Prepare();
-    void Remove();
-    bool ContainsReservedItem();
-    bool Save();
 }
 
 /// <summary>Result of a controlled inventory deletion.</summary>

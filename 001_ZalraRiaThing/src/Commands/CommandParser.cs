@@ -137,8 +137,8 @@ namespace ZalraRia.Thing.Commands
                     // value chunks reach the config parser unchanged.
                     return ConfigEditRequest.TryParse(args, out ConfigEditRequest edit)
                         ? new ParsedCommand(CommandKind.Action,
-                            edit.Writes ? ThingAction.WriteConfigEntry : ThingAction.ReadConfigEntries,
-                            config: edit)
+                            edit.Writes ? ThingAction.RemoteConfigWrite : ThingAction.RemoteConfigRead,
+                            configFile: edit)
                         : Usage_();
 
                 case "regeneration":
@@ -177,7 +177,7 @@ namespace ZalraRia.Thing.Commands
                     return rest.Count == 1 && int.TryParse(rest[0], NumberStyles.None,
                         CultureInfo.InvariantCulture, out int permittedOffset)
                         && permittedOffset >= 0 && permittedOffset < 10000
-                        ? new ParsedCommand(CommandKind.Action, action, offset: permittedOffset)
+                        ? new ParsedCommand(CommandKind.Action, action, minutes: permittedOffset)
                         : Usage_();
 
                 case "permit" or "unpermit":
@@ -190,7 +190,7 @@ namespace ZalraRia.Thing.Commands
                         && (rest[0].Equals("add", StringComparison.OrdinalIgnoreCase)
                             || rest[0].Equals("remove", StringComparison.OrdinalIgnoreCase))
                         && GameListIdentity.Valid(rest[1])
-                        ? new ParsedCommand(CommandKind.Action, action, target: rest[1], extra: rest[0].ToLowerInvariant())
+                        ? new ParsedCommand(CommandKind.Action, action, target: rest[1], text: rest[0].ToLowerInvariant())
                         : Usage_();
 
                 // The branches are tried in a fixed order. The self forms are checked before the
@@ -200,12 +200,12 @@ namespace ZalraRia.Thing.Commands
                     {
                         // A bare "self" is given an empty target, whereas "self remove" and the
                         // permission toggles carry "self" as the target.
-                        return new ParsedCommand(CommandKind.Action, action, target: "", extra: "self");
+                        return new ParsedCommand(CommandKind.Action, action, target: "", text: "self");
                     }
                     if (rest.Count == 2 && rest[0].Equals("self", StringComparison.OrdinalIgnoreCase)
                         && rest[1].Equals("remove", StringComparison.OrdinalIgnoreCase))
                     {
-                        return new ParsedCommand(CommandKind.Action, action, target: "self", extra: "remove");
+                        return new ParsedCommand(CommandKind.Action, action, target: "self", text: "remove");
                     }
                     if (rest.Count == 3 && rest[0].Equals("self", StringComparison.OrdinalIgnoreCase)
                         && AdminPermissions.TryBit(rest[1], out _)
@@ -215,19 +215,19 @@ namespace ZalraRia.Thing.Commands
                         // The permission and its state are packed into extra as "name on" or "name
                         // off", both lower-cased, for example "teleport on".
                         return new ParsedCommand(CommandKind.Action, action, target: "self",
-                            extra: rest[1].ToLowerInvariant() + " " + rest[2].ToLowerInvariant());
+                            text: rest[1].ToLowerInvariant() + " " + rest[2].ToLowerInvariant());
                     }
                     if (rest.Count == 2 && rest[0].Equals("get", StringComparison.OrdinalIgnoreCase)
                         && GameListIdentity.Valid(rest[1]))
                     {
-                        return new ParsedCommand(CommandKind.Action, action, target: rest[1], extra: "get");
+                        return new ParsedCommand(CommandKind.Action, action, target: rest[1], text: "get");
                     }
                     if (rest.Count == 2 && GameListIdentity.Valid(rest[0])
                         && (rest[1].Equals("add", StringComparison.OrdinalIgnoreCase)
                             || rest[1].Equals("remove", StringComparison.OrdinalIgnoreCase)))
                     {
                         return new ParsedCommand(CommandKind.Action, action, target: rest[0],
-                            extra: rest[1].ToLowerInvariant());
+                            text: rest[1].ToLowerInvariant());
                     }
                     if (rest.Count == 3 && GameListIdentity.Valid(rest[0])
                         && AdminPermissions.TryBit(rest[1], out _)
@@ -235,7 +235,7 @@ namespace ZalraRia.Thing.Commands
                             || rest[2].Equals("off", StringComparison.OrdinalIgnoreCase)))
                     {
                         return new ParsedCommand(CommandKind.Action, action, target: rest[0],
-                            extra: rest[1].ToLowerInvariant() + " " + rest[2].ToLowerInvariant());
+                            text: rest[1].ToLowerInvariant() + " " + rest[2].ToLowerInvariant());
                     }
                     return Usage_();
 
@@ -245,7 +245,7 @@ namespace ZalraRia.Thing.Commands
                     if (rest.Count >= 1 && rest.Count <= 2 && TimeOfDay.Parse(rest[0]) is not null
                         && (rest.Count == 1 || rest[1].Equals("freeze", StringComparison.OrdinalIgnoreCase)))
                     {
-                        return new ParsedCommand(CommandKind.Action, action, target: "", extra: rest[0], flag: rest.Count == 2);
+                        return new ParsedCommand(CommandKind.Action, action, target: "", text: rest[0], freeze: rest.Count == 2);
                     }
                     return Usage_();
 
@@ -253,7 +253,7 @@ namespace ZalraRia.Thing.Commands
                     // Everything after the player is joined with single spaces into the reason,
                     // which may be empty.
                     return rest.Count >= 1
-                        ? new ParsedCommand(CommandKind.Action, action, target: rest[0], extra: Extra(1))
+                        ? new ParsedCommand(CommandKind.Action, action, target: rest[0], text: Extra(1))
                         : Usage_();
 
                 case "freeze" or "goto" or "unfreeze" or "bring":
@@ -266,7 +266,7 @@ namespace ZalraRia.Thing.Commands
                 case "warn":
                     // A warning needs a reason of at least one word.
                     return rest.Count >= 2
-                        ? new ParsedCommand(CommandKind.Action, action, target: rest[0], extra: Extra(1))
+                        ? new ParsedCommand(CommandKind.Action, action, target: rest[0], text: Extra(1))
                         : Usage_();
 
                 case "mute":
@@ -285,8 +285,8 @@ namespace ZalraRia.Thing.Commands
                         // read as the reason.
                         TimeSpan? span = forever ? null : Durations.Parse(rest[1], DurationUnit.Minutes, 10080);
                         return forever || span is not null
-                            ? new ParsedCommand(CommandKind.Action, action, target: rest[0], extra: Extra(2),
-                                duration: span, forever: forever)
+                            ? new ParsedCommand(CommandKind.Action, action, target: rest[0], text: Extra(2),
+                                duration: span, untilLifted: forever)
                             : Usage_();
                     }
 
@@ -297,7 +297,7 @@ namespace ZalraRia.Thing.Commands
                         // required.
                         TimeSpan? span = Durations.Parse(rest[1], DurationUnit.Hours, 8760);
                         return span is not null
-                            ? new ParsedCommand(CommandKind.Action, action, target: rest[0], extra: Extra(2), duration: span)
+                            ? new ParsedCommand(CommandKind.Action, action, target: rest[0], text: Extra(2), duration: span)
                             : Usage_();
                     }
 
@@ -317,7 +317,7 @@ namespace ZalraRia.Thing.Commands
                     // offset slot.
                     return rest.Count == 1 && int.TryParse(rest[0], NumberStyles.None,
                             CultureInfo.InvariantCulture, out int minutes) && minutes >= 1 && minutes <= 120
-                        ? new ParsedCommand(CommandKind.Action, action, offset: minutes)
+                        ? new ParsedCommand(CommandKind.Action, action, minutes: minutes)
                         : Usage_();
 
                 default:

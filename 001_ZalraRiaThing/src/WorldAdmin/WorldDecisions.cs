@@ -61,7 +61,7 @@ namespace ZalraRia.Thing.WorldAdmin
             if (!AdminCheck.Permits(verdict)) return TerrainOutcome.RefusedNotAdmin;
             if (area == null || !area.Complete) return TerrainOutcome.RefusedIncomplete;
             // Full admins skip the ownership check.
-            if (verdict == Verdict.Admin) return TerrainOutcome.Proceed;
+            if (verdict == Verdict.Allowed) return TerrainOutcome.Proceed;
             // A creator of 0 counts as foreign even when the requester id is 0.
             bool foreign = area.Pieces.Any(piece => piece.Overlaps(centerX, centerZ, radius) &&
                 (piece.Creator == 0 || piece.Creator != requester));
@@ -74,7 +74,7 @@ namespace ZalraRia.Thing.WorldAdmin
         public static bool Removes(DropKind kind, float distance, float radius)
         {
             // NaN or negative distances never remove; the radius is inclusive.
-            return kind == DropKind.Consumable && !float.IsNaN(distance) && distance >= 0 &&
+            return kind == DropKind.LooseItem && !float.IsNaN(distance) && distance >= 0 &&
                 distance <= radius;
         }
     }
