@@ -5,7 +5,6 @@ using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Thing.Admin;
 using ZalraRia.Thing.Config;
 using ZalraRia.Thing.Integration;
-using ZalraRia.Thing.Save;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;
@@ -156,7 +155,7 @@ public sealed class Plugin : BaseUnityPlugin
 
         // Both hotkeys sit behind the WardBypass module guard, so the drop hotkey also stops when
         // that module steps aside or the kit is off.
-        if (Settings is { } settings && ThingModules.Active(ThingModule.WardBypass))
+        if (Settings is { } settings && ThingModules.Active(ThingModule.WorldTools))
         {
             if (CyribexInput.Pressed(settings.ShortcutValue(ThingSettings.Hotkeys.WardOverride), InputContext.FlyingAllowed))
             {

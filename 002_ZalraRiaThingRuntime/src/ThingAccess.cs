@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Thing.Admin;
+using ZalraRia.Thing.Config;
 using ZalraRia.Thing.Commands;
 using ZalraRia.Thing.Moderation;
 using ZalraRia.Thing.UI;
@@ -100,7 +101,7 @@ internal static class ThingAccess
         // When the save fails the file is read again, so memory does not keep a change that was
         // not stored.
         if (!Save()){Bind(world);yield return ThingText.Text("grant_unsaved");yield break;}
-        ThingServer.Audit(admin, ThingAction.GrantEdit, new Actor(target,""), AuditOutcome.Success, command.Text);
+        ThingServer.Audit(admin, ThingAction.GrantEdit, new Actor(target,""), AuditOutcome.Done, command.Text);
         log?.Info("Thing permission " + command.Text + " for " + target + " by " + admin.Id + ".");
         yield return AdminPermissions.Wire(false, Of(target));
         yield return ThingText.Text("grant_saved");

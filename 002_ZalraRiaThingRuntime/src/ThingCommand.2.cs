@@ -14,83 +14,8 @@ using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 namespace ZalraRia.Thing.Runtime
 {
     /// <summary>Runs <c>thing</c> on the server or dedicated console.</summary>
-    public sealed class ThingCommand : ConsoleCommand
+    public sealed partial class ThingCommand : ConsoleCommand
     {
-        public override string Name => "thing";
-        public override string Help =>
-            "Thing server administration: help, status, kick, ban, tempban, unban, warn, " +
-            "mute, unmute, freeze <player>, unfreeze <player>, say, saytop, shutdown, " +
-            "cancelshutdown, save, permitted [offset], permit <platform id>, " +
-            "unpermit <platform id>, admins [offset], admin add|remove <platform id>, " +
-            "grant self, grant self remove, grant <platform id> <world|spawn|teleport|freeze|" +
-            "inventory|ward|subadmin> <on|off>, seed, time <HH:mm|preset> [freeze], " +
-            "resumetime, ward [on|off], terrain <radius>, terrain confirm, terrain cancel, " +
-            "drops, drops confirm, drops cancel, pickup <1-10|reset>, regenerate nature, " +
-            "resetresources.";
-
-        /// <summary>
-        /// The subcommand handlers run first, and the first one that claims the arguments ends the
-        /// call, so their verbs never reach the relay or Execute below.
-        /// </summary>
-        public override void Run(string[] args)
-        {
-            if (ThingTeleportCommands.Run(args))
-            {
-                return;
-            }
-
-            if (ThingTerrainCommands.Run(args, false))
-            {
-                return;
-            }
-
-            if (ThingDropCommands.Run(args, false))
-            {
-                return;
-            }
-
-            if (ThingWard.Run(args))
-            {
-                return;
-            }
-
-            if (ThingPickup.Run(args))
-            {
-                return;
-            }
-            ZNet net = ZNet.instance;
-            ParsedCommand parsed = CommandParser.Parse(args);
-            // The seed is refused on every side while the time and weather module is off, before
-            // anything is relayed to a server.
-            if (parsed.Kind == CommandKind.Admin && parsed.Action == ThingAction.WorldSeed &&
-                !ThingModules.Active(ThingModule.TimeWeather))
-            {
-                Console.instance?.Print(ThingText.Text(
-                    AdminCheck.TextKey(Verdict.ModuleOff)));
-                return;
-            }
-
-            // A connected client that is not the server relays the typed words and prints only an
-            // acknowledgement; the server's reply is printed later by ThingRemoteCommands.Tick.
-            // Anywhere else, including a client that cannot relay, the command runs here as the
-            // local authority.
-            if (net != null && !net.IsServer() && RemoteAdmin.Sendable(parsed) &&
-                ThingRemoteCommands.Available &&
-                ThingModules.ProductActive(out ConfigBlockReason remoteBlock))
-            {
-                ThingRemoteCommands.Send(args);
-                Console.instance?.Print(ThingText.Text("cmd_remote_sent"));
-                return;
-            }
-
-            // The local console is treated as both the local authority and an administrator.
-            foreach (string line in Execute(args, Admin(),
-                fromLocalAuthority: true, requesterIsAdmin: true))
-            {
-                Console.instance?.Print(line);
-            }
-        }
-
         /// <summary>
         /// Parses, gates and runs one command, returning the lines to print.
         /// <paramref name="requesterIsAdmin"/> is true when the caller is the
@@ -131,19 +56,19 @@ namespace ZalraRia.Thing.Runtime
                 !ThingModules.ProductActive(out ConfigBlockReason blocked) ||
                 ZNet.instance == null)
             {
-                yield return ThingText.Text(AdminCheck.TextKey(Verdict.ModuleOff));
+                yield return ThingText.Text(AdminCheck.TextKey(Verdict.ProductOff));
                 yield break;
             }
 
             if (!ZNet.instance.IsServer() || !ThingServer.Active)
             {
-                yield return ThingText.Text(AdminCheck.TextKey(Verdict.NotServer));
+                yield return ThingText.Text(AdminCheck.TextKey(Verdict.NeedsRelay));
                 yield break;
             }
 
             // The caller's own rights, answered before any rule check.
-            if (parsed.Kind == CommandKind.Admin &&
-                parsed.Action == ThingAction.ManageList &&
+            if (parsed.Kind == CommandKind.Action &&
+                parsed.Action == ThingAction.GrantEdit &&
                 parsed.Text == "self")
             {
                 // An authority or administrator reports every right; anyone else reports only the
@@ -160,7 +85,7 @@ namespace ZalraRia.Thing.Runtime
                 args.Count >= 2 &&
                 string.Equals(args[0], "ui-read", StringComparison.OrdinalIgnoreCase) &&
                 string.Equals(args[1], "players", StringComparison.OrdinalIgnoreCase) &&
-                AdminPermissions.Covers(ThingAccess.Of(admin.Id), ThingAction.ReadPlayers) &&
+                AdminPermissions.Covers(ThingAccess.Of(admin.Id), ThingAction.ListPlayers) &&
                 ThingUiQueries.TryRead(args, admin, fromLocalAuthority, requesterIsAdmin,
                     out IReadOnlyList<string> playerLines, true))
             {
@@ -179,7 +104,7 @@ namespace ZalraRia.Thing.Runtime
                 fromLocalAuthority || requesterIsAdmin ? AdminRight.None : ThingAccess.Of(admin.Id));
             if (!ActionCatalog.Visible(parsed.Action, ThingModules.StepAside.AdminToolLoaded))
             {
-                yield return ThingText.Text(AdminCheck.TextKey(Verdict.ModuleOff));
+                yield return ThingText.Text(AdminCheck.TextKey(Verdict.ProductOff));
                 yield break;
             }
 
@@ -240,8 +165,8 @@ namespace ZalraRia.Thing.Runtime
 
             switch (parsed.Action)
             {
-                case ThingAction.ReadFile:
-                case ThingAction.EditFile:
+                case ThingAction.RemoteConfigRead:
+                case ThingAction.RemoteConfigWrite:
                 {
                     if (parsed.ConfigFile == null)
                     {
@@ -257,18 +182,18 @@ namespace ZalraRia.Thing.Runtime
 
                     yield break;
                 }
-                case ThingAction.WatchPlayer:
-                case ThingAction.WatchList:
-                case ThingAction.WatchRemove:
-                case ThingAction.Protect:
-                case ThingAction.Immunity:
+                case ThingAction.PermitListView:
+                case ThingAction.PermitAdd:
+                case ThingAction.PermitRemove:
+                case ThingAction.AdminListView:
+                case ThingAction.AdminListEdit:
                     foreach (string line in ThingLists.Run(parsed, admin, fromLocalAuthority))
                     {
                         yield return line;
                     }
 
                     yield break;
-                case ThingAction.ManageList:
+                case ThingAction.GrantEdit:
                     // "self" is rewritten to the caller's own id, keeping only kind, action and
                     // text from the parsed command.
                     if (parsed.Target == "self")
@@ -284,8 +209,8 @@ namespace ZalraRia.Thing.Runtime
                     }
 
                     yield break;
-                case ThingAction.MessageRead:
-                case ThingAction.MessageSetState:
+                case ThingAction.MessageOfTheDay:
+                case ThingAction.Announcements:
                     if (parsed.Message == null)
                     {
                         yield return ThingText.Text("message_invalid");
@@ -299,18 +224,18 @@ namespace ZalraRia.Thing.Runtime
                     }
 
                     yield break;
-                case ThingAction.DelveList:
-                case ThingAction.DelveDetail:
-                case ThingAction.DelveCreate:
-                case ThingAction.DelveEdit:
+                case ThingAction.RegenerationPage:
+                case ThingAction.RegenerateNature:
+                case ThingAction.ResetDungeons:
+                case ThingAction.ResetResources:
                     foreach (string line in ThingDelve.Run(parsed, admin, fromLocalAuthority))
                     {
                         yield return line;
                     }
 
                     yield break;
-                case ThingAction.TimeQuery:
-                case ThingAction.TimeSet:
+                case ThingAction.GlobalTime:
+                case ThingAction.ReleaseTime:
                     yield return ThingTime.Run(parsed, admin, fromLocalAuthority);
                     yield break;
                 case ThingAction.Kick:
@@ -393,8 +318,8 @@ namespace ZalraRia.Thing.Runtime
                         parsed.Action, subject.Value);
                     yield break;
                 }
-                case ThingAction.Freeze:
-                case ThingAction.Unfreeze:
+                case ThingAction.FreezePlayer:
+                case ThingAction.UnfreezePlayer:
                 {
                     if (target == null)
                     {
@@ -402,7 +327,7 @@ namespace ZalraRia.Thing.Runtime
                         yield break;
                     }
 
-                    bool freeze = parsed.Action == ThingAction.Freeze;
+                    bool freeze = parsed.Action == ThingAction.FreezePlayer;
                     // A true result only means the change is pending, so the reply says pending
                     // rather than done.
                     yield return ThingServer.SetFrozen(target.Value, admin, freeze)
@@ -411,7 +336,7 @@ namespace ZalraRia.Thing.Runtime
                                                target.Value.Actor.Id);
                     yield break;
                 }
-                case ThingAction.Say:
+                case ThingAction.Broadcast:
                 {
                     bool ok = ThingServer.Say(admin, parsed.Text, parsed.TopLeft);
                     yield return ThingText.Format(ok ? "cmd_done" : "cmd_failed",
@@ -427,11 +352,11 @@ namespace ZalraRia.Thing.Runtime
                         ? ThingText.Format("cmd_done", "cancelshutdown")
                         : ThingText.Format("cmd_failed", "no shutdown is running");
                     yield break;
-                case ThingAction.Save:
+                case ThingAction.SaveWorld:
                     ThingServer.SaveWorld(admin);
                     yield return ThingText.Format("cmd_done", "save");
                     yield break;
-                case ThingAction.WorldSeed:
+                case ThingAction.ShowSeed:
                 {
                     World world = ZNet.instance.GetWorld();
                     if (world == null)
@@ -443,7 +368,7 @@ namespace ZalraRia.Thing.Runtime
                     // Every seed request is written to the audit log before the seed name is
                     // returned.
                     ThingServer.Audit(admin, parsed.Action, default,
-                        AuditOutcome.Permitted, "world seed requested");
+                        AuditOutcome.Done, "world seed requested");
                     yield return ThingText.Format("seed_value", world.m_seedName);
                     yield break;
                 }
@@ -451,50 +376,6 @@ namespace ZalraRia.Thing.Runtime
                     yield return ThingText.Format("cmd_unknown_verb",
                         ActionCatalog.Info(parsed.Action).Verb);
                     yield break;
-            }
-        }
-
-        /// <summary>
-        /// Mute replies say whether the change was saved or only applied live.
-        /// </summary>
-        private static string MuteReply(MuteWriteResult result, ThingAction action,
-            Actor target)
-        {
-            // Saved reports done, LiveOnly warns that the mute may not survive a restart, and any
-            // other result is reported as refused because the product is off.
-            switch (result)
-            {
-                case MuteWriteResult.LiveOnly:
-                    return ThingText.Text("mute_persistence_unknown");
-                case MuteWriteResult.Saved:
-                    return Done(action, target);
-                default:
-                    return ThingText.Text("refused_product_off");
-            }
-        }
-
-        /// <summary>
-        /// With a name, the target reads as "Name (id)"; with an empty name, the id alone.
-        /// </summary>
-        private static string Done(ThingAction action, Actor target) =>
-            ThingText.Format("cmd_done", ActionCatalog.Info(action).Verb + " " +
-                (target.Name.Length > 0 ? target.Name + " (" + target.Id + ")" : target.Id));
-
-        /// <summary>
-        /// Accepts text with an underscore after the first character, or text made only of digits:
-        /// "12345" and "a_b" pass, "_ab" and "bob" fail.
-        /// </summary>
-        private static bool LooksLikeId(string text) =>
-            text.Length > 0 && (text.IndexOf('_') > 0 || text.All(char.IsDigit));
-
-        private static ThingRole Role()
-        {
-            // Without a ready session the role counts as offline and maps to None.
-            switch (CruciblePlugin.IsReady ? CruciblePlugin.Session.Role : SessionRole.Offline)
-            {
-                case SessionRole.ListenHost: return ThingRole.ListenHost;
-                case SessionRole.DedicatedServer: return ThingRole.DedicatedServer;
-                default: return ThingRole.None;
             }
         }
 

@@ -5,6 +5,7 @@ using BepInEx.Configuration;
 using ZalraRia.Thing.Admin;
 using ZalraRia.Thing.Config;
 using ZalraRia.Cyribex.Crucible;
+using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 using Jotunn.Managers;
 using Jotunn.Utils;
 
@@ -48,15 +49,15 @@ namespace ZalraRia.Thing.Runtime {
         }
         public ConfigFile File { get { return file; } }
         public bool AllowAdminSettingsEditing {
-            get { return !Plugin.IsReady || Plugin.Session.Role != SessionRole.Client ? settingsGrant.Value : ServerBinds() && settingsStatus.Value; }
+            get { return !CruciblePlugin.IsReady || CruciblePlugin.Session.Role != SessionRole.Client ? settingsGrant.Value : ServerBinds() && settingsStatus.Value; }
         }
         public bool IsSettingsPolicy(ConfigEntryBase entry) { return ReferenceEquals(entry, settingsGrant) || ReferenceEquals(entry, settingsStatus); }
         public bool SetAdminSettingsEditing(bool enabled, long expectedGeneration) {
-            if (!Plugin.IsReady || !Plugin.Session.AuthorityReady || !Plugin.Session.IsAuthority || Plugin.Session.Generation != expectedGeneration || ZNet.instance == null || !ZNet.instance.IsServer()) { return false; }
+            if (!CruciblePlugin.IsReady || !CruciblePlugin.Session.AuthorityReady || !CruciblePlugin.Session.IsAuthority || CruciblePlugin.Session.Generation != expectedGeneration || ZNet.instance == null || !ZNet.instance.IsServer()) { return false; }
             settingsGrant.Value = enabled; file.Save(); PublishSettingsAccess(); return true;
         }
         private void PublishSettingsAccess() {
-            if (!Plugin.IsReady || Plugin.Session.Role == SessionRole.Client || settingsStatus.Value == settingsGrant.Value)
+            if (!CruciblePlugin.IsReady || CruciblePlugin.Session.Role == SessionRole.Client || settingsStatus.Value == settingsGrant.Value)
                 return;
             CyribexConfig.Amend(settingsStatus, Product, ConfigScope.ServerAuthoritative,
                 settingsGrant.Value);
@@ -123,7 +124,7 @@ namespace ZalraRia.Thing.Runtime {
             } catch (Exception e) { log.Warning("Configuration refresh failed: " + e.GetType().Name + ": " + e.Message); }
         }
         private void PublishLockedValues() {
-            if (!Plugin.IsReady || Plugin.Session.Role == SessionRole.Client)
+            if (!CruciblePlugin.IsReady || CruciblePlugin.Session.Role == SessionRole.Client)
                 return;
             string key = LockedValues.Compose(LockList.Parse(((ConfigEntry<string>)entries[
                 ThingSettings.General.LockedPlayerSettings]).Value),
@@ -151,14 +152,14 @@ namespace ZalraRia.Thing.Runtime {
             return PlayerLocks.Evaluate(setting.Id, ServerBinds(), lockList, values);
         }
         private bool ServerBinds() {
-            if (!Plugin.IsReady) { return false; }
-            SessionSnapshot session = Plugin.Session;
+            if (!CruciblePlugin.IsReady) { return false; }
+            SessionSnapshot session = CruciblePlugin.Session;
             if (session.Role != SessionRole.Client || syncReceipt.CurrentGeneration != session.Generation) { return false; }
             return CyribexAuthority.Decide(Product, ConfigScope.ServerAuthoritative, true).Source ==
                    ConfigValueSource.AdoptedRemote;
         }
         private void OnSynchronized(object sender, ConfigurationSynchronizationEventArgs args) {
-            if (args.UpdatedPluginGUIDs == null || !args.UpdatedPluginGUIDs.Contains(Product) || !Plugin.IsReady) { return; }
+            if (args.UpdatedPluginGUIDs == null || !args.UpdatedPluginGUIDs.Contains(Product) || !CruciblePlugin.IsReady) { return; }
             syncReceipt.Observe();
             Refresh(true);
         }

@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading;
 using BepInEx;
 using BepInEx.Configuration;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Thing.Admin;
 using ZalraRia.Thing.Config;
 using ZalraRia.Thing.ConfigEditing.Editors;
@@ -40,7 +40,7 @@ namespace ZalraRia.Thing.Runtime
         {
             // Every request is refused until the plugins, session authority and product are ready;
             // local requests skip only the admin and peer checks.
-            if (!Plugin.Ready || !Meadworks.Crucible.Plugin.IsReady || !Meadworks.Crucible.Plugin.Session.AuthorityReady
+            if (!Plugin.Ready || !Cyribex.Crucible.Plugin.IsReady || !Cyribex.Crucible.Plugin.Session.AuthorityReady
                 || !ThingServer.CurrentAuthority || !ThingModules.ProductActive(out _) || Plugin.Settings == null) return false;
             if (local) return true;
             var network = ZNet.instance;
@@ -53,7 +53,7 @@ namespace ZalraRia.Thing.Runtime
         }
         static FilePolicy Policy() => new(Plugin.Settings.Get(ThingSettings.Remote.Scope),
             Plugin.Settings.Get(ThingSettings.Remote.AllowList),
-            MeadworksDataFiles.Registered.Select(f => Relative(f.Path)).Where(p => p != null), !Windows);
+            CyribexDataFiles.Registered.Select(f => Relative(f.Path)).Where(p => p != null), !Windows);
         internal static string Relative(string path)
         {
             string root = Path.GetFullPath(Paths.ConfigPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
@@ -103,7 +103,7 @@ namespace ZalraRia.Thing.Runtime
                     }
             }
             foreach (var path in Directory.EnumerateFiles(Paths.ConfigPath, "*.cfg", SearchOption.TopDirectoryOnly).Take(10000)) Add(path);
-            foreach (var file in MeadworksDataFiles.Registered.Take(10000)) Add(file.Path);
+            foreach (var file in CyribexDataFiles.Registered.Take(10000)) Add(file.Path);
             // A path bound to more than one distinct ConfigFile is left without a handle, so it
             // lists as read-only instead of editing through an arbitrary owner.
             foreach (var path in ambiguous) files[path].File = null;
@@ -134,9 +134,9 @@ namespace ZalraRia.Thing.Runtime
         /// test are never listed or addressable.
         /// </summary>
         static ConfigEntryBase[] Entries(FileItem item) => item.File == null ? System.Array.Empty<ConfigEntryBase>() : item.File.Select(p => p.Value)
-            .Where(e => !Sensitive(e) && (!MeadworksConfig.TryGetMetadata(e, out var meta) || meta.Visibility == ConfigVisibility.Visible)
+            .Where(e => !Sensitive(e) && (!CyribexConfig.TryGetMetadata(e, out var meta) || meta.Visibility == ConfigVisibility.Visible)
                 && (ConfigEditing.NativeTags.Read((object[])e.Description.Tags).Attributes.Browsable is not false)
-                && (MeadworksConfig.TryGetMetadata(e, out _) || !ThingExternalConfig.Inspect(e).Hidden))
+                && (CyribexConfig.TryGetMetadata(e, out _) || !ThingExternalConfig.Inspect(e).Hidden))
             .OrderBy(e => e.Definition.Section, StringComparer.Ordinal).ThenBy(e => e.Definition.Key, StringComparer.Ordinal).Take(10000).ToArray();
         /// <summary>
         /// The version mixes the file bytes, session generation, entry id, current value and the
@@ -150,10 +150,10 @@ namespace ZalraRia.Thing.Runtime
             hash.Write(file, 0, file.Length);
             using (var writer = new BinaryWriter(hash, utf8, true))
             {
-                writer.Write(Meadworks.Crucible.Plugin.Session.Generation);
+                writer.Write(Cyribex.Crucible.Plugin.Session.Generation);
                 writer.Write(EntryId(entry));
                 writer.Write(TomlTypeConverter.ConvertToString(entry.BoxedValue, entry.SettingType));
-                writer.Write(MeadworksConfig.TryGetMetadata(entry, out var meta)
+                writer.Write(CyribexConfig.TryGetMetadata(entry, out var meta)
                     ? meta.Decision + "\n" + TomlTypeConverter.ConvertToString(meta.SafeValue, entry.SettingType)
                     : "unmanaged\n" + ThingExternalConfig.Inspect(entry).Stamp);
             }
@@ -164,7 +164,7 @@ namespace ZalraRia.Thing.Runtime
             var entry = native.Entry;
             // The settings-policy entries themselves are never editable remotely.
             if (Plugin.Settings?.IsSettingsPolicy(entry) == true) { metadata = null; return false; }
-            bool managed = MeadworksConfig.TryGetMetadata(entry, out metadata);
+            bool managed = CyribexConfig.TryGetMetadata(entry, out metadata);
             if (Sensitive(entry) || native.Attributes.Browsable == false || native.Attributes.ReadOnly == true || native.Attributes.CharterReadOnly
                 || native.Attributes.GenericReadOnly || !native.Shape.HasConverter || native.Attributes.HasCodecDelegates) return false;
             if (managed) return metadata.Visibility == ConfigVisibility.Visible && metadata.Decision.Allowed;
@@ -176,7 +176,7 @@ namespace ZalraRia.Thing.Runtime
         {
             if (!Authorized(admin, local)) return Reply("config_unavailable");
             // A new session generation invalidates the per-session backup record.
-            if (generation != Meadworks.Crucible.Plugin.Session.Generation) { generation = Meadworks.Crucible.Plugin.Session.Generation; backedUp.Clear(); }
+            if (generation != Cyribex.Crucible.Plugin.Session.Generation) { generation = Cyribex.Crucible.Plugin.Session.Generation; backedUp.Clear(); }
             try
             {
             if (request.Verb.StartsWith("yaml-", System.StringComparison.Ordinal))
@@ -185,7 +185,7 @@ namespace ZalraRia.Thing.Runtime
             var files = Discover();
             if (request.Verb == "list")
             {
-                ThingServer.Audit(admin, ThingAction.ConfigEntryRead, default, AuditOutcome.Allowed, "allowed config file list");
+                ThingServer.Audit(admin, ThingAction.RemoteConfigRead, default, AuditOutcome.Done, "allowed config file list");
                 return ThingUiPage.Encode("config_files", request.Offset, files.Select(f => new ThingUiRow(
                         ThingYamlFiles.Registered(f.Path) != null ? "yaml" : f.File == null ? "readonly" : "bound",
                         f.Id,
@@ -198,14 +198,14 @@ namespace ZalraRia.Thing.Runtime
             if (item?.File == null) return Reply("config_unbound");
             ConfigEntryBase[] entries = Entries(item);
             if (request.Verb == "entries")
-                { ThingServer.Audit(admin, ThingAction.ConfigEntryRead, default, AuditOutcome.Allowed, "config entries " + item.Relative); return ThingUiPage.Encode("config_entries", request.Offset, entries.Select(e => new ThingUiRow("entry", EntryId(e), e.Definition.Section + "." + e.Definition.Key, e.SettingType.Name)), ""); }
+                { ThingServer.Audit(admin, ThingAction.RemoteConfigRead, default, AuditOutcome.Done, "config entries " + item.Relative); return ThingUiPage.Encode("config_entries", request.Offset, entries.Select(e => new ThingUiRow("entry", EntryId(e), e.Definition.Section + "." + e.Definition.Key, e.SettingType.Name)), ""); }
             var entry = entries.SingleOrDefault(e => EntryId(e) == request.Entry);
             if (entry == null) return Reply("config_unavailable");
             var native = new NativeEntry(entry);
             bool editable = Editable(native, out var metadata);
             if (request.Verb == "list-get")
             {
-                ThingServer.Audit(admin, ThingAction.ConfigEntryRead, default, AuditOutcome.Allowed, "typed list read " + item.Relative + " " + entry.Definition);
+                ThingServer.Audit(admin, ThingAction.RemoteConfigRead, default, AuditOutcome.Done, "typed list read " + item.Relative + " " + entry.Definition);
                 return ThingConfigLists.Read(item.Id, EntryId(entry), Version(item, entry), native, editable);
             }
             if (request.Verb == "list-set")
@@ -218,7 +218,7 @@ namespace ZalraRia.Thing.Runtime
                 catch { return Reply("config_invalid"); }
             }
             if (request.Writes) return Write(request, item, native, admin, local);
-            ThingServer.Audit(admin, ThingAction.ConfigEntryRead, default, AuditOutcome.Allowed, "config entry " + item.Relative + " " + entry.Definition);
+            ThingServer.Audit(admin, ThingAction.RemoteConfigRead, default, AuditOutcome.Done, "config entry " + item.Relative + " " + entry.Definition);
             return new ConfigEntryDocument
             {
                 File = item.Id,
@@ -229,7 +229,7 @@ namespace ZalraRia.Thing.Runtime
                 Description = entry.Description.Description,
                 Current = native.Shape.HasConverter ? native.RawSerialized() : entry.BoxedValue?.ToString() ?? "",
                 Default = native.Shape.HasConverter ? TomlTypeConverter.ConvertToString(entry.DefaultValue, entry.SettingType) : entry.DefaultValue?.ToString() ?? "",
-                Effective = MeadworksConfig.TryGetMetadata(entry, out var m) && m.Decision.Source == ConfigValueSource.Managed
+                Effective = CyribexConfig.TryGetMetadata(entry, out var m) && m.Decision.Source == ConfigValueSource.Managed
                     ? TomlTypeConverter.ConvertToString(m.SafeValue, entry.SettingType) : native.Shape.HasConverter ? native.RawSerialized() : entry.BoxedValue?.ToString() ?? "",
                 Editable = editable,
                 Reason = editable ? "" : ThingText.Text("config_readonly"),
@@ -263,7 +263,7 @@ namespace ZalraRia.Thing.Runtime
             var parsed = native.Parse(request.Value);
             // A flags enum written as "0" may fail normal parsing; it is accepted as the empty
             // flag set only if the acceptable values allow it.
-            if (!parsed.Valid && native.Shape.Kind == SettingKind.Bit && native.Shape.IsFlags && request.Value == "0")
+            if (!parsed.Valid && native.Shape.Kind == SettingKind.Enum && native.Shape.IsFlags && request.Value == "0")
             {
                 var bit = System.Enum.ToObject(entry.SettingType, 0);
                 if (entry.Description.AcceptableValues == null || entry.Description.AcceptableValues.IsValid(bit))
@@ -277,7 +277,7 @@ namespace ZalraRia.Thing.Runtime
             try
             {
                 if (!Current()) return Reply("config_stale");
-                IConversionTarget target = MeadworksConversion.Target(file.File);
+                IConversionTarget target = CyribexConversion.Target(file.File);
                 System.Action owner = delegate
                 {
                     // The owner delegate rechecks currency before and after the backup copy,
@@ -301,7 +301,7 @@ namespace ZalraRia.Thing.Runtime
                     if (handler.Error != null) throw new InvalidOperationException("OwnerHandlerFailed", handler.Error);
                 };
                 // Metadata writes must use the owner's staging API.
-                bool applied = metadata != null ? MeadworksConfig.AmendBatch(metadata.ProductId, new[] { entry }, owner, entry.Definition.Key).Applied
+                bool applied = metadata != null ? CyribexConfig.AmendBatch(metadata.ProductId, new[] { entry }, owner, entry.Definition.Key).Applied
                     : ThingExternalConfig.Apply(entry, owner, Current);
                 if (applied)
                 {
@@ -327,7 +327,7 @@ namespace ZalraRia.Thing.Runtime
             }
             catch (InvalidOperationException ex) when (ex.Message == "StaleRemoteConfig" && !started) { result = "config_stale"; }
             catch { result = started ? "config_unknown" : "config_failed"; }
-            ThingServer.Audit(admin, ThingAction.ConfigEntryWrite, default, result == "config_saved" ? AuditOutcome.Allowed : AuditOutcome.ProviderFailed,
+            ThingServer.Audit(admin, ThingAction.RemoteConfigWrite, default, result == "config_saved" ? AuditOutcome.Done : AuditOutcome.Failed,
                 file.Relative + " " + entry.Definition + ": " + result);
             if (result != "config_saved") return Reply(result);
             try { return ConfigWire.WriteEcho(Version(file, entry), native.RawSerialized()); }
@@ -338,7 +338,7 @@ namespace ZalraRia.Thing.Runtime
             bool Current()
             {
                 if (metadata == null) ThingExternalConfig.BeginRequest();
-                if (!Authorized(admin, local) || generation != Meadworks.Crucible.Plugin.Session.Generation || !Allowed(file.Path) || !Editable(native, out _)) return false;
+                if (!Authorized(admin, local) || generation != Cyribex.Crucible.Plugin.Session.Generation || !Allowed(file.Path) || !Editable(native, out _)) return false;
                 return Discover().SingleOrDefault(f => f.Id == file.Id) is FileItem now && now.File == file.File
                     && now.File[entry.Definition] == entry && Version(file, entry) == request.Version;
             }

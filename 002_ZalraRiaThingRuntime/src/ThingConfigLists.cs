@@ -39,12 +39,11 @@ namespace ZalraRia.Thing.Runtime
         {
             string type = element.FullName ?? element.Name;
             SettingKind kind = SettingShape.KindOf(type);
-            // Keyboard shortcut enums keep their shortcut shape instead of becoming plain enum
-            // shapes.
-            SettingShape shape = element.IsEnum && kind != SettingKind.KeyboardShortcut
+            // Key code enums keep their key shape instead of becoming plain enum shapes.
+            SettingShape shape = element.IsEnum && kind != SettingKind.KeyCode
                 ? SettingShape.Enum(type, Enum.GetNames(element), element.IsDefined(typeof(FlagsAttribute), false))
                 : SettingShape.Of(kind, type, TomlTypeConverter.CanConvert(element));
-            return (kind == SettingKind.KeyboardShortcut || kind == SettingKind.KeyboardModifiers)
+            return (kind == SettingKind.KeyCode || kind == SettingKind.KeyboardShortcut)
                 ? shape.WithKeyNames(Enum.GetNames(typeof(UnityEngine.KeyCode))) : shape;
         }
 
@@ -84,7 +83,7 @@ namespace ZalraRia.Thing.Runtime
                 // A flags enum value of "0" is accepted even when the shape parse rejects it,
                 // since no named flag may match zero.
                 if (!parsed.Ok && !parsed.NeedsModConverter &&
-                    !(shape.Kind == SettingKind.Number && shape.IsFlags && value == "0"))
+                    !(shape.Kind == SettingKind.Enum && shape.IsFlags && value == "0"))
                     throw new FormatException();
                 return TomlTypeConverter.ConvertToValue(value, element);
             }).ToArray();

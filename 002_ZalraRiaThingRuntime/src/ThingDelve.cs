@@ -1,5 +1,5 @@
-using ZalraRia.Meadworks.Contracts;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Contracts;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Thing.Admin;
 using ZalraRia.Thing.Commands;
 using ZalraRia.Thing.Config;
@@ -19,14 +19,14 @@ internal static class ThingDelve
     /// Binds to the delve admin capability by name and contract version; the bound delegate takes
     /// an operation and its arguments and returns a success flag with tab-separated result lines.
     /// </summary>
-    private static readonly CapabilityLink<Func<string, IReadOnlyList<string>, Tuple<bool, IReadOnlyList<string>>>> link = new("meadworks.delve.admin", DelveAdminContract.ContractVersion);
-    internal static bool Present => ZalraRia.Meadworks.Crucible.Plugin.IsReady && ZalraRia.Meadworks.Crucible.Plugin.Services.Capabilities.Any("meadworks.delve.admin");
+    private static readonly CapabilityLink<Func<string, IReadOnlyList<string>, Tuple<bool, IReadOnlyList<string>>>> link = new("cyribex.delve.admin", DelveAdminContract.ContractVersion);
+    internal static bool Present => ZalraRia.Cyribex.Crucible.Plugin.IsReady && ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities.Any("cyribex.delve.admin");
     internal static IReadOnlyList<string> Run(ParsedCommand command, Actor caller, bool local)
     {
         // Checks run before anything else: this side must hold authority, the session must be
         // authority-ready and the product active, and a remote caller must be an admin. Local
         // calls skip only the admin check.
-        if (!ThingServer.CurrentAuthority || !ZalraRia.Meadworks.Crucible.Plugin.Session.AuthorityReady || !ThingModules.ProductActive(out _) || (!local && !ZNet.instance.IsAdmin(caller.Id))) return new[] { ThingText.Text("refused_not_admin") };
+        if (!ThingServer.CurrentAuthority || !ZalraRia.Cyribex.Crucible.Plugin.Session.AuthorityReady || !ThingModules.ProductActive(out _) || (!local && !ZNet.instance.IsAdmin(caller.Id))) return new[] { ThingText.Text("refused_not_admin") };
         if (!Present) return new[] { ThingText.Text("refused_needs_delve") };
         // Any exception from the delve side, including the InvalidOperationException thrown by
         // Call, becomes one "unavailable" reply instead of reaching the command handler.
@@ -36,7 +36,7 @@ internal static class ThingDelve
     {
         // Throws when the capability cannot be bound or the operation fails, so callers use
         // try/catch instead of checking for null.
-        if (!link.TryGet(ZalraRia.Meadworks.Crucible.Plugin.Services.Capabilities, out var surface) || !DelveAdminContract.TryRun(surface, operation, arguments, out var lines)) throw new InvalidOperationException("DelveUnavailable");
+        if (!link.TryGet(ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities, out var surface) || !DelveAdminContract.TryRun(surface, operation, arguments, out var lines)) throw new InvalidOperationException("DelveUnavailable");
         return lines.Select(line => line.Split('\t')).ToList();
     }
     private static List<string[]> CallAll(string operation, params string[] arguments)
@@ -77,7 +77,7 @@ internal static class ThingDelve
         // are checked again against that same id.
         var peer = local ? null : ZNet.instance.GetPeers().FirstOrDefault(p => p != null && p.IsReady() && p.m_rpc != null && p.m_rpc.IsConnected() && p.m_socket != null && p.m_socket.GetHostName() == caller.Id);
         if (!local && (peer == null || !ZNet.instance.IsAdmin(caller.Id))) return Reply("refused_not_admin");
-        if (command.Action == ThingAction.DelveRegeneration)
+        if (command.Action == ThingAction.RegenerationPage)
         {
             var request = command.Regeneration;
             if (request.Mode == "dryrun")
@@ -97,7 +97,7 @@ internal static class ThingDelve
                     result = page.Count == 1 && page[0].Length == 1 && (page[0][0] == "saved" || page[0][0] == "stale" || page[0][0] == "unknown") ? "message_" + page[0][0] : "message_failed";
                 }
                 catch { result = "message_failed"; }
-                ThingServer.Audit(caller, ThingAction.DelveDryRun, default, result == "message_saved" ? AuditOutcome.Success : AuditOutcome.Error, "Delve dry run " + request.Kind + ": " + result);
+                ThingServer.Audit(caller, ThingAction.RegenerationPage, default, result == "message_saved" ? AuditOutcome.Done : AuditOutcome.Failed, "Delve dry run " + request.Kind + ": " + result);
                 return Reply(result);
             }
             if (request.Mode == "due" || request.Mode == "nearest" || request.Mode == "nature")
@@ -107,7 +107,7 @@ internal static class ThingDelve
                     var rows = request.Mode == "nature" ? NatureRows(request) : SiteRows(request, peer, local);
                     // The audit outcome records whether the encoded rows decode as a UI page. An
                     // error reply therefore shows up as a failure.
-                    ThingServer.Audit(caller, ThingAction.DelveRegeneration, default, ThingUiPage.TryDecode(rows, out _) ? AuditOutcome.Success : AuditOutcome.Failure, "Delve " + request.Mode + " known sites read");
+                    ThingServer.Audit(caller, ThingAction.RegenerationPage, default, ThingUiPage.TryDecode(rows, out _) ? AuditOutcome.Done : AuditOutcome.Failed, "Delve " + request.Mode + " known sites read");
                     return rows;
                 }
                 catch { return Reply("delve_unavailable"); }
@@ -115,10 +115,10 @@ internal static class ThingDelve
             if (request.Mode == "actions")
             {
                 var actions = Call("actions");
-                ThingServer.Audit(caller, ThingAction.DelveRegeneration, default, AuditOutcome.Success, "Delve " + request.Mode + " read");
+                ThingServer.Audit(caller, ThingAction.RegenerationPage, default, AuditOutcome.Done, "Delve " + request.Mode + " read");
                 return ThingUiPage.Encode("delve_actions", request.Offset, actions.Take(200).Select((fields, at) => new ThingUiRow("action", at.ToString(CultureInfo.InvariantCulture), string.Join("\t", fields), "")), "");
             }
-            ThingServer.Audit(caller, ThingAction.DelveRegeneration, default, AuditOutcome.Success, "Delve " + request.Mode + " read");
+            ThingServer.Audit(caller, ThingAction.RegenerationPage, default, AuditOutcome.Done, "Delve " + request.Mode + " read");
             // Status lines after the first describe kinds only when they have exactly 14 fields
             // starting with "kind". Lines of any other shape are skipped.
             return ThingUiPage.Encode("delve", request.Offset, status.Skip(1).Where(k => k.Length == 14 && k[0] == "kind").Select(k =>
@@ -131,26 +131,26 @@ internal static class ThingDelve
                 return new ThingUiRow(k[2] == "1" ? "dry_on" : "dry_off", k[1], k[1], last);
             }).ToList(), version);
         }
-        if (command.Action == ThingAction.DelveReset && command.Target == "nearest")
+        if (command.Action == ThingAction.ResetDungeons && command.Target == "nearest")
         {
             try { return ResetNearest(caller, peer, local); } catch { return Reply("delve_unavailable"); }
         }
-        if (command.Action == ThingAction.DelveSurface && command.Target == "nature")
+        if (command.Action == ThingAction.RegenerateNature && command.Target == "nature")
         {
             try { return Surface(true, caller, peer, local); } catch { return Reply("delve_unavailable"); }
         }
         // A reset always targets "FullReset". Resurfacing resources requests this fixed set of
         // targets; any other action passes its own target through.
-        var targets = command.Action == ThingAction.DelveReset ? new[] { "FullReset" } : command.Action == ThingAction.DelveSurfaceResources ? new[] { "Chests", "MudPiles", "FrostCaveCrystals", "BlackCores", "Morkhalla", "Hole" } : new[] { command.Target };
+        var targets = command.Action == ThingAction.ResetDungeons ? new[] { "FullReset" } : command.Action == ThingAction.ResetResources ? new[] { "Chests", "MudPiles", "FrostCaveCrystals", "BlackCores", "Morkhalla", "Hole" } : new[] { command.Target };
         var requested = Call("request", targets.Concat(Caller(peer)).ToArray());
         if (requested.Count != 1 || requested[0].Length < 2 || requested[0][0] != "requested") return Reply("delve_unavailable");
         var outcome = requested[0][1];
         var skipped = requested[0].Skip(2).ToList();
         // A request counts as a success only when the reply lists at least one skipped target
         // after the outcome.
-        ThingServer.Audit(caller, command.Action, default, skipped.Count > 0 ? AuditOutcome.Success : AuditOutcome.Failure, "Delve request " + string.Join(",", skipped) + "; " + outcome);
+        ThingServer.Audit(caller, command.Action, default, skipped.Count > 0 ? AuditOutcome.Done : AuditOutcome.Failed, "Delve request " + string.Join(",", skipped) + "; " + outcome);
         var replies = new List<string> { skipped.Count == 0 ? ThingText.Text("delve_none_active") : ThingText.Format(outcome == "Allowed" ? "delve_requested_skip" : "delve_requested_due", string.Join(", ", skipped)) };
-        if (command.Action == ThingAction.DelveSurfaceResources)
+        if (command.Action == ThingAction.ResetResources)
         {
             try { replies.AddRange(Surface(false, caller, peer, local)); }
             catch { replies.Add(ThingText.Text("delve_unavailable")); }
@@ -208,7 +208,7 @@ internal static class ThingDelve
         // reported as unavailable and is not audited.
         if (!queued && (value.Length != 2 || value[0] != "refused")) return Reply("delve_unavailable");
         var outcome = queued ? value[2] : value[1];
-        ThingServer.Audit(caller, ThingAction.DelveReset, default, queued ? AuditOutcome.Success : AuditOutcome.Failure, "Delve nearest known site " + outcome + (queued ? " queued for one guarded evaluation" : " refused"));
+        ThingServer.Audit(caller, ThingAction.ResetDungeons, default, queued ? AuditOutcome.Done : AuditOutcome.Failed, "Delve nearest known site " + outcome + (queued ? " queued for one guarded evaluation" : " refused"));
         if (!queued) return Reply("delve_nearest_refused");
         IReadOnlyList<string> replies = new[] { ThingText.Format("delve_nearest_queued", value[1], outcome) };
         return replies;
@@ -218,7 +218,7 @@ internal static class ThingDelve
         // A local caller with no player falls back to the network reference position.
         var position = local ? Player.m_localPlayer == null ? ZNet.instance.GetReferencePosition() : Player.m_localPlayer.transform.position : peer.GetRefPos();
         var replies = Call(nature ? "surface_nature" : "surface_resources", new[] { F(position.x), F(position.y), F(position.z), caller.Name }.Concat(Caller(local ? null : peer)).ToArray()).Select(fields => string.Join("\t", fields)).ToList();
-        ThingServer.Audit(caller, nature ? ThingAction.DelveSurface : ThingAction.DelveSurfaceResources, default, AuditOutcome.Success, "Delve surface reset " + (nature ? "nature" : "resources") + ": " + (replies.Count > 0 ? replies[0] : ""));
+        ThingServer.Audit(caller, nature ? ThingAction.RegenerateNature : ThingAction.ResetResources, default, AuditOutcome.Done, "Delve surface reset " + (nature ? "nature" : "resources") + ": " + (replies.Count > 0 ? replies[0] : ""));
         return replies;
     }
     private static IReadOnlyList<string> Reply(string key) => new[] { ThingText.Text(key) };

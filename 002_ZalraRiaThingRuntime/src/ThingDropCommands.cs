@@ -76,7 +76,7 @@ public static class ThingDropCommands
             return false;
         }
 
-        if (operation == null || !ThingModules.Active(ThingModule.World))
+        if (operation == null || !ThingModules.Active(ThingModule.WorldTools))
         {
             Print("refused_product_off");
             return true;
@@ -120,7 +120,7 @@ public static class ThingDropCommands
     static OperationExecution<IReadOnlyList<string>> Apply(AuthorityContext context, IReadOnlyList<string> request)
     {
         var net = ZNet.instance;
-        if (!net || !net.IsServer() || !ThingServer.Active || !ThingModules.Active(ThingModule.World) || Plugin.Settings == null)
+        if (!net || !net.IsServer() || !ThingServer.Active || !ThingModules.Active(ThingModule.WorldTools) || Plugin.Settings == null)
         {
             return Message("refused_product_off");
         }
@@ -215,7 +215,7 @@ public static class ThingDropCommands
     {
         player = null;
         var net = ZNet.instance;
-        if (!net || !net.IsServer() || !ThingServer.Active || !ThingModules.Active(ThingModule.World) ||
+        if (!net || !net.IsServer() || !ThingServer.Active || !ThingModules.Active(ThingModule.WorldTools) ||
             Plugin.Settings == null || caller.Generation != CruciblePlugin.Session.Generation)
         {
             return "refused_product_off";
@@ -245,7 +245,7 @@ public static class ThingDropCommands
             return "drops_unavailable";
         }
         // The role depends on whether the server is dedicated and whether any peers are connected.
-        var role = net.IsDedicated() ? ThingRole.StandaloneDedicated : net.GetPeers().Count == 0 ? ThingRole.Integrated : ThingRole.MultiplayerHost;
+        var role = net.IsDedicated() ? ThingRole.DedicatedServer : net.GetPeers().Count == 0 ? ThingRole.SinglePlayer : ThingRole.Host;
         // A remote caller counts as admin only when the context says so and the host name is on
         // the server admin list. The local host always counts as admin.
         var admin = caller.IsLocal || caller.ContextAdmin && net.IsAdmin(caller.Actor.Id);
@@ -270,7 +270,7 @@ public static class ThingDropCommands
     {
         if (batches.Count == 0)
         {
-            ThingServer.Audit(caller.Actor, ThingAction.RemoveDrops, default, AuditOutcome.Success, "removed stacks=" + removed);
+            ThingServer.Audit(caller.Actor, ThingAction.RemoveDrops, default, AuditOutcome.Done, "removed stacks=" + removed);
             return Message("drops_done", removed);
         }
         // Rights are checked again before every batch. Once any stacks have been removed, a
@@ -301,7 +301,7 @@ public static class ThingDropCommands
             // the owner's reply.
             return OperationExecution<IReadOnlyList<string>>.Pending(() => Poll(task, batches, caller, approved, removed, approvedCount));
         }
-        if (task.Status != TaskStatus.RanToCompletion || task.Result.State != OperationState.Success ||
+        if (task.Status != TaskStatus.RanToCompletion || task.Result.State != OperationState.Succeeded ||
             task.Result.Reply.Count != 2 || !int.TryParse(task.Result.Reply[1], NumberStyles.None,
                 CultureInfo.InvariantCulture, out var ownerRemoved))
         {
@@ -310,7 +310,7 @@ public static class ThingDropCommands
             return Recovery(caller.Actor, removed, "owner outcome unknown");
         }
         var receipt = DropReceipt.Decide(task.Result.Reply[0], ownerRemoved, approvedCount, removed);
-        if (receipt == DropReceiptOutcome.Partial)
+        if (receipt == DropReceiptOutcome.Recovery)
         {
             // An owner count is added only when it lies in 0..approvedCount and the status is "ok"
             // or "refused"; otherwise zero is added to the audited total.
@@ -321,7 +321,7 @@ public static class ThingDropCommands
         // The owner count is added before the Failed check, but on that path only the refusal is
         // audited.
         removed += ownerRemoved;
-        if (receipt == DropReceiptOutcome.Failed)
+        if (receipt == DropReceiptOutcome.Refused)
         {
             ThingServer.Audit(caller.Actor, ThingAction.RemoveDrops, default, AuditOutcome.Refused, "owner unavailable before removals");
             return Message("drops_unavailable");
@@ -330,7 +330,7 @@ public static class ThingDropCommands
     }
     static OperationExecution<IReadOnlyList<string>> Recovery(Actor actor, int removed, string reason)
     {
-        ThingServer.Audit(actor, ThingAction.RemoveDrops, default, AuditOutcome.Unknown,
+        ThingServer.Audit(actor, ThingAction.RemoveDrops, default, AuditOutcome.Failed,
             reason + "; observed removed stacks=" + removed + "; no automatic retry");
         return OperationExecution<IReadOnlyList<string>>.RecoveryRequired();
     }
@@ -339,7 +339,7 @@ public static class ThingDropCommands
         // The count limits follow the batch layout: four header values plus between 1 and
         // BatchSize (48) approvals, giving 5 to 52 entries. A remote sender is accepted only when
         // the server connection is verified.
-        if (!context.IsLocal && !context.ServerConnectionVerified || !ThingModules.Active(ThingModule.World) || request.Count < 5 || request.Count > 52)
+        if (!context.IsLocal && !context.ServerConnectionVerified || !ThingModules.Active(ThingModule.WorldTools) || request.Count < 5 || request.Count > 52)
         {
             return OperationExecution<IReadOnlyList<string>>.Rejected("DropsOwnerUnavailable");
         }
@@ -366,7 +366,7 @@ public static class ThingDropCommands
     {
         // A new session or a disabled module discards all previews, tasks and the token, so
         // nothing from an old session can be confirmed.
-        if (generation != CruciblePlugin.Session.Generation || !ThingModules.Active(ThingModule.World))
+        if (generation != CruciblePlugin.Session.Generation || !ThingModules.Active(ThingModule.WorldTools))
         {
             generation = CruciblePlugin.Session.Generation;
             pending.Clear();
@@ -398,7 +398,7 @@ public static class ThingDropCommands
             // so confirm always uses the latest preview.
             token = "";
             var fromUi = uiPending.Remove(task);
-            if (task.Status != TaskStatus.RanToCompletion || task.Result.State != OperationState.Success)
+            if (task.Status != TaskStatus.RanToCompletion || task.Result.State != OperationState.Succeeded)
             {
                 Print("drops_unknown");
                 if (fromUi)

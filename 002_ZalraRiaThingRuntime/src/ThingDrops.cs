@@ -42,6 +42,6 @@ public static class ThingDrops
  /// a missing or kinematic body counts as placed.
  /// </summary>
  private static DropKind Kind(ItemDrop item)
- {if(item.GetComponentInParent<TombStone>())return DropKind.LostCarry;if(item.GetComponentInParent<Container>())return DropKind.Container;if(item.GetComponentInParent<Fish>())return DropKind.Fish;if(item.GetComponentInParent<ItemStand>()||item.IsPiece())return DropKind.Placed;
-  var body=item.GetComponent<UnityEngine.Rigidbody>();return !body||body.isKinematic?DropKind.Placed:DropKind.LooseBody;}
+ {if(item.GetComponentInParent<TombStone>())return DropKind.Tombstone;if(item.GetComponentInParent<Container>())return DropKind.Container;if(item.GetComponentInParent<Fish>())return DropKind.SwimmingFish;if(item.GetComponentInParent<ItemStand>()||item.IsPiece())return DropKind.PlacedItem;
+  var body=item.GetComponent<UnityEngine.Rigidbody>();return !body||body.isKinematic?DropKind.PlacedItem:DropKind.LooseItem;}
 }

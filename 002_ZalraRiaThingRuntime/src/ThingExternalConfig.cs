@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using ZalraRia.Cyribex.Crucible;
+using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 using ZalraRia.Thing.Runtime.ConfigEditing;
 namespace ZalraRia.Thing.Runtime
 {
@@ -31,7 +32,7 @@ namespace ZalraRia.Thing.Runtime
         private static string Identity(object value) => value == null ? "-" :
             System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(value).ToString(
                 System.Globalization.CultureInfo.InvariantCulture);
-        private static bool Authority => Plugin.IsReady && Plugin.Session.AuthorityReady &&
+        private static bool Authority => CruciblePlugin.IsReady && CruciblePlugin.Session.AuthorityReady &&
             ThingServer.CurrentAuthority && ZNet.instance != null && ZNet.instance.IsServer();
 
         /// <summary>

@@ -1,4 +1,4 @@
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Thing.Admin;
 using ZalraRia.Thing.Moderation;
 using System;
@@ -12,15 +12,15 @@ internal static class ThingHexAudit
     /// reference to this assembly.
     /// </summary>
     internal static void Initialize(ProductRegistration registration) => registration.AddCapability<Action<string, string, string, int, int, int, bool, bool>>(
-        "meadworks.thing.hex_spawn_audit", HexSpawnAudit.Version, Write);
+        "cyribex.thing.hex_spawn_audit", HexSpawnAudit.Version, Write);
     private static void Write(string actor, string kind, string prefab, int requested, int created, int level, bool tame, bool accepted)
     {
         var z = ZNet.instance;
         // Results are written only on an active, authority-ready server with the product enabled.
         // Input that fails validation is dropped without an audit entry.
-        if (!Plugin.Ready || z == null || !z.IsServer() || !ThingServer.Active || !ZalraRia.Meadworks.Crucible.Plugin.Session.AuthorityReady
+        if (!Plugin.Ready || z == null || !z.IsServer() || !ThingServer.Active || !ZalraRia.Cyribex.Crucible.Plugin.Session.AuthorityReady
             || !ThingModules.ProductActive(out _) || !HexSpawnAudit.Valid(actor, kind, prefab, requested, created, level, accepted)) return;
-        ThingServer.Audit(new Actor(actor, ""), ThingAction.HexSpawnResult, default, HexSpawnAudit.Outcome(requested, created, accepted),
+        ThingServer.Audit(new Actor(actor, ""), ThingAction.HexSpawn, default, HexSpawnAudit.Outcome(requested, created, accepted),
             HexSpawnAudit.Detail(kind, prefab, requested, created, level, tame));
     }
 }

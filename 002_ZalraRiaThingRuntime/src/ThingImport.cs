@@ -51,7 +51,7 @@ namespace ZalraRia.Thing.Runtime {
         }
 
         private static string SourcePath {
-            get { return Path.Combine(BepInEx.Paths.ConfigPath, "com.toolauthor.valheimadmintool.cfg"); }
+            get { return Path.Combine(BepInEx.Paths.ConfigPath, SourceImport.AdminToolFile); }
         }
 
         private bool Imported {

@@ -6,18 +6,18 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using BepInEx.Bootstrap;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Thing.Admin;
 using ZalraRia.Thing.Moderation;
 using UnityEngine;
-using CruciblePlugin = ZalraRia.Meadworks.Crucible.Plugin;
+using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 
 namespace ZalraRia.Thing.Runtime
 {
     internal static class ThingInventory
     {
-        internal const string OperationId = "meadworks.thing.inventory";
-        internal const string OwnerId = "meadworks.thing.inventory_owner";
+        internal const string OperationId = "cyribex.thing.inventory";
+        internal const string OwnerId = "cyribex.thing.inventory_owner";
         internal const string Seal = "miteRen.Thing.Escrow";
         internal const string Distinct = "miteRen.Thing.Distinct";
         private const string Receipt = "miteRen.Thing.EscrowReceipt";
@@ -30,14 +30,14 @@ namespace ZalraRia.Thing.Runtime
         private static IDisposable operation;
         private static IDisposable owner;
         private static InventoryEscrowJournal journal;
-        private static MeadworksLog log;
+        private static CyribexLog log;
         private static long generation = -1;
         private static long retiredGeneration = -1;
         private static long recoveryWorld;
         private static float nextRecovery;
         private static bool recoveryBlocked;
 
-        internal static void Initialize(ProductRegistration registration, MeadworksLog logger)
+        internal static void Initialize(ProductRegistration registration, CyribexLog logger)
         {
             log = logger;
             journal = new InventoryEscrowJournal(Path.Combine(ThingPaths.DataFolder, "inventory-escrow"));
@@ -168,8 +168,8 @@ namespace ZalraRia.Thing.Runtime
             {
                 return Done("denied");
             }
-            ThingAction action = request[0] == "view" ? ThingAction.ViewInventory :
-                request[0] == "take" ? ThingAction.TakeItem : ThingAction.DeleteItem;
+            ThingAction action = request[0] == "view" ? ThingAction.InventoryView :
+                request[0] == "take" ? ThingAction.InventoryTake : ThingAction.InventoryDelete;
             if (!full && !AdminPermissions.Covers(ThingAccess.Of(adminId), action))
             {
                 return Done("denied");
@@ -218,16 +218,16 @@ namespace ZalraRia.Thing.Runtime
             }
             // Only one open escrow is allowed per target or admin.
             if (recoveryBlocked ||
-                recovering.Values.Any(w => (w.Record.State == EscrowState.Sealed ||
-                    w.Record.State == EscrowState.Delivered || w.Record.State == EscrowState.Claiming ||
-                    w.Record.State == EscrowState.DeletePending) &&
+                recovering.Values.Any(w => (w.Record.State == EscrowState.CommitRequested ||
+                    w.Record.State == EscrowState.Committed || w.Record.State == EscrowState.ClaimRequested ||
+                    w.Record.State == EscrowState.DeleteRequested) &&
                     (w.Target.Id == platform || w.Admin.Id == adminId)))
             {
                 return Done("busy");
             }
 
             ItemSlot slot = new ItemSlot();
-            if (!ItemSlot.TryParse(request.Count > 2 ? request[2] : "", ref slot) || !slot.HasIdentity)
+            if (!ItemSlot.TryParse(request.Count > 2 ? request[2] : "", out slot) || !slot.HasIdentity)
             {
                 return Done("missing");
             }
@@ -317,11 +317,11 @@ namespace ZalraRia.Thing.Runtime
             context.MarkDecisionMade();
             work.Kind = "destroy";
             work.TargetUid = targetUid;
-            // DeletePending is journaled before the destroy request is sent, so an interrupted
+            // DeleteRequested is journaled before the destroy request is sent, so an interrupted
             // delete resumes through recovery. If saving the journal fails, the delete is
             // abandoned before anything is sent.
             work.Record = new EscrowRecord(ZNet.instance.GetWorldUID(), token, admin.Id, target.Id,
-                slot, work.Payload, "", EscrowState.DeletePending, work.SourceCharacter, "");
+                slot, work.Payload, "", EscrowState.DeleteRequested, work.SourceCharacter, "");
             try { journal.Save(work.Record); }
             catch
             {
@@ -347,10 +347,10 @@ namespace ZalraRia.Thing.Runtime
                 // The journal record is kept, and the next generation's recovery resumes it.
                 return Finish(work, "failed", AuditOutcome.Failed, "session changed; escrow retained");
             }
-            // A take whose record already reached Armed or beyond was completed by recovery, so
+            // A take whose record already reached Released or beyond was completed by recovery, so
             // the result is reported without auditing it again.
             if (work.Kind == "take" && work.Record != null &&
-                work.Record.State >= EscrowState.Armed && work.Record.State != EscrowState.Cancelled)
+                work.Record.State >= EscrowState.Released && work.Record.State != EscrowState.Cancelled)
             {
                 return Done("dropped");
             }
@@ -370,7 +370,7 @@ namespace ZalraRia.Thing.Runtime
                 {
                     return Finish(work, "failed", AuditOutcome.Failed, "view");
                 }
-                ThingServer.Audit(work.Admin, ThingAction.ViewInventory, work.Target, AuditOutcome.Allowed, "view");
+                ThingServer.Audit(work.Admin, ThingAction.InventoryView, work.Target, AuditOutcome.Done, "view");
                 return OperationExecution<IReadOnlyList<string>>.Success(reply);
             }
 
@@ -402,16 +402,16 @@ namespace ZalraRia.Thing.Runtime
                     {
                         throw new InvalidOperationException("Receiver changed");
                     }
-                    // The journal holds a Pending record before the pickup exists. If the server
-                    // stops between these steps, recovery cancels Pending records and destroys any
+                    // The journal holds a Prepared record before the pickup exists. If the server
+                    // stops between these steps, recovery cancels Prepared records and destroys any
                     // pickup found by its seal.
                     work.Record = new EscrowRecord(ZNet.instance.GetWorldUID(), work.Token, work.Admin.Id, work.Target.Id,
-                        work.Slot, work.Payload, "", EscrowState.Pending, work.SourceCharacter, "");
+                        work.Slot, work.Payload, "", EscrowState.Prepared, work.SourceCharacter, "");
                     journal.Save(work.Record);
                     staged = Stage(image, work.AdminUid, work.Token);
-                    // Sealed stores the pickup's ZDO id as "user:serial", which Pickup parses
+                    // CommitRequested stores the pickup's ZDO id as "user:serial", which Pickup parses
                     // first before falling back to a seal scan.
-                    Persist(work, EscrowState.Sealed, staged.GetComponent<ZNetView>().GetZDO().m_uid.ToString());
+                    Persist(work, EscrowState.CommitRequested, staged.GetComponent<ZNetView>().GetZDO().m_uid.ToString());
                 }
                 catch (Exception error)
                 {
@@ -441,9 +441,9 @@ namespace ZalraRia.Thing.Runtime
             {
                 if (Accepted(work, reply))
                 {
-                    Persist(work, EscrowState.Delivered);
+                    Persist(work, EscrowState.Committed);
                     Release(work);
-                    return Finish(work, "dropped", AuditOutcome.Allowed, Detail(work.Slot, "server pickup"));
+                    return Finish(work, "dropped", AuditOutcome.Done, Detail(work.Slot, "server pickup"));
                 }
                 if (Unchanged(work, reply))
                 {
@@ -495,7 +495,7 @@ namespace ZalraRia.Thing.Runtime
             {
                 ThingServer.Audit(
                     work.Admin,
-                    work.Kind == "destroy" ? ThingAction.DeleteItem : ThingAction.TakeItem,
+                    work.Kind == "destroy" ? ThingAction.InventoryDelete : ThingAction.InventoryTake,
                     work.Target,
                     audit,
                     detail);
@@ -557,7 +557,7 @@ namespace ZalraRia.Thing.Runtime
             ItemSlot expected = default(ItemSlot);
             if (request[0] == "deliver" && request.Count == 7 &&
                 LocalPlayer(request[3], out Player receiver, true) &&
-                ItemSlot.TryParse(request[6], ref expected) && ValidToken(request[1]))
+                ItemSlot.TryParse(request[6], out expected) && ValidToken(request[1]))
             {
                 result = ThingInventoryDelivery.Receive(receiver, request[1], request[2], request[4], request[5], expected);
                 return Done(result, request[1], request[4], request[5]);
@@ -571,7 +571,7 @@ namespace ZalraRia.Thing.Runtime
                 LocalPlayer(request[3], out Player sourceReserve, false))
             {
                 ItemSlot wanted = default(ItemSlot);
-                if (!ItemSlot.TryParse(request[2], ref wanted) || !ValidToken(request[1]))
+                if (!ItemSlot.TryParse(request[2], out wanted) || !ValidToken(request[1]))
                 {
                     return Done("missing");
                 }
@@ -583,7 +583,7 @@ namespace ZalraRia.Thing.Runtime
             ItemSlot deleteSlot = default(ItemSlot);
             if (request[0] == "destroy" && request.Count == 6 &&
                 LocalPlayer(request[3], out Player deleteTarget, true) &&
-                ItemSlot.TryParse(request[2], ref deleteSlot) &&
+                ItemSlot.TryParse(request[2], out deleteSlot) &&
                 deleteSlot.HasIdentity && ValidToken(request[1]))
             {
                 return Destroy(deleteTarget, request[1], deleteSlot, request[4], request[5]);
@@ -591,7 +591,7 @@ namespace ZalraRia.Thing.Runtime
             ItemSlot slot = default(ItemSlot);
             if (request[0] != "commit" || request.Count != 6 ||
                 !LocalPlayer(request[3], out Player player, true) ||
-                !ItemSlot.TryParse(request[2], ref slot) ||
+                !ItemSlot.TryParse(request[2], out slot) ||
                 !ValidToken(request[1]))
             {
                 return Done("missing");
@@ -612,7 +612,7 @@ namespace ZalraRia.Thing.Runtime
                 // limit.
                 if (lines.Count > 48) break;
                 ItemSlot visible = SlotOf(item, true);
-                if (ItemSlot.TryParse(visible.Text, ref parsed)) lines.Add(visible.Text);
+                if (ItemSlot.TryParse(visible.Text, out parsed)) lines.Add(visible.Text);
             }
             return lines.Count == 1 ? new[] { "empty" } : lines;
         }
@@ -1077,15 +1077,15 @@ namespace ZalraRia.Thing.Runtime
         }
 
         /// <summary>
-        /// Release restages a missing pickup, moves the record to Armed and opens the pickup for
-        /// claiming. It is safe to repeat, so Tick can call it again for Delivered records.
+        /// Release restages a missing pickup, moves the record to Released and opens the pickup for
+        /// claiming. It is safe to repeat, so Tick can call it again for Committed records.
         /// </summary>
         private static void Release(Work work)
         {
             EnsurePickup(work);
-            if (work.Record.State != EscrowState.Armed)
+            if (work.Record.State != EscrowState.Released)
             {
-                Persist(work, EscrowState.Armed);
+                Persist(work, EscrowState.Released);
             }
             Pickup(work.Record).Set(Seal, "available:" + work.Token);
             ItemMove move = ledger.Find(work.Token);
@@ -1093,7 +1093,7 @@ namespace ZalraRia.Thing.Runtime
             {
                 ledger.Removed(work.Token);
             }
-            ledger.DeliveredTo(work.Token, TransferWhere.Ground);
+            ledger.DeliveredTo(work.Token, TransferWhere.Feet);
             work.Step = 2;
             work.Task = null;
             work.ResumeAt = 0;
@@ -1113,7 +1113,7 @@ namespace ZalraRia.Thing.Runtime
             {
                 return Done("stored");
             }
-            if (work.Record.State != EscrowState.Armed && work.Record.State != EscrowState.Claiming)
+            if (work.Record.State != EscrowState.Released && work.Record.State != EscrowState.ClaimRequested)
             {
                 return Done("busy");
             }
@@ -1137,9 +1137,9 @@ namespace ZalraRia.Thing.Runtime
             context.MarkDecisionMade();
             // The first claim pins the receiving player id. Later claims from a different
             // character are denied at line 1032.
-            if (work.Record.State == EscrowState.Armed)
+            if (work.Record.State == EscrowState.Released)
             {
-                Persist(work, EscrowState.Claiming, null, current);
+                Persist(work, EscrowState.ClaimRequested, null, current);
             }
             if (work.Kind == "claim" && work.Task != null && !work.Task.IsCompleted)
             {
@@ -1173,7 +1173,7 @@ namespace ZalraRia.Thing.Runtime
                 // line 1218 destroys any pickup that remains.
                 Persist(work, EscrowState.Claimed);
                 DestroyPickup(Pickup(work.Record));
-                ThingServer.Audit(work.Admin, ThingAction.TakeItem, work.Target, AuditOutcome.Allowed,
+                ThingServer.Audit(work.Admin, ThingAction.InventoryTake, work.Target, AuditOutcome.Done,
                     Detail(work.Slot, "saved distinct receiver stack"));
                 work.Step = 3;
                 work.Task = null;
@@ -1189,7 +1189,7 @@ namespace ZalraRia.Thing.Runtime
         {
             return new Work
             {
-                Kind = record.State >= EscrowState.DeletePending ? "destroy" : "take",
+                Kind = record.State >= EscrowState.DeleteRequested ? "destroy" : "take",
                 Token = record.Token,
                 Slot = record.Slot,
                 Payload = record.Payload,
@@ -1210,7 +1210,7 @@ namespace ZalraRia.Thing.Runtime
         private static OperationExecution<IReadOnlyList<string>> PollDelete(Work work)
         {
             if (work.Record.State == EscrowState.Deleted) return Done("deleted");
-            if (work.Record.State == EscrowState.SourceLost) return Done("missing");
+            if (work.Record.State == EscrowState.DeleteCancelled) return Done("missing");
             if (generation != CruciblePlugin.Session.Generation) return Done("busy");
             if (work.Task != null && !work.Task.IsCompleted)
             {
@@ -1225,11 +1225,11 @@ namespace ZalraRia.Thing.Runtime
             {
                 Persist(work, EscrowState.Deleted);
                 ledger.DeletedFrom(work.Token);
-                return Finish(work, "deleted", AuditOutcome.Allowed, Detail(work.Slot, "deleted and saved by character owner"));
+                return Finish(work, "deleted", AuditOutcome.Done, Detail(work.Slot, "deleted and saved by character owner"));
             }
             if (Matches(work, reply, "unchanged", work.SourceCharacter))
             {
-                Persist(work, EscrowState.SourceLost);
+                Persist(work, EscrowState.DeleteCancelled);
                 ledger.Fail(work.Token);
                 return Finish(work, "missing", AuditOutcome.Failed, Detail(work.Slot, "source unchanged; deletion cancelled"));
             }
@@ -1238,7 +1238,7 @@ namespace ZalraRia.Thing.Runtime
 
         private static void RecoverDelete(Work work)
         {
-            if (work.Record.State != EscrowState.DeletePending)
+            if (work.Record.State != EscrowState.DeleteRequested)
             {
                 ForgetSource(work);
                 if (work.SourceForgotten) recovering.Remove(work.Token);
@@ -1256,7 +1256,7 @@ namespace ZalraRia.Thing.Runtime
                     return;
                 }
                 PollDelete(work);
-                if (work.Record.State != EscrowState.DeletePending) return;
+                if (work.Record.State != EscrowState.DeleteRequested) return;
             }
             ZNetPeer peer = ThingServer.Online().FirstOrDefault(p => p.Actor.Id == work.Target.Id).Peer;
             // A destroy is only re-sent while the online target still carries the journaled player
@@ -1281,9 +1281,9 @@ namespace ZalraRia.Thing.Runtime
                 RecoverDelete(work);
                 return;
             }
-            // A Pending record never reached the source commit, so it is always cancelled on
+            // A Prepared record never reached the source commit, so it is always cancelled on
             // recovery.
-            if (work.Record.State == EscrowState.Pending) work.Record = Cancel(work.Record);
+            if (work.Record.State == EscrowState.Prepared) work.Record = Cancel(work.Record);
             if (work.Record.State == EscrowState.Cancelled)
             {
                 DestroyPickup(Pickup(work.Record));
@@ -1291,12 +1291,12 @@ namespace ZalraRia.Thing.Runtime
                 if (work.SourceForgotten) recovering.Remove(work.Token);
                 return;
             }
-            if (work.Record.State == EscrowState.Delivered)
+            if (work.Record.State == EscrowState.Committed)
             {
                 Release(work);
                 return;
             }
-            if (work.Record.State == EscrowState.Armed)
+            if (work.Record.State == EscrowState.Released)
             {
                 EnsurePickup(work);
                 // The "available:" seal marks the pickup as releasable. Pickup still finds it
@@ -1305,7 +1305,7 @@ namespace ZalraRia.Thing.Runtime
                 ForgetSource(work);
                 return;
             }
-            if (work.Record.State == EscrowState.Claiming)
+            if (work.Record.State == EscrowState.ClaimRequested)
             {
                 if (work.Task != null)
                 {
@@ -1356,7 +1356,7 @@ namespace ZalraRia.Thing.Runtime
                 work.Task = null;
                 if (Accepted(work, reply))
                 {
-                    Persist(work, EscrowState.Delivered);
+                    Persist(work, EscrowState.Committed);
                     Release(work);
                     return;
                 }
@@ -1468,7 +1468,7 @@ namespace ZalraRia.Thing.Runtime
             // as no answer yet.
             if (task == null || task.Status != TaskStatus.RanToCompletion) return null;
             OperationResult<IReadOnlyList<string>> result = task.Result;
-            return result.State == OperationState.Success ? result.Reply : null;
+            return result.State == OperationState.Succeeded ? result.Reply : null;
         }
 
         private static OperationExecution<IReadOnlyList<string>> Done(params string[] lines)
@@ -1490,6 +1490,24 @@ namespace ZalraRia.Thing.Runtime
             public string Receipt
             { get { return player.m_customData.TryGetValue(ThingInventory.Receipt, out string value) ? value : ""; }
                 set { player.m_customData[ThingInventory.Receipt] = value; } }
+            /// <summary>
+            /// Before Prepare the item is located as CommitOwner does: the slot, the digest of its
+            /// bytes and, when a reservation exists, the reserved instance. After Prepare it must
+            /// still be that instance with the bytes Prepare recorded, since unequipping changes
+            /// the digest.
+            /// </summary>
+            public bool MatchesReservation()
+            {
+                Inventory inventory = player.GetInventory();
+                if (preparedPayload != null)
+                {
+                    return item != null && inventory != null && inventory.ContainsItem(item) && WriteItem(item) == preparedPayload;
+                }
+                item = Find(inventory, slot);
+                return item != null && Digest(WriteItem(item)) == digest &&
+                    (!reserved.TryGetValue(token, out Reservation reservation) ||
+                     ReferenceEquals(item, reservation.Item) && reservation.Payload == WriteItem(item));
+            }
             public void Prepare()
             {
                 // Unequipping must not change the item except for its equipped flag. Otherwise the

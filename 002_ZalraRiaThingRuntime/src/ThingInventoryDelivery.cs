@@ -14,7 +14,7 @@ namespace ZalraRia.Thing.Runtime;
 /// </summary>
 internal static class ThingInventoryDelivery
 {
-    internal const string Receipt = "expDARE.Thing.DeliveryReceipt";
+    internal const string Receipt = "miteRen.Thing.DeliveryReceipt";
     private const int MaxRetired = 4096;
     /// <summary>
     /// Tokens whose receipt was forgotten; refused until the session generation changes, capped at

@@ -9,8 +9,9 @@ namespace ZalraRia.Thing.Runtime;
 /// </summary>
 internal static class ThingInventoryPickup
 {
-    private const string Distinct = "expDARE.Thing.Distinct";
-    private const string Escrow = "expDARE.Thing.Escrow";
+    // The keys the server writes when it stages a pickup (ThingInventory.Stage and Release).
+    private const string Distinct = ThingInventory.Distinct;
+    private const string Escrow = ThingInventory.Seal;
     private static Harmony harmony;
     /// <summary>
     /// MemberwiseClone gives a shallow copy of the shared data, so only this drop's copy has

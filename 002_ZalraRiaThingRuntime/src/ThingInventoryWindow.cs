@@ -181,7 +181,7 @@ namespace ZalraRia.Thing.Runtime
             if (drop?.m_itemData?.m_shared != null) name = drop.m_itemData.m_shared.m_name;
             // If localization throws, the raw prefab name is used rather than a partly translated
             // one.
-            try { if (Localization.instance != null) name = Localization.instance.Localize(name); } catch { name = slot.Prefab; }
+            try { if (global::Localization.instance != null) name = global::Localization.instance.Localize(name); } catch { name = slot.Prefab; }
             // Example: a localized name "Wood" with stack 20 gives "Wood x20".
             return name + " x" + slot.Stack;
         }

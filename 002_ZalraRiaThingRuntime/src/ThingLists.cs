@@ -1,7 +1,6 @@
 using ZalraRia.Thing.Admin;
 using ZalraRia.Thing.Commands;
 using ZalraRia.Thing.Config;
-using ZalraRia.Thing.Core;
 using ZalraRia.Thing.Moderation;
 using System;
 using System.Collections.Generic;
@@ -30,13 +29,13 @@ internal static class ThingLists
     internal static IEnumerable<string> Run(ParsedCommand command, Actor admin, bool localAuthority)
     {
         ZNet server = ZNet.instance;
-        bool admins = command.Action is ThingAction.AdminList or ThingAction.AdminManage;
+        bool admins = command.Action is ThingAction.AdminListView or ThingAction.AdminListEdit;
         if (!Plugin.Ready || server == null || !server.IsServer() || !ThingServer.Active ||
             !Cyribex.Crucible.Plugin.Session.AuthorityReady ||
             !ThingModules.ProductActive(out _) ||
             (!localAuthority && !server.IsAdmin(admin.Id)))
-        { yield return ThingText.Text(AdminCheck.TextKey(Verdict.NotActorAdmin)); yield break; }
-        if (command.Action is ThingAction.AdminList or ThingAction.PermittedList)
+        { yield return ThingText.Text(AdminCheck.TextKey(Verdict.NotAdmin)); yield break; }
+        if (command.Action is ThingAction.AdminListView or ThingAction.PermitListView)
         {
             IReadOnlyList<string> rows = Read(admins);
             // Header shows the offset and total, e.g. "admins 12/40"; Minutes holds the paging
@@ -45,17 +44,17 @@ internal static class ThingLists
                 "/" + rows.Count.ToString(CultureInfo.InvariantCulture);
             // Pages of 12 rows start at that offset.
             foreach (string row in rows.Skip(command.Minutes).Take(12)) yield return row;
-            ThingServer.Audit(admin, command.Action, default, AuditOutcome.Applied, "native list viewed");
+            ThingServer.Audit(admin, command.Action, default, AuditOutcome.Done, "native list viewed");
             yield break;
         }
         if (admins)
         {
             if (Plugin.Settings is null || !Plugin.Settings.Get<bool>(ThingSettings.General.AdminListEditable))
-            { yield return ThingText.Text(AdminCheck.TextKey(Verdict.ConfigurationBlocked)); yield break; }
+            { yield return ThingText.Text(AdminCheck.TextKey(Verdict.DisabledByServer)); yield break; }
         }
         SyncedList target = admins ? server.m_adminList : server.m_permittedList;
         if (target is null || !GameListIdentity.Valid(command.Target)) { yield return ThingText.Format("cmd_failed", "InvalidPlatformId"); yield break; }
-        bool add = command.Action == ThingAction.ListAdd || command.Text == "add";
+        bool add = command.Action == ThingAction.PermitAdd || command.Text == "add";
         // Matches are found with the same rule used to check the saved file, so every matching
         // form of the id is removed.
         string[] matches = target.GetList().Where(id => GameListFile.Contains(new[] { id }, command.Target)).ToArray();
@@ -81,7 +80,7 @@ internal static class ThingLists
         catch { verified = false; }
         // An unverified outcome is audited as failed and marked not to retry automatically, since
         // the change may have applied.
-        ThingServer.Audit(admin, command.Action, new Actor(command.Target, ""), verified ? AuditOutcome.Applied : AuditOutcome.Failed, (add ? "add" : "remove") + (verified ? " native list verified" : " native list outcome unverified; do not automatically retry"));
+        ThingServer.Audit(admin, command.Action, new Actor(command.Target, ""), verified ? AuditOutcome.Done : AuditOutcome.Failed, (add ? "add" : "remove") + (verified ? " native list verified" : " native list outcome unverified; do not automatically retry"));
         yield return verified ? ThingText.Format("cmd_done", ActionCatalog.Info(command.Action).Verb + " " + command.Target) :
             ThingText.Format("cmd_failed", "NativeListOutcomeUnverified");
     }

@@ -54,8 +54,8 @@ internal static class ThingMessages {
         // original text.
         if (!string.Equals(source.Text, original, StringComparison.Ordinal)) return false;
         var result = WriteAnnouncements(source.Version, replacement);
-        ThingServer.Audit(new Actor("host", "server file editor"), ThingAction.Message, default,
-          result == WriteResult.Done ? AuditOutcome.Success : AuditOutcome.Failure, "registered file edit: " + result);
+        ThingServer.Audit(new Actor("host", "server file editor"), ThingAction.Announcements, default,
+          result == WriteResult.Done ? AuditOutcome.Done : AuditOutcome.Failed, "registered file edit: " + result);
         return result == WriteResult.Done;
       }));
   }
@@ -73,7 +73,7 @@ internal static class ThingMessages {
       if (Validate(source.Text).Count != 0) return Reply("message_invalid");
       var file = Announcements.Parse(source.Text);
       if (request.Action == "list") {
-        ThingServer.Audit(admin, ThingAction.Message, default, AuditOutcome.Success, "announcement list read");
+        ThingServer.Audit(admin, ThingAction.Announcements, default, AuditOutcome.Done, "announcement list read");
         return ThingUiPage.Encode("announcements", request.Index, file.Entries.Select((entry, at) =>
           new ThingUiRow("announce", at.ToString(CultureInfo.InvariantCulture), entry.Minutes.ToString(CultureInfo.InvariantCulture), entry.Text)), source.Version);
       }
@@ -81,14 +81,14 @@ internal static class ThingMessages {
         // An index past the end means the list changed since the caller read it.
         if (request.Index >= file.Entries.Count) return Reply("message_stale");
         var entry = file.Entries[request.Index];
-        ThingServer.Audit(admin, ThingAction.Message, default, AuditOutcome.Success, "announcement read " + request.Index.ToString(CultureInfo.InvariantCulture));
+        ThingServer.Audit(admin, ThingAction.Announcements, default, AuditOutcome.Done, "announcement read " + request.Index.ToString(CultureInfo.InvariantCulture));
         return new MessageDocument("announce", source.Version, request.Index, entry.Minutes, entry.Text).Encode();
       }
       // Versions compare case-insensitively, matching hex hashes written in either case.
       if (!string.Equals(request.Version, source.Version, StringComparison.OrdinalIgnoreCase)) return Reply("message_stale");
       var replacement = MessageEditing.EditAnnouncements(source.Text, request);
       var result = WriteAnnouncements(request.Version, replacement);
-      ThingServer.Audit(admin, ThingAction.Message, default, result == WriteResult.Done ? AuditOutcome.Success : AuditOutcome.Failure,
+      ThingServer.Audit(admin, ThingAction.Announcements, default, result == WriteResult.Done ? AuditOutcome.Done : AuditOutcome.Failed,
         request.Action + " announcement " + request.Index.ToString(CultureInfo.InvariantCulture) + ": " + result);
       return Reply(Key(result));
     } catch (FormatException) { return Reply("message_invalid"); }
@@ -102,7 +102,7 @@ internal static class ThingMessages {
     // setting, so a change to any of the three makes an edit stale.
     string PotionVersion() => FileVersion.Hash(ReadBounded(settings.File.ConfigFilePath).Concat(utf8.GetBytes("\n" + entry.Value + "\n" + settings.Get(ThingSettings.Communication.MessageOfTheDay))).ToArray());
     if (request.Action == "get") {
-      ThingServer.Audit(admin, ThingAction.MessageOfTheDay, default, AuditOutcome.Success, "message of the day read");
+      ThingServer.Audit(admin, ThingAction.MessageOfTheDay, default, AuditOutcome.Done, "message of the day read");
       return new MessageDocument("motd", PotionVersion(), 0, 0, settings.Get(ThingSettings.Communication.MessageOfTheDay)).Encode();
     }
     if (!string.Equals(request.Version, PotionVersion(), StringComparison.OrdinalIgnoreCase)) return Reply("message_stale");
@@ -139,7 +139,7 @@ internal static class ThingMessages {
       }
     } catch (InvalidOperationException e) when (e.Message == "StaleMessageSource" && !started) { result = WriteResult.Stale; }
     catch { result = started ? WriteResult.Unknown : WriteResult.Failed; }
-    ThingServer.Audit(admin, ThingAction.MessageOfTheDay, default, result == WriteResult.Done ? AuditOutcome.Success : AuditOutcome.Failure,
+    ThingServer.Audit(admin, ThingAction.MessageOfTheDay, default, result == WriteResult.Done ? AuditOutcome.Done : AuditOutcome.Failed,
       request.Action + " message of the day: " + result);
     return Reply(Key(result));
   }

@@ -6,14 +6,14 @@ using BepInEx.Configuration;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using ZalraRia.Meadworks.Crucible;
-using ZalraRia.Meadworks.Crucible.UI;
+using ZalraRia.Cyribex.Crucible;
+using ZalraRia.Cyribex.Crucible.UI;
 using ZalraRia.Thing.Admin;
 using ZalraRia.Thing.Config;
 using ZalraRia.Thing.Integration;
 using ZalraRia.Thing.Moderation;
 using ZalraRia.Thing.UI;
-using MeadworksPlugin = ZalraRia.Meadworks.Crucible.Plugin;
+using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 
 namespace ZalraRia.Thing.Runtime;
 
@@ -47,8 +47,8 @@ public static class ThingPanel
     {
         get
         {
-            if (!Plugin.Ready || !Plugin.AllowsUi || !MeadworksPlugin.IsReady || Player.m_localPlayer == null || !ThingModules.ProductActive(out _)) return false;
-            var role = MeadworksPlugin.Session;
+            if (!Plugin.Ready || !Plugin.AllowsUi || !CruciblePlugin.IsReady || Player.m_localPlayer == null || !ThingModules.ProductActive(out _)) return false;
+            var role = CruciblePlugin.Session;
             return role.AuthorityReady && role.IsAuthority;
         }
     }
@@ -56,25 +56,25 @@ public static class ThingPanel
     {
         get
         {
-            if (!Plugin.Ready || !Plugin.AllowsUi || !MeadworksPlugin.IsReady || Player.m_localPlayer == null || Plugin.Settings == null || !ThingModules.ProductActive(out _)) return false;
-            var role = MeadworksPlugin.Session;
+            if (!Plugin.Ready || !Plugin.AllowsUi || !CruciblePlugin.IsReady || Player.m_localPlayer == null || Plugin.Settings == null || !ThingModules.ProductActive(out _)) return false;
+            var role = CruciblePlugin.Session;
             return role.AuthorityReady && SettingsAccess.CanConfigure(role.IsAuthority, role.Role == SessionRole.Admin && role.IsAdmin, Plugin.Settings.AllowAdminSettingsEditing, Plugin.Settings.Get(ThingSettings.Remote.Editing));
         }
     }
     internal static bool CanOpen => CanAdmin || CanConfigure;
     internal static bool KeepsJob => CanOpen || CanPeople || AskingSelf;
     internal static bool AskingSelf { get; private set; }
-    static bool SelfKnown => ThingSelf.Known && MeadworksPlugin.IsReady && ThingSelf.Generation == MeadworksPlugin.Session.Generation;
+    static bool SelfKnown => ThingSelf.Known && CruciblePlugin.IsReady && ThingSelf.Generation == CruciblePlugin.Session.Generation;
     internal static bool CanEditGrants => CanAdmin || SelfKnown && ThingSelf.FullAdmin;
     internal static bool CanPeople => CanAdmin || SelfKnown && (ThingSelf.FullAdmin || ThingSelf.Held != 0);
-    internal static bool CanViewInventory => CanAdmin || SelfKnown && (ThingSelf.FullAdmin || AdminPermissions.Covers(ThingSelf.Held, ThingAction.BackupRead));
+    internal static bool CanViewInventory => CanAdmin || SelfKnown && (ThingSelf.FullAdmin || AdminPermissions.Covers(ThingSelf.Held, ThingAction.InventoryView));
     internal static bool CanMutateInventory => Holds(AdminRight.Inventory);
 
     static bool Holds(AdminRight bit)
         => CanAdmin || SelfKnown && (ThingSelf.FullAdmin
             || (ThingSelf.Held & bit) == bit
-            || bit == AdminRight.Teleport && AdminPermissions.Covers(ThingSelf.Held, ThingAction.Summon)
-            || bit == AdminRight.Freeze && AdminPermissions.Covers(ThingSelf.Held, ThingAction.Freeze));
+            || bit == AdminRight.Teleport && AdminPermissions.Covers(ThingSelf.Held, ThingAction.Bring)
+            || bit == AdminRight.Freeze && AdminPermissions.Covers(ThingSelf.Held, ThingAction.FreezePlayer));
 
     /// <summary>
     /// Key is kind, id and absolute index (offset plus position on the page), so the same id listed
@@ -93,7 +93,7 @@ public static class ThingPanel
         ThingInventoryWindow.Tick();
         if (Plugin.Settings == null || !Plugin.Ready || !Plugin.AllowsUi) { ResetWindow(); return; }
         var input = window?.IsOpen == true ? InputContext.Platform : InputContext.World;
-        var key = MeadworksInput.Pressed(Plugin.Settings.ShortcutValue(ThingSettings.General.AdminWindowKey), input);
+        var key = CyribexInput.Pressed(Plugin.Settings.ShortcutValue(ThingSettings.General.AdminWindowKey), input);
         if (key)
         {
             if (window?.IsOpen == true) ResetWindow();
@@ -103,7 +103,7 @@ public static class ThingPanel
         if (window == null) return;
         // The window closes when the session generation changes, so a panel opened under one
         // session never acts under the next one.
-        if (!CanOpen && !CanPeople || generation != MeadworksPlugin.Session.Generation) { ResetWindow(); return; }
+        if (!CanOpen && !CanPeople || generation != CruciblePlugin.Session.Generation) { ResetWindow(); return; }
         list?.Tick();
         // Grant rights for the selected player are fetched lazily here; EnsureGrant itself skips
         // repeat, in-flight and busy cases.
@@ -115,29 +115,29 @@ public static class ThingPanel
             nextSelf = Time.unscaledTime + 10f;
             ThingPanelJobs.Start(["grant", "self"], lines =>
             {
-                if (lines.Count > 0) ThingSelf.Apply(MeadworksPlugin.Session.Generation, lines[0]);
+                if (lines.Count > 0) ThingSelf.Apply(CruciblePlugin.Session.Generation, lines[0]);
                 // Losing rights on refresh closes the window rather than leaving stale controls
                 // usable.
                 if (window != null && !CanPeople && !CanOpen) ResetWindow();
-            }, "meadworks.thing.admin_command");
+            }, "cyribex.thing.admin_command");
         }
         // Mutating buttons are greyed while any job runs; the click guard in Add enforces the same
         // rule.
         foreach (var action in actions) if (action != null) action.interactable = !ThingPanelJobs.Busy;
         // Redraws on a language change, but not while a dialog is open or a job is running, since
         // Draw would tear down the content under them.
-        if (language != MeadworksBlockedOptions.Language && KitAlmanacDialog.Active == null && !ThingPanelJobs.Busy)
+        if (language != CyribexBlockedOptions.Language && KitAlmanacDialog.Active == null && !ThingPanelJobs.Busy)
         {
-            language = MeadworksBlockedOptions.Language;
+            language = CyribexBlockedOptions.Language;
             Draw();
         }
         // Gamepad shoulder tab switching is for full admins only and is ignored while typing or
         // while a dialog is open.
-        if (!CanAdmin || MeadworksInput.Typing || KitAlmanacDialog.Active != null) return;
+        if (!CanAdmin || CyribexInput.Typing || KitAlmanacDialog.Active != null) return;
         // Adding tabs.Length before the modulo keeps the index non-negative: from tab 0 this gives
         // 5.
-        if (MeadworksInput.PadDown(PadButton.ShoulderLeft)) { MeadworksInput.PadConsume(PadButton.ShoulderLeft); SelectTab((tab + tabs.Length - 1) % tabs.Length); }
-        if (MeadworksInput.PadDown(PadButton.ShoulderRight)) { MeadworksInput.PadConsume(PadButton.ShoulderRight); SelectTab((tab + 1) % tabs.Length); }
+        if (CyribexInput.PadDown(PadButton.ShoulderLeft)) { CyribexInput.PadConsume(PadButton.ShoulderLeft); SelectTab((tab + tabs.Length - 1) % tabs.Length); }
+        if (CyribexInput.PadDown(PadButton.ShoulderRight)) { CyribexInput.PadConsume(PadButton.ShoulderRight); SelectTab((tab + 1) % tabs.Length); }
     }
 
     public static void Open()
@@ -150,7 +150,7 @@ public static class ThingPanel
         {
             // Only a non-authority without known people rights asks the server for its own rights
             // before deciding whether to show the window.
-            if (MeadworksPlugin.IsReady && MeadworksPlugin.Session.AuthorityReady && !MeadworksPlugin.Session.IsAuthority && !CanPeople)
+            if (CruciblePlugin.IsReady && CruciblePlugin.Session.AuthorityReady && !CruciblePlugin.Session.IsAuthority && !CanPeople)
             {
                 AskingSelf = true;
                 // Start returning false means the job never began, so the callbacks will not run;
@@ -158,10 +158,10 @@ public static class ThingPanel
                 if (!ThingPanelJobs.Start(["grant", "self"], lines =>
                 {
                     AskingSelf = false;
-                    if (lines.Count > 0) ThingSelf.Apply(MeadworksPlugin.Session.Generation, lines[0]);
+                    if (lines.Count > 0) ThingSelf.Apply(CruciblePlugin.Session.Generation, lines[0]);
                     if (CanPeople || CanOpen) Show();
                     else if (Player.m_localPlayer != null) MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, ThingText.Text("hint_not_admin"));
-                }, "meadworks.thing.admin_command", () =>
+                }, "cyribex.thing.admin_command", () =>
                 {
                     AskingSelf = false;
                     if (Player.m_localPlayer != null) MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, ThingText.Text("hint_not_admin"));
@@ -178,8 +178,8 @@ public static class ThingPanel
         // and language the new one is built for.
         if (!CrucibleUiPlugin.Active || !CanOpen && !CanPeople) return;
         ResetWindow();
-        generation = MeadworksPlugin.Session.Generation;
-        language = MeadworksBlockedOptions.Language;
+        generation = CruciblePlugin.Session.Generation;
+        language = CyribexBlockedOptions.Language;
         window = KitWindow.Create("Thing_Admin", new Vector2(1000f, 700f));
         if (window == null) return;
         title = KitAlmanacDialog.Label(window.Panel, "Title", "Thing", new Vector2(20f, -14f), new Vector2(960f, 32f), 22f);
@@ -274,7 +274,7 @@ public static class ThingPanel
         if (tab == 4) Add(query == "delve" ? "delve_actions" : query == "delve_actions" ? "delve_due" : query == "delve_due" ? "delve_nearest" : query == "delve_nearest" ? "delve_nature" : "delve_kinds", () => { query = query == "delve" ? "delve_actions" : query == "delve_actions" ? "delve_due" : query == "delve_due" ? "delve_nearest" : query == "delve_nearest" ? "delve_nature" : "delve"; offset = 0; selected = ""; page = null; Draw(); }, 820f, 65f, 160f, 4, 1);
         // The caption reads ledger while on audit, but the click switches to the moderation query.
         if (tab == 1) Add(query == "audit" ? "ledger" : "audit", () => { query = query == "audit" ? "moderation" : "audit"; offset = 0; selected = ""; Refresh(); }, 820f, 65f, 160f, 4, 1);
-        var identity = tab == 0 && query == "players" && MeadworksPlugin.Session.Role != SessionRole.SinglePlayer;
+        var identity = tab == 0 && query == "players" && CruciblePlugin.Session.Role != SessionRole.SinglePlayer;
         var editableIdentity = tab == 0 && query == "grants";
         // The list shrinks to leave room below it: 200 for players with grant toggles, 250 for
         // other identity views, 350 otherwise.
@@ -285,7 +285,7 @@ public static class ThingPanel
         else if (editableIdentity) DrawGrantPage();
         else if (tab == 0 && query != "players") DrawNativeListActions();
         else if (tab == 4) DrawDelveActions();
-        else if (tab == 1 && MeadworksPlugin.Session.Role != SessionRole.SinglePlayer)
+        else if (tab == 1 && CruciblePlugin.Session.Role != SessionRole.SinglePlayer)
             Add("unban", () => { var target = Selected; if (target == null || target.Kind != "ban") { Message(Ui("select_ban")); return; } ThingPanelForms.Confirm(window, Ui("unban") + "\n" + target.Caption, () => Send(["unban", target.Id]), null); }, 220f, 490f, 230f, 1, 20);
         if (query == "audit") Message(Ui("audit_bounded"));
         if (refreshRows) Refresh();
@@ -316,7 +316,7 @@ public static class ThingPanel
             // Shows a one-based range: offset 12 with 5 rows and total 17 reads 13 to 17 of 17; an
             // empty page reads offset+0 to offset, for example 0 to 0 of 0.
             Message(ThingText.Format("ui_page", page.Offset + (page.Rows.Count != 0 ? 1 : 0), page.Offset + page.Rows.Count, page.Total));
-        }, "meadworks.thing.admin_command");
+        }, "cyribex.thing.admin_command");
     }
 
     static void RenderRows()
@@ -377,7 +377,7 @@ public static class ThingPanel
             return;
         }
         // In single player only the admins list gets buttons; permit editing is left out.
-        if (!admins && MeadworksPlugin.Session.Role == SessionRole.SinglePlayer) return;
+        if (!admins && CruciblePlugin.Session.Role == SessionRole.SinglePlayer) return;
         Add(admins ? "admin_add" : "permit", () => ThingPanelForms.Open(Ui(admins ? "admin_add" : "permit"), "", [Ui("platform_id")], [""], vs => admins ? ["admin", "add", vs[0]] : ["permit", vs[0]], true), 220f, 490f, 350f, 1, 20);
         Add(admins ? "admin_remove" : "unpermit", () => { var target = Selected; if (target == null || target.Kind != (admins ? "admin" : "permit")) { Message(Ui("select_identity")); return; } ThingPanelForms.Confirm(window, Ui(admins ? "admin_remove" : "unpermit") + "\n" + target.Id, () => Send(admins ? ["admin", "remove", target.Id] : ["unpermit", target.Id]), null); }, 610f, 490f, 350f, 2, 20);
     }
@@ -406,7 +406,7 @@ public static class ThingPanel
 
     static void DrawMessages()
     {
-        if (MeadworksPlugin.Session.Role == SessionRole.SinglePlayer)
+        if (CruciblePlugin.Session.Role == SessionRole.SinglePlayer)
         {
             Add("save_world", () => Send(["save"]), 220f, 80f, 350f, 1, 1);
             KitAlmanacDialog.Label(content, "NoOthers", ThingText.Text("refused_no_other_players"), new Vector2(220f, -160f), new Vector2(740f, 110f), 16f);
@@ -424,7 +424,7 @@ public static class ThingPanel
 
     static void DrawWorld()
     {
-        if (!ThingModules.Active(ThingModule.Core))
+        if (!ThingModules.Active(ThingModule.WorldTools))
         {
             KitAlmanacDialog.Label(content, "StepAside", Ui("world_step_aside"), new Vector2(220f, -80f), new Vector2(740f, 100f), 16f);
             return;
@@ -461,7 +461,7 @@ public static class ThingPanel
             // After adding or removing a grant, the list restarts at offset 0 because its rows and
             // their keys have changed.
             if (args.Length > 2 && args[0] == "grant" && (args[2] == "add" || args[2] == "remove")) { offset = 0; selected = ""; shownFor = ""; shownReady = false; page = null; Refresh(); }
-        }, args.Length != 0 && args[0] is "goto" or "bring" ? "meadworks.thing.teleport" : "meadworks.thing.admin_command");
+        }, args.Length != 0 && args[0] is "goto" or "bring" ? "cyribex.thing.teleport" : "cyribex.thing.admin_command");
     }
 
     static void Add(string key, Action click, float x, float y, float width, int gridX, int gridY, bool mutation = true)
@@ -556,7 +556,7 @@ public static class ThingPanel
         }
         // Teleport needs the right, or a held Summon action, and the action must be visible in the
         // catalog.
-        if (Holds(AdminRight.Teleport) && ActionCatalog.Visible(ThingAction.Summon, ThingModules.StepAside.AdminToolLoaded))
+        if (Holds(AdminRight.Teleport) && ActionCatalog.Visible(ThingAction.Bring, ThingModules.StepAside.AdminToolLoaded))
         {
             Add("goto", () => Teleport("goto"), 600f, y + 46f, 170f, 3, 21);
             Add("bring", () => Teleport("bring"), 790f, y + 46f, 190f, 4, 21);
@@ -576,7 +576,7 @@ public static class ThingPanel
             }, 600f, y + 92f, 360f, 3, 22);
         }
         if (CanEditGrants) DrawGrantToggles(y + 146f);
-        else if ((ThingSelf.Held & AdminRight.Subadmin) != 0)
+        else if ((ThingSelf.Held & AdminRight.SubAdmin) != 0)
         {
             Add("subadmin_revoke_self", () => ThingPanelForms.Confirm(window, Ui("subadmin_revoke_self_confirm"), () => Send(["grant", "self", "subadmin", "off"])), 220f, y + 146f, 350f, 1, 23);
         }
@@ -609,17 +609,17 @@ public static class ThingPanel
             EnsureGrant(target.Id); return;
         }
         var id = target.Id;
-        var subadmin = KitToggle.Create(content, "Grant_subadmin", (shown & AdminRight.Subadmin) != 0, value =>
+        var subadmin = KitToggle.Create(content, "Grant_subadmin", (shown & AdminRight.SubAdmin) != 0, value =>
         {
             // A toggle is ignored unless the shown rights still belong to this id and the reply
             // check still matches the current selection.
             if (!CanEditGrants || ThingPanelJobs.Busy || !shownReady || shownFor != id || !GrantReply.IsCurrent(id, Selected?.Id ?? "")) return;
-            if (!value) { ThingPanelJobs.Start(["grant", id, "subadmin", "off"], lines => { if (RememberGrant(id, lines)) Draw(false); else if (GrantReply.IsCurrent(id, Selected?.Id ?? "")) GrantFailed(id); }, "meadworks.thing.admin_command", () => { if (GrantReply.IsCurrent(id, Selected?.Id ?? "")) GrantFailed(id); }); return; }
+            if (!value) { ThingPanelJobs.Start(["grant", id, "subadmin", "off"], lines => { if (RememberGrant(id, lines)) Draw(false); else if (GrantReply.IsCurrent(id, Selected?.Id ?? "")) GrantFailed(id); }, "cyribex.thing.admin_command", () => { if (GrantReply.IsCurrent(id, Selected?.Id ?? "")) GrantFailed(id); }); return; }
             var confirm1 = string.Format(Ui("subadmin_confirm_1"), target.Caption + "\n" + id);
             var confirm2 = string.Format(Ui("subadmin_confirm_2"), target.Caption + "\n" + id);
             // Turning subadmin on needs two confirmations in a row; turning it off needs none.
             ThingPanelForms.Confirm(window, confirm1, () => ThingPanelForms.Confirm(window, confirm2, () =>
-                ThingPanelJobs.Start(["grant", id, "subadmin", "on"], lines => { if (RememberGrant(id, lines)) Draw(false); else if (GrantReply.IsCurrent(id, Selected?.Id ?? "")) GrantFailed(id); }, "meadworks.thing.admin_command", () => { if (GrantReply.IsCurrent(id, Selected?.Id ?? "")) GrantFailed(id); }), null, false));
+                ThingPanelJobs.Start(["grant", id, "subadmin", "on"], lines => { if (RememberGrant(id, lines)) Draw(false); else if (GrantReply.IsCurrent(id, Selected?.Id ?? "")) GrantFailed(id); }, "cyribex.thing.admin_command", () => { if (GrantReply.IsCurrent(id, Selected?.Id ?? "")) GrantFailed(id); }), null, false));
         }, new Vector2(220f, -y), new Vector2(350f, 36f), Ui("grant_subadmin"), Ui("grant_subadmin"));
         if (subadmin != null)
         {
@@ -637,7 +637,7 @@ public static class ThingPanel
             var toggle = KitToggle.Create(content, "Grant_" + name, (shown & flag) == flag, value =>
             {
                 if (!CanEditGrants || ThingPanelJobs.Busy || !shownReady || shownFor != id || !GrantReply.IsCurrent(id, Selected?.Id ?? "")) return;
-                ThingPanelJobs.Start(["grant", id, name, value ? "on" : "off"], lines => { if (RememberGrant(id, lines)) Draw(false); else if (GrantReply.IsCurrent(id, Selected?.Id ?? "")) GrantFailed(id); }, "meadworks.thing.admin_command", () => { if (GrantReply.IsCurrent(id, Selected?.Id ?? "")) GrantFailed(id); });
+                ThingPanelJobs.Start(["grant", id, name, value ? "on" : "off"], lines => { if (RememberGrant(id, lines)) Draw(false); else if (GrantReply.IsCurrent(id, Selected?.Id ?? "")) GrantFailed(id); }, "cyribex.thing.admin_command", () => { if (GrantReply.IsCurrent(id, Selected?.Id ?? "")) GrantFailed(id); });
             }, new Vector2(220f + at % 3 * 250f, -y - at / 3 * 46f), new Vector2(230f, 36f), Ui("grant_" + name), Ui("grant_" + name));
             if (toggle != null)
             {
@@ -655,7 +655,7 @@ public static class ThingPanel
         grantAsk = id;
         // grantAsk is cleared on every outcome so a failed fetch can be retried, and replies for
         // an id that is no longer selected are dropped.
-        ThingPanelJobs.Start(["grant", "get", id], lines => { grantAsk = ""; if (!GrantReply.IsCurrent(id, Selected?.Id ?? "")) return; if (!RememberGrant(id, lines)) GrantFailed(id); else if (window != null && KitAlmanacDialog.Active == null) Draw(false); }, "meadworks.thing.admin_command", () => { grantAsk = ""; if (GrantReply.IsCurrent(id, Selected?.Id ?? "")) GrantFailed(id); });
+        ThingPanelJobs.Start(["grant", "get", id], lines => { grantAsk = ""; if (!GrantReply.IsCurrent(id, Selected?.Id ?? "")) return; if (!RememberGrant(id, lines)) GrantFailed(id); else if (window != null && KitAlmanacDialog.Active == null) Draw(false); }, "cyribex.thing.admin_command", () => { grantAsk = ""; if (GrantReply.IsCurrent(id, Selected?.Id ?? "")) GrantFailed(id); });
     }
     static void GrantFailed(string id)
     {

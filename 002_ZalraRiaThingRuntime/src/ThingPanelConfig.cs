@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using BepInEx.Configuration;
-using Crucible.Contracts;
+using ZalraRia.Cyribex.Contracts;
 using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Cyribex.Crucible.UI;
 using ZalraRia.Thing.ConfigEditing.Editors;
@@ -26,6 +26,37 @@ internal static partial class ThingPanelConfig
     static string file=""; static string selected=""; static int offset;
     static readonly CultureInfo Inv=CultureInfo.InvariantCulture; static long revision;
 
+    /// <summary>
+    /// Opens the config browser over the admin window: the file list first, then a file's entries.
+    /// Closing the dialog any way releases its state.
+    /// </summary>
+    internal static void Open()
+    {
+        if(ThingPanel.Window==null||!ThingPanel.CanConfigure)return;
+        Reset();
+        KitAlmanacDialog? created=KitAlmanacDialog.Create(ThingPanel.Window,ThingPanel.Ui("tab_server_config"),new Vector2(820,660));if(created is null)return;
+        dialog=created;offset=0;
+        created.Own(()=>{if(dialog==created)Release();});
+        list=KitVirtualList.Create(created.Panel,"Rows",new Vector2(780,400),parent=>{var go=new GameObject("Row",typeof(RectTransform));go.transform.SetParent(parent,false);return (RectTransform)go.transform;});
+        if(list!=null)KitAlmanacDialog.Place(list.Root,new Vector2(20,-65),new Vector2(780,400));
+        status=KitAlmanacDialog.Label(created.Panel,"Status","",new Vector2(20,-575),new Vector2(780,70),14);status.richText=false;
+        Button open=KitButton.Create(created.Panel,"config_open",ThingPanel.Ui("config_open"),Inspect,new Vector2(20,-475),new Vector2(250,40));
+        KitTooltip.Set(open.gameObject,ThingPanel.Ui("config_open"),ThingPanel.Ui("config_hint"));created.Window.Focusable(open,0,20);
+        // Back leaves a file's entries for the file list; it waits while a request runs, so the
+        // view and the reply cannot disagree.
+        Button back=KitButton.Create(created.Panel,"config_back",ThingPanel.Ui("config_back"),()=>{if(file.Length==0||ThingPanelJobs.Busy)return;file="";offset=0;selected="";Refresh();},new Vector2(285,-475),new Vector2(250,40));
+        KitTooltip.Set(back.gameObject,ThingPanel.Ui("config_back"),ThingPanel.Ui("config_hint"));created.Window.Focusable(back,1,20);
+        Button close=KitButton.Create(created.Panel,"close",ThingPanel.Ui("close"),Reset,new Vector2(550,-475),new Vector2(250,40));
+        ThingPanel.Tip(close.gameObject,"close");created.Window.Focusable(close,2,20);
+        Button refresh=KitButton.Create(created.Panel,"refresh",ThingPanel.Ui("refresh"),()=>{if(!ThingPanelJobs.Busy)Refresh();},new Vector2(20,-525),new Vector2(250,40));
+        ThingPanel.Tip(refresh.gameObject,"refresh");created.Window.Focusable(refresh,0,21);
+        // Pages hold ThingUiPage.PageSize rows; previous stops at 0 and next at the last page.
+        Button previous=KitButton.Create(created.Panel,"previous",ThingPanel.Ui("previous"),()=>{if(ThingPanelJobs.Busy||offset==0)return;offset=Math.Max(0,offset-ThingUiPage.PageSize);Refresh();},new Vector2(285,-525),new Vector2(250,40));
+        ThingPanel.Tip(previous.gameObject,"previous");created.Window.Focusable(previous,1,21);
+        Button next=KitButton.Create(created.Panel,"next",ThingPanel.Ui("next"),()=>{if(ThingPanelJobs.Busy||page is null||offset+ThingUiPage.PageSize>=page.Total)return;offset+=ThingUiPage.PageSize;Refresh();},new Vector2(550,-525),new Vector2(250,40));
+        ThingPanel.Tip(next.gameObject,"next");created.Window.Focusable(next,2,21);
+        Refresh();
+    }
     static void Refresh()
     {
         if(dialog is null)return;
@@ -134,10 +165,10 @@ internal static partial class ThingPanelConfig
         // A read-only entry opens a read-only viewer with current, effective, description and
         // reason. Its validator and save callback do nothing.
         if(!d.Editable){KitAlmanacTextEditor.Open(owner.Window,title,d.Current+"\n\n"+d.Effective+"\n\n"+d.Description+"\n\n"+d.Reason,_=>null,_=>{},true);return;}
-        EditorSelection selection=EditorSelector.Fallback(d.Shape,d.Attributes,d.Current);
+        EditorChoice selection=EditorSelector.Fallback(d.Shape,d.Attributes,d.Current);
         ColorValue existing=default;
         // Flipping the toggle closes the window and saves at once, with no Apply step.
-        if(selection.Kind==EditorKind.Boolean){var window=KitAlmanacDialog.Create(owner.Window,title,new Vector2(500,220));if(window is null)return;var toggle=KitToggle.Create(window.Panel,"Value",bool.TryParse(d.Current,out bool value)&&value,value2=>{window.Dispose();Save(d,value2?"true":"false");},new Vector2(20,-65),new Vector2(460,40),ThingPanel.Ui("on"),ThingPanel.Ui("off"));
+        if(selection.Kind==EditorKind.Toggle){var window=KitAlmanacDialog.Create(owner.Window,title,new Vector2(500,220));if(window is null)return;var toggle=KitToggle.Create(window.Panel,"Value",bool.TryParse(d.Current,out bool value)&&value,value2=>{window.Dispose();Save(d,value2?"true":"false");},new Vector2(20,-65),new Vector2(460,40),ThingPanel.Ui("on"),ThingPanel.Ui("off"));
             toggle.Tooltip(title,d.Description+(d.Attributes.RequiresRestart?"\n"+ThingPanel.Ui("config_restart"):""));window.Window.Focusable(toggle.Button,0,0);window.Own(toggle.Dispose);
             Close(window,150);return;}
         if(d.Shape.AcceptableList!=null||d.Shape.Kind==SettingKind.Enum){IReadOnlyList<string> choices=d.Shape.AcceptableList??d.Shape.EnumNames;bool flags=d.Shape.IsFlags&&d.Shape.AcceptableList==null;
@@ -145,19 +176,19 @@ internal static partial class ThingPanelConfig
             // saves "0", while an ordinary choice still requires one value.
             KitAlmanacChoice.Open(owner.Window,title,choices,flags?d.Current.Split(',').Select(s=>s.Trim()).ToArray():new[]{d.Current},flags,values=>
             {if(values.Count>0)Save(d,flags?string.Join(", ",values):values[0]);else if(flags)Save(d,"0");else Message(ThingPanel.Ui("config_choose_value"));});return;}
-        if(selection.Kind==EditorKind.Key||selection.Kind==EditorKind.Shortcut){KitAlmanacKeyCapture.Open(owner.Window,title,selection.Kind==EditorKind.Shortcut,
-            chord=>Save(d,selection.Kind==EditorKind.Shortcut?TomlTypeConverter.ConvertToString(chord,typeof(KeyboardShortcut)):chord.MainKey.ToString()));return;}
+        if(selection.Kind==EditorKind.KeyCapture||selection.Kind==EditorKind.ShortcutCapture){KitAlmanacKeyCapture.Open(owner.Window,title,selection.Kind==EditorKind.ShortcutCapture,
+            chord=>Save(d,selection.Kind==EditorKind.ShortcutCapture?TomlTypeConverter.ConvertToString(chord,typeof(KeyboardShortcut)):chord.MainKey.ToString()));return;}
         // The colour editor opens only if the current value parses. Otherwise the entry falls
         // through to the later branches and, at worst, to the raw editor.
-        if(selection.Kind==EditorKind.Color&&ColorValue.TryParse(d.Current,ref existing)){KitAlmanacColor.Open(owner.Window,title,new Color32(existing.R,existing.G,existing.B,existing.A),
+        if(selection.Kind==EditorKind.ColorPicker&&ColorValue.TryParse(d.Current,out existing)){KitAlmanacColor.Open(owner.Window,title,new Color32(existing.R,existing.G,existing.B,existing.A),
             value=>Save(d,TomlTypeConverter.ConvertToString(value,typeof(Color))));return;}
-        if(selection.Kind==EditorKind.Integer||selection.Kind==EditorKind.FloatingPoint){Number(d,owner,title);return;}
-        if(selection.Kind==EditorKind.Vector2Through4){Vector(d,owner,title);return;}
-        if(selection.Kind==EditorKind.PackedStringList&&d.Shape.Kind==SettingKind.String&&d.Attributes.ListSeparator!=null)
+        if(selection.Kind==EditorKind.Slider||selection.Kind==EditorKind.Spinner){Number(d,owner,title);return;}
+        if(selection.Kind==EditorKind.VectorRow){Vector(d,owner,title);return;}
+        if(selection.Kind==EditorKind.ListEditor&&d.Shape.Kind==SettingKind.String&&d.Attributes.ListSeparator!=null)
         {string separator=d.Attributes.ListSeparator;string[] values=((string)TomlTypeConverter.ConvertToValue(d.Current,typeof(string))!).Split(new[]{separator},StringSplitOptions.None);
             KitAlmanacList.Open(owner.Window,title,values,_=>"",next=>Save(d,TomlTypeConverter.ConvertToString(string.Join(separator,next),typeof(string))));return;}
-        // A dictionary entry uses the list editor, which can fall back to the raw text editor.
-        if(selection.Kind==EditorKind.PackedStringList&&d.Shape.Kind==SettingKind.Dictionary){ThingPanelLists.Open(d,owner,Message,()=>Raw(d,owner));return;}
+        // A typed list entry uses the list editor, which can fall back to the raw text editor.
+        if(selection.Kind==EditorKind.ListEditor&&d.Shape.Kind==SettingKind.List){ThingPanelLists.Open(d,owner,Message,()=>Raw(d,owner));return;}
         Raw(d,owner);
     }
     static void Raw(ConfigEntryDocument d,KitAlmanacDialog owner)
@@ -194,6 +225,25 @@ internal static partial class ThingPanelConfig
             if(Validate(d,value)!=null)return;window.Dispose();Save(d,value);
         },new Vector2(20,-190),new Vector2(580,36));
         window.Window.Focusable(apply,0,1);Close(window,240);
+    }
+    /// <summary>
+    /// Numbers, ranged or not, are typed into one field; the range, if any, shows in the tooltip and
+    /// the server clamps to it.
+    /// </summary>
+    static void Number(ConfigEntryDocument d,KitAlmanacDialog owner,string title)
+    {
+        KitAlmanacDialog? window=KitAlmanacDialog.Create(owner.Window,title,new Vector2(500,250));if(window is null)return;
+        KitTextField field=KitTextField.Create(window.Panel,"Value",KitFieldMode.SignedDecimal,new Vector2(20,-65),new Vector2(460,40));
+        field.Text=d.Current;window.Own(field.Destroy);window.Window.Focusable(field.Input,0,0);
+        KitTooltip.Set(field.Input.gameObject,title,d.Description+(d.Shape.HasRange?"\n"+d.Shape.RangeMin.ToString(Inv)+" - "+d.Shape.RangeMax.ToString(Inv):""));
+        window.TypingField=()=>field.Focused;
+        Button apply=KitButton.Create(window.Panel,"Apply",ThingPanel.Ui("apply"),()=>
+        {
+            // On invalid input the window stays open and the reason shows in the status line.
+            string value=field.Text.Trim();string? error=Validate(d,value);if(error!=null){Message(error);return;}
+            window.Dispose();Save(d,value);
+        },new Vector2(20,-120),new Vector2(460,36));
+        window.Window.Focusable(apply,0,1);Close(window,170);
     }
     static void Close(KitAlmanacDialog window,float y)
     {

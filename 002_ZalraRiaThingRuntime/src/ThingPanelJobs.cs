@@ -4,8 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalraRia.Meadworks.Crucible;
-using ZalraRia.Meadworks.Crucible.UI;
+using ZalraRia.Cyribex.Crucible;
+using ZalraRia.Cyribex.Crucible.UI;
 using ZalraRia.Thing.ConfigEditing.Editors;
 using ZalraRia.Thing.ConfigEditing.Values;
 using ZalraRia.Thing.RemoteConfig;
@@ -40,7 +40,7 @@ internal static class ThingPanelJobs
         {
             return false;
         }
-        if (operationId == "meadworks.thing.inventory")
+        if (operationId == "cyribex.thing.inventory")
         {
             return ThingPanel.CanPeople;
         }
@@ -70,7 +70,7 @@ internal static class ThingPanelJobs
         };
     }
 
-    internal static bool Start(string[] args, Action<IReadOnlyList<string>> callback, string operationId = "meadworks.thing.admin_command", Action? failure = null)
+    internal static bool Start(string[] args, Action<IReadOnlyList<string>> callback, string operationId = "cyribex.thing.admin_command", Action? failure = null)
     {
         // Refuses while a request is in flight, so an earlier callback is never overwritten.
         if (Busy || !Admitted(args, operationId))
@@ -89,12 +89,12 @@ internal static class ThingPanelJobs
             return false;
         }
         cancel = new CancellationTokenSource();
-        generation = ZalraRia.Meadworks.Crucible.Plugin.Session.Generation;
+        generation = ZalraRia.Cyribex.Crucible.Plugin.Session.Generation;
         receive = callback;
         failed = failure;
         try
         {
-            pending = ZalraRia.Meadworks.Crucible.Plugin.RequestClient!.InvokeAsync<IReadOnlyList<string>, IReadOnlyList<string>>(operationId, args, cancel.Token);
+            pending = ZalraRia.Cyribex.Crucible.Plugin.RequestClient!.InvokeAsync<IReadOnlyList<string>, IReadOnlyList<string>>(operationId, args, cancel.Token);
         }
         catch
         {
@@ -116,7 +116,7 @@ internal static class ThingPanelJobs
         }
         // Abandons the job when the plugin is not ready, the session changed or the panel no
         // longer keeps jobs; no callback runs.
-        if (!ZalraRia.Meadworks.Crucible.Plugin.IsReady || generation != ZalraRia.Meadworks.Crucible.Plugin.Session.Generation || !ThingPanel.KeepsJob)
+        if (!ZalraRia.Cyribex.Crucible.Plugin.IsReady || generation != ZalraRia.Cyribex.Crucible.Plugin.Session.Generation || !ThingPanel.KeepsJob)
         {
             Reset();
             return;
@@ -177,10 +177,10 @@ internal static class ThingPanelLists
 {
     internal static void Open(ConfigEntryDocument entry, KitAlmanacDialog owner, Action<string> message, Action rawFallback)
     {
-        var generation = ZalraRia.Meadworks.Crucible.Plugin.Session.Generation;
+        var generation = ZalraRia.Cyribex.Crucible.Plugin.Session.Generation;
         // The reply is used only if the dialog is still open, config rights remain and the session
         // has not changed since the request.
-        bool Live() => owner.Panel != null && owner.Window.IsOpen && ThingPanel.CanConfigure && generation == ZalraRia.Meadworks.Crucible.Plugin.Session.Generation;
+        bool Live() => owner.Panel != null && owner.Window.IsOpen && ThingPanel.CanConfigure && generation == ZalraRia.Cyribex.Crucible.Plugin.Session.Generation;
         ThingPanelJobs.Start(
             ["config", "list-get", entry.File, entry.Entry],
             lines =>
@@ -218,7 +218,7 @@ internal static class ThingPanelLists
                         var result = ValueCodec.Parse(shape, value);
                         // An empty string means valid; values needing a mod converter pass, and
                         // "0" is allowed for flags as the empty set.
-                        return result.Ok || result.NeedsModConverter || (shape.Kind == SettingKind.Flags && shape.IsFlags && value == "0") ? "" : result.Error ?? ThingPanel.Ui("invalid");
+                        return result.Ok || result.NeedsModConverter || (shape.Kind == SettingKind.Enum && shape.IsFlags && value == "0") ? "" : result.Error ?? ThingPanel.Ui("invalid");
                     }
                     catch
                     {
@@ -237,7 +237,7 @@ internal static class ThingPanelLists
                                       value = text;
                                       changed(text);
                                   }
-                                  if (shape.Kind == SettingKind.Choice || shape.Kind == SettingKind.Flags)
+                                  if (shape.Kind == SettingKind.Enum)
                                   {
                                       var select = KitForms.Button(parent, value);
                                       select.onClick.AddListener(() => KitAlmanacChoice.Open(
@@ -274,14 +274,14 @@ internal static class ThingPanelLists
                                       // list removes it.
                                       return () =>
                                       {
-                                      ZalraRia.Meadworks.Crucible.UI.KitUnity.Retire(select.gameObject);
+                                      ZalraRia.Cyribex.Crucible.UI.KitUnity.Retire(select.gameObject);
                                       };
                                   }
                                   var edit = KitForms.Button(parent, value);
                                   edit.onClick.AddListener(() => KitAlmanacTextEditor.Open(window, shape.ShortTypeName, value, Validate, set, false));
                                   return () =>
                                   {
-                                      ZalraRia.Meadworks.Crucible.UI.KitUnity.Retire(edit.gameObject);
+                                      ZalraRia.Cyribex.Crucible.UI.KitUnity.Retire(edit.gameObject);
                                   };
                               });
             });
@@ -296,7 +296,7 @@ internal static class ThingPanelMenu
     /// Unregisters whenever the plugin is not ready or disallows UI, and registers again on a later
     /// tick once allowed.
     /// </summary>
-    internal static void Tick() { if (!Plugin.Ready || !Plugin.AllowsUi) { Reset(); return; } if (registration == null) registration = ZalraRia.Meadworks.Crucible.MeadworksMenu.Register(Id, "Thing", ThingPanel.Open, Listed, 100); }
+    internal static void Tick() { if (!Plugin.Ready || !Plugin.AllowsUi) { Reset(); return; } if (registration == null) registration = ZalraRia.Cyribex.Crucible.CyribexMenu.Register(Id, "Thing", ThingPanel.Open, Listed, 100); }
     internal static bool Listed() => ThingPanel.CanOpen;
     internal static void Reset() { registration?.Dispose(); registration = null; }
 }

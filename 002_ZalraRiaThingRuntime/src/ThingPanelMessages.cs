@@ -1,4 +1,4 @@
-using ZalraRia.Meadworks.Crucible.UI;
+using ZalraRia.Cyribex.Crucible.UI;
 using ZalraRia.Thing.UI;
 using System;
 using System.Globalization;
@@ -33,7 +33,41 @@ internal static class ThingPanelMessages
                 ThingPanel.Message(string.Join("\n", reply));
             else
                 ThingPanelForms.Open(ThingPanel.Ui("motd"), ThingPanel.Ui("motd_hint"), [ThingPanel.Ui("text")], [document.Text], values => values[0].Trim().Length == 0 ? ["motd","clear",document.Version] : ["motd","set",document.Version,.. Communication.MessageEditing.Pack(values[0])], true);
-        }, "meadworks.thing.admin_command", null);
+        }, "cyribex.thing.admin_command", null);
+
+    /// <summary>
+    /// Opens the announcement editor over the admin window: a page of announcements with add,
+    /// edit, remove and clear. Closing the dialog any way releases its state.
+    /// </summary>
+    internal static void Announcements()
+    {
+        if (ThingPanel.Window == null || !ThingPanel.CanAdmin) return;
+        Reset();
+        var created = KitAlmanacDialog.Create(ThingPanel.Window, ThingPanel.Ui("announcements"), new Vector2(800f, 660f));
+        if (created == null) return;
+        editor = created; offset = 0;
+        created.Own(() => { if (editor == created) Release(); });
+        list = KitVirtualList.Create(created.Panel, "Rows", new Vector2(760f, 400f), parent => { var go = new GameObject("Row", typeof(RectTransform)); go.transform.SetParent(parent, false); return (RectTransform)go.transform; });
+        if (list != null) KitAlmanacDialog.Place(list.Root, new Vector2(20f, -65f), new Vector2(760f, 400f));
+        status = KitAlmanacDialog.Label(created.Panel, "Status", "", new Vector2(20f, -575f), new Vector2(760f, 70f), 14f);
+        status.richText = false;
+        void Control(string key, Action click, float x, float y, int gridX, int gridY)
+        {
+            var button = KitButton.Create(created.Panel, key, ThingPanel.Ui(key), click, new Vector2(x, -y), new Vector2(180f, 40f));
+            ThingPanel.Tip(button.gameObject, key);
+            created.Window.Focusable(button, gridX, gridY);
+        }
+        Control("add", Add, 20f, 475f, 0, 20);
+        Control("edit", Edit, 213f, 475f, 1, 20);
+        Control("remove", Remove, 406f, 475f, 2, 20);
+        Control("clear", Clear, 600f, 475f, 3, 20);
+        Control("refresh", () => { if (!ThingPanelJobs.Busy) Refresh(); }, 20f, 525f, 0, 21);
+        // Pages hold ThingUiPage.PageSize rows; previous stops at 0 and next at the last page.
+        Control("previous", () => { if (ThingPanelJobs.Busy || offset == 0) return; offset = Math.Max(0, offset - ThingUiPage.PageSize); Refresh(); }, 213f, 525f, 1, 21);
+        Control("next", () => { if (ThingPanelJobs.Busy || page == null || offset + ThingUiPage.PageSize >= page.Total) return; offset += ThingUiPage.PageSize; Refresh(); }, 406f, 525f, 2, 21);
+        Control("close", Reset, 600f, 525f, 3, 21);
+        Refresh();
+    }
 
     static void Refresh()
     {
@@ -59,7 +93,7 @@ internal static class ThingPanelMessages
             Render();
             if (status != null)
                 status.text = ThingText.Format("ui_page", offset + (page.Rows.Count == 0 ? 0 : 1), offset + page.Rows.Count, page.Total);
-        }, "meadworks.thing.admin_command", null);
+        }, "cyribex.thing.admin_command", null);
     }
 
     static void Render()
@@ -114,7 +148,7 @@ internal static class ThingPanelMessages
             }
             ThingPanelForms.Open(ThingPanel.Ui("edit_announcement"),ThingPanel.Ui("announcement_hint"),[ThingPanel.Ui("repeat_minutes"),ThingPanel.Ui("text")],[document.Minutes.ToString(CultureInfo.InvariantCulture),document.Text],
                 values => ["announce","set",document.Version,document.Index.ToString(CultureInfo.InvariantCulture),values[0],.. Communication.MessageEditing.Pack(values[1])], true);
-        }, "meadworks.thing.admin_command", null);
+        }, "cyribex.thing.admin_command", null);
     }
 
     static void Remove()

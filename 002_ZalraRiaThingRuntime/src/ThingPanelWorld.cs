@@ -1,4 +1,4 @@
-using ZalraRia.Meadworks.Crucible.UI;
+using ZalraRia.Cyribex.Crucible.UI;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,6 +1,6 @@
-using ZalraRia.Meadworks.Crucible.Plugin;
-using ZalraRia.Meadworks.Crucible.UI;
+using ZalraRia.Cyribex.Crucible.UI;
 using ZalraRia.Thing.RemoteConfig;
+using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -21,13 +21,13 @@ internal static class ThingPanelYaml
         internal string File=""; internal long Generation; internal string Caption=""; internal string Token=""; internal string Version=""; internal int Total;internal int At;
         internal readonly List<byte> Read=[];
         internal byte[] Proposed = [];
-        internal bool Current=>active==this&&Owner.Panel!=null&&Owner.Window.IsOpen&&ThingPanel.CanConfigure&&Generation==Session.Generation;
+        internal bool Current=>active==this&&Owner.Panel!=null&&Owner.Window.IsOpen&&ThingPanel.CanConfigure&&Generation==CruciblePlugin.Session.Generation;
         internal bool Request(string[] args,Action<IReadOnlyList<string>> receive)
         {
             if(!Current)return false;
             // A commit that never answers leaves the result unknown, so the admin is told and the
             // edit ends.
-            return ThingPanelJobs.Start(args,lines=>{if(Current)receive(lines);},"meadworks.thing.admin_command",args.Length>1&&args[1]=="yaml-commit"?()=>{if(Current){Message(ThingText.Text("config_unknown"));active=null;}}:null);
+            return ThingPanelJobs.Start(args,lines=>{if(Current)receive(lines);},"cyribex.thing.admin_command",args.Length>1&&args[1]=="yaml-commit"?()=>{if(Current){Message(ThingText.Text("config_unknown"));active=null;}}:null);
         }
         internal void Failed(IReadOnlyList<string> lines){Message(string.Join("\n",lines));active=null;}
 
@@ -113,7 +113,7 @@ internal static class ThingPanelYaml
     internal static void Open(KitAlmanacDialog owner,string file,string caption,Action<string> message)
     {
         // Opening replaces any running edit, so replies to the old one are ignored from then on.
-        active=new(){Owner=owner,File=file,Caption=caption,Message=message,Generation=Session.Generation};
+        active=new(){Owner=owner,File=file,Caption=caption,Message=message,Generation=CruciblePlugin.Session.Generation};
         active.Open(false);
     }
 

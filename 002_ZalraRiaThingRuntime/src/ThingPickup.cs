@@ -7,7 +7,7 @@ public static class ThingPickup
  public static void Initialize(CyribexLog owner){log=owner;}
  public static float? Wanted=>wanted;
  public static bool Run(string[] args){if(args.Length==0||!string.Equals(args[0],"pickup",System.StringComparison.OrdinalIgnoreCase))return false;Console.instance?.Print(Apply(args.Length==2?args[1]:null));return true;}
- public static string Apply(string? text){if(!ThingModules.Active(Integration.ThingModule.Pickup))return ThingText.Text("refused_product_off");if(!ThingPanel.CanAdmin)return ThingText.Text("refused_not_admin");
+ public static string Apply(string? text){if(!ThingModules.Active(Integration.ThingModule.WorldTools))return ThingText.Text("refused_product_off");if(!ThingPanel.CanAdmin)return ThingText.Text("refused_not_admin");
   // A null radius means reset; the live range then falls back to the prefab default.
   if(text is null||!PickupRadius.TryParse(text,out var radius))return ThingText.Text("pickup_usage");wanted=radius;var player=Player.m_localPlayer;if(player!=null)player.m_autoPickupRange=radius??Base();
   log?.Info("Thing pickup radius "+(radius is null?"reset to "+Metres(Base())+" m":Metres(radius.Value)+" m")+".");return radius is null?ThingText.Format("pickup_reset",Metres(Base())):ThingText.Format("pickup_set",Metres(radius.Value));}

@@ -135,16 +135,16 @@ namespace ZalraRia.Thing.Runtime
             // administrators.
             AdminRight right = fullAccess ? AdminRight.None : ThingAccess.Of(hostName);
             // The self-rights query is open to anyone so a client can learn what it may do.
-            bool open = parsed.Kind == CommandKind.Admin &&
-                        parsed.Action == ThingAction.ManageList &&
+            bool open = parsed.Kind == CommandKind.Action &&
+                        parsed.Action == ThingAction.GrantEdit &&
                         parsed.Text == "self";
-            bool held = parsed.Kind == CommandKind.Admin &&
+            bool held = parsed.Kind == CommandKind.Action &&
                         AdminPermissions.Covers(right, parsed.Action);
             bool players = parsed.Kind == CommandKind.Status &&
                 args.Count >= 2 &&
                 string.Equals(args[0], "ui-read", StringComparison.OrdinalIgnoreCase) &&
                 string.Equals(args[1], "players", StringComparison.OrdinalIgnoreCase) &&
-                AdminPermissions.Covers(right, ThingAction.ReadPlayers);
+                AdminPermissions.Covers(right, ThingAction.ListPlayers);
 
             string refused = RemoteAdmin.Refusal(server, fullAccess || open || held ||
                 players);
@@ -200,8 +200,8 @@ namespace ZalraRia.Thing.Runtime
         private static ThingAction ActionOf(IReadOnlyList<string> args)
         {
             ParsedCommand parsed = CommandParser.Parse(args);
-            // Anything other than an admin command audits as ThingAction.None.
-            return parsed.Kind == CommandKind.Admin ? parsed.Action : ThingAction.None;
+            // Anything other than an admin command audits as ThingAction.ListPlayers, the parser's default.
+            return parsed.Kind == CommandKind.Action ? parsed.Action : ThingAction.ListPlayers;
         }
 
         private sealed class Codec : IOperationCodec<IReadOnlyList<string>, IReadOnlyList<string>>

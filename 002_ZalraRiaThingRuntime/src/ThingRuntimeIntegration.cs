@@ -1,15 +1,15 @@
 namespace ZalraRia.Thing.Runtime;
-using System;using System.Collections.Generic;using System.Globalization;using System.Linq;using System.Reflection;using ZalraRia.Meadworks.Crucible.UI;using HarmonyLib;
+using System;using System.Collections.Generic;using System.Globalization;using System.Linq;using System.Reflection;using ZalraRia.Cyribex.Crucible.UI;using HarmonyLib;
 using ZalraRia.Thing.Integration;
 using UnityEngine;
-using Crucible=ZalraRia.Meadworks.Crucible;
+using Crucible=ZalraRia.Cyribex.Crucible;
 /// <summary>Sole representative executing (server) or applying owner-authored state.</summary>
 internal static class ThingTeleportOwner {
  static KitWindow? prompt;static string token="";static string character="";static float promptExpires,moveExpires;
  static long generation=-1;static ZNetPeer? server;static Player? actor;
  static readonly System.Reflection.FieldInfo? cooldown=AccessTools.Field(typeof(Player),"m_teleportCooldown");
  static Vector3 destination,departure;static bool moving,recovering;
- static bool Active=>Plugin.Ready&&Plugin.AllowsUi&&Crucible.Plugin.IsReady&&Crucible.Plugin.Session.AuthorityReady&&ThingModules.Active(ThingModule.Teleport);
+ static bool Active=>Plugin.Ready&&Plugin.AllowsUi&&Crucible.Plugin.IsReady&&Crucible.Plugin.Session.AuthorityReady&&ThingModules.Active(ThingModule.WorldTools);
  static bool SameSession=>Active&&generation==Crucible.Plugin.Session.Generation&&(Crucible.Plugin.Session.IsAuthority?true:server==ZNet.instance?.GetServerPeer()&&server?.m_rpc?.IsConnected()==true);
  static bool Local(string expected,out Player? player){player=Player.m_localPlayer;if(player==null||player.IsDead())return false;ZNetView view=player.GetComponent<ZNetView>();return view!=null&&view.IsValid()&&view.IsOwner()&&player.GetZDO()?.m_uid.ToString()==expected;}
  internal static Crucible.OperationExecution<IReadOnlyList<string>> Apply(Crucible.PeerCommandContext context,IReadOnlyList<string> request){
@@ -100,9 +100,9 @@ public static class ThingTerrain {
   // refused.
   if(radius<1||radius>50||!Finite(center.x)||!Finite(center.y)||!Finite(center.z))return Incomplete;
   WorldAdmin.TerrainOutcome decision=WorldAdmin.TerrainReset.Decide(verdict,requester,center.x,center.z,radius,Area(center,radius));
-  if(decision==WorldAdmin.TerrainOutcome.OtherPieces)return OtherPieces;
-  if(decision==WorldAdmin.TerrainOutcome.Denied)return Admin.AdminCheck.TextKey(Admin.Verdict.Denied);
-  if(decision!=WorldAdmin.TerrainOutcome.Accepted)return Incomplete;
+  if(decision==WorldAdmin.TerrainOutcome.RefusedOtherPieces)return OtherPieces;
+  if(decision==WorldAdmin.TerrainOutcome.RefusedNotAdmin)return Admin.AdminCheck.TextKey(Admin.Verdict.NotAdmin);
+  if(decision!=WorldAdmin.TerrainOutcome.Proceed)return Incomplete;
   string? failure=Collect(center,radius,out _,out _,requireOwner,serverOnly);
   // If there is no single owner (the result is 0), the reset is refused before it is requested,
   // unless owner checks already ran.

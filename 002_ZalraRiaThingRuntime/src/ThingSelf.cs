@@ -36,7 +36,7 @@ namespace ZalraRia.Thing.Runtime
             Known = true;
             FullAdmin = full;
             // Full admin overrides the parsed mask.
-            Held = full ? AdminRight.Full : held;
+            Held = full ? AdminRight.All : held;
         }
 
         internal static void Clear()

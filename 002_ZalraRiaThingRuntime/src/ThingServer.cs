@@ -128,7 +128,7 @@ public static class ThingServer
         // connection closes. A kick issued at 10.0 seconds runs on the first tick at or after
         // 11.5.
         pendingKicks.Add((target.Peer.m_uid, clock.Elapsed.TotalSeconds + KickDelaySeconds));
-        Audit(admin, ThingAction.Kick, target.Actor, AuditOutcome.Applied, cleaned);
+        Audit(admin, ThingAction.Kick, target.Actor, AuditOutcome.Done, cleaned);
     }
 
     /// <summary>
@@ -152,7 +152,7 @@ public static class ThingServer
             pendingKicks.Add((online.Value.Peer.m_uid, clock.Elapsed.TotalSeconds + KickDelaySeconds));
         }
         SaveLedger();
-        Audit(admin, duration.HasValue ? ThingAction.TempBan : ThingAction.Ban, target, AuditOutcome.Applied,
+        Audit(admin, duration.HasValue ? ThingAction.TempBan : ThingAction.Ban, target, AuditOutcome.Done,
             (duration.HasValue ? Durations.Describe(duration.Value) + ": " : "") + cleaned);
         return change;
     }
@@ -165,7 +165,7 @@ public static class ThingServer
         SaveLedger();
         // The game's file is cleared even when Thing's ledger had no entry, and the audit records
         // that case.
-        Audit(admin, ThingAction.Unban, new Actor(id, ""), AuditOutcome.Applied, change == LedgerChange.Removed ? "" : "not in Thing's ledger");
+        Audit(admin, ThingAction.Unban, new Actor(id, ""), AuditOutcome.Done, change == LedgerChange.Removed ? "" : "not in Thing's ledger");
         return change;
     }
 
@@ -176,7 +176,7 @@ public static class ThingServer
         ledger.Warn(target.Actor, admin, cleaned, DateTime.UtcNow);
         ThingNotices.Send(target.Peer.m_uid, "warned", cleaned);
         SaveLedger();
-        Audit(admin, ThingAction.Warn, target.Actor, AuditOutcome.Applied, cleaned);
+        Audit(admin, ThingAction.Warn, target.Actor, AuditOutcome.Done, cleaned);
     }
 
     /// <summary>
@@ -191,9 +191,9 @@ public static class ThingServer
             outputOwner: "com.cyribex.thing",
             text: text,
             placement: topLeft ? ServerNoticePlacement.TopLeft : ServerNoticePlacement.Center);
-        Audit(admin, ThingAction.Say,
+        Audit(admin, ThingAction.Broadcast,
             default(Actor),
-            sent ? AuditOutcome.Applied : AuditOutcome.Failed,
+            sent ? AuditOutcome.Done : AuditOutcome.Failed,
             (topLeft ? "top-left: " : "center: ") + text);
         return sent;
     }
@@ -211,7 +211,7 @@ public static class ThingServer
             TellMute(target.Peer.m_uid, "muted_for", Durations.Describe(duration.Value));
         else
             TellMute(target.Peer.m_uid, "muted_until_lifted");
-        Audit(admin, ThingAction.Mute, target.Actor, saved ? AuditOutcome.Applied : AuditOutcome.Failed,
+        Audit(admin, ThingAction.Mute, target.Actor, saved ? AuditOutcome.Done : AuditOutcome.Failed,
             "server-enforced; " + (duration.HasValue ? Durations.Describe(duration.Value) : "until lifted") + "; " +
             Reasons.Normalize(reason) + (saved ? "" : "; live ledger changed; persistence uncertain"));
         // The in-memory ledger already holds the mute even when saving failed, so the caller is
@@ -247,7 +247,7 @@ public static class ThingServer
         RetainFreezeConnections();
         if (!frozen.Acknowledge(peer, revision, on)) return;
         pendingFreezes.Remove(revision);
-        Audit(pending.Admin, on ? ThingAction.Freeze : ThingAction.Unfreeze, pending.Target, AuditOutcome.Applied,
+        Audit(pending.Admin, on ? ThingAction.FreezePlayer : ThingAction.UnfreezePlayer, pending.Target, AuditOutcome.Done,
             "client acknowledged; clears on disconnect; local input enforcement");
     }
 
@@ -263,7 +263,7 @@ public static class ThingServer
             if (!frozen.IsCurrent(update) || now - sent >= 10)
             {
                 pendingFreezes.Remove(item.Key);
-                Audit(admin, update.Frozen ? ThingAction.Freeze : ThingAction.Unfreeze, target, AuditOutcome.Failed,
+                Audit(admin, update.Frozen ? ThingAction.FreezePlayer : ThingAction.UnfreezePlayer, target, AuditOutcome.Failed,
                     "not acknowledged: disconnected, superseded or timed out; current state continues to retry");
             }
         }
@@ -299,7 +299,7 @@ public static class ThingServer
         ledger.Unmute(target.Id);
         bool saved = SaveLedger();
         if (online.HasValue) TellMute(online.Value.Peer.m_uid, "unmuted");
-        Audit(admin, ThingAction.Unmute, target, saved ? AuditOutcome.Applied : AuditOutcome.Failed,
+        Audit(admin, ThingAction.Unmute, target, saved ? AuditOutcome.Done : AuditOutcome.Failed,
             saved ? "server-enforced" : "live ledger changed; persistence uncertain");
         if (!saved) return MuteWriteResult.LiveOnly;
         return MuteWriteResult.Saved;
@@ -325,7 +325,7 @@ public static class ThingServer
         CountdownEvent started = countdown.Start(minutes, moments, clock.Elapsed.TotalSeconds);
         // The first warning goes out at once with the minutes the countdown reports.
         ThingNotices.Broadcast("shutdown_warning", started.MinutesLeft);
-        Audit(admin, ThingAction.Shutdown, default, AuditOutcome.Applied, minutes + " min");
+        Audit(admin, ThingAction.Shutdown, default, AuditOutcome.Done, minutes + " min");
     }
 
     /// <summary>Withdraws the countdown and says so. Players must not work out from silence that it still stands.</summary>
@@ -334,7 +334,7 @@ public static class ThingServer
         // Returns false with no broadcast or audit when no countdown was running.
         if (!countdown.Cancel()) return false;
         ThingNotices.Broadcast("shutdown_canceled");
-        Audit(admin, ThingAction.CancelShutdown, default, AuditOutcome.Applied, "");
+        Audit(admin, ThingAction.CancelShutdown, default, AuditOutcome.Done, "");
         return true;
     }
 
@@ -342,7 +342,7 @@ public static class ThingServer
     public static void SaveWorld(Actor admin)
     {
         net!.Save(false, true, false);
-        Audit(admin, ThingAction.Save, default, AuditOutcome.Applied, "");
+        Audit(admin, ThingAction.SaveWorld, default, AuditOutcome.Done, "");
     }
 
     // ---- the audit log ----
@@ -489,7 +489,7 @@ public static class ThingServer
         foreach (var record in lifted)
         {
             net!.Unban(record.Target.Id);
-            Audit(System, ThingAction.Unban, record.Target, AuditOutcome.Applied, "temporary ban ended");
+            Audit(System, ThingAction.Unban, record.Target, AuditOutcome.Done, "temporary ban ended");
             log?.Info(ThingText.Format("temp_ban_lifted", record.Target.Name.Length > 0 ? record.Target.Name : record.Target.Id));
         }
 
@@ -506,7 +506,7 @@ public static class ThingServer
             {
                 TellMute(online.Value.Peer.m_uid, "unmuted");
             }
-            Audit(System, ThingAction.Unmute, mute.Target, AuditOutcome.Applied, "temporary server-enforced mute ended");
+            Audit(System, ThingAction.Unmute, mute.Target, AuditOutcome.Done, "temporary server-enforced mute ended");
         }
 
         // The ledger is saved only when something was actually taken out of it.
@@ -536,7 +536,7 @@ public static class ThingServer
     {
         foreach (var e in countdown.Tick(now))
         {
-            if (e.Kind == CountdownEventKind.Warning)
+            if (e.Kind == CountdownEventKind.Warn)
             {
                 ThingNotices.Broadcast("shutdown_warning", e.MinutesLeft);
             }
@@ -545,7 +545,7 @@ public static class ThingServer
                 ThingNotices.Broadcast("shutdown_saving");
                 // The countdown ends in the game's own save; the server is never closed here.
                 net!.Save(false, true, false);
-                Audit(System, ThingAction.Save, default, AuditOutcome.Applied, "shutdown countdown reached zero");
+                Audit(System, ThingAction.SaveWorld, default, AuditOutcome.Done, "shutdown countdown reached zero");
             }
         }
     }

@@ -1,4 +1,5 @@
 using ZalraRia.Cyribex.Crucible;
+using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 
 namespace ZalraRia.Thing.Runtime {
 
@@ -17,8 +18,8 @@ namespace ZalraRia.Thing.Runtime {
             server = network != null && !network.IsServer() ? network.GetServerRPC() : null;
             epoch = "";
             world = 0L;
-            if (server != null && server.IsConnected() && Plugin.IsReady) {
-                SessionSnapshot session = Plugin.Session;
+            if (server != null && server.IsConnected() && CruciblePlugin.IsReady) {
+                SessionSnapshot session = CruciblePlugin.Session;
                 if (session.Role == SessionRole.Client && !string.IsNullOrEmpty(session.SessionId)) {
                     epoch = session.SessionId;
                     world = session.WorldId;
@@ -30,10 +31,10 @@ namespace ZalraRia.Thing.Runtime {
             get {
                 // Returns -1 whenever the network instance, server RPC or role changed since the
                 // sync was observed, so a stale receipt never matches a real generation.
-                if (!Plugin.IsReady || network == null || server == null || !server.IsConnected()
+                if (!CruciblePlugin.IsReady || network == null || server == null || !server.IsConnected()
                     || !ReferenceEquals(network, ZNet.instance) || network.IsServer()
                     || !ReferenceEquals(server, network.GetServerRPC())) { return -1L; }
-                SessionSnapshot session = Plugin.Session;
+                SessionSnapshot session = CruciblePlugin.Session;
                 if (session.Role != SessionRole.Client || !session.AuthorityReady || session.WorldId == 0L
                     || string.IsNullOrEmpty(session.SessionId)) { return -1L; }
                 // A sync seen before the session id was known adopts the first valid session here.

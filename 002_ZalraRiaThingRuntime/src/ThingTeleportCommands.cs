@@ -3,21 +3,21 @@ using System.Collections.Generic;
 using System.Globalization;
 using System;
 using System.Threading.Tasks;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Thing.Admin;
 using ZalraRia.Thing.Commands;
 using ZalraRia.Thing.Config;
 using ZalraRia.Thing.Integration;
 using ZalraRia.Thing.Moderation;
 using UnityEngine;
-using CruciblePlugin = ZalraRia.Meadworks.Crucible.Plugin;
+using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 
 namespace ZalraRia.Thing.Runtime
 {
     internal static class ThingTeleportCommands
     {
-        internal const string OperationId = "meadworks.thing.teleport";
-        internal const string OwnerId = "meadworks.thing.teleport_owner";
+        internal const string OperationId = "cyribex.thing.teleport";
+        internal const string OwnerId = "cyribex.thing.teleport_owner";
         private static IDisposable operation, owner;
         private static long generation = -1;
         private static readonly Dictionary<string, Grant> grants = new(StringComparer.Ordinal);
@@ -52,7 +52,7 @@ namespace ZalraRia.Thing.Runtime
             var parsed = CommandParser.Parse(args);
             // Exactly a verb and one player argument are accepted; any other shape prints the
             // usage text.
-            if (args.Length != 2 || parsed.Kind != CommandKind.Player) { Print("teleport_usage"); return true; }
+            if (args.Length != 2 || parsed.Kind != CommandKind.Action) { Print("teleport_usage"); return true; }
             Submit(new[] { args[0].ToLowerInvariant(), parsed.Target });
             return true;
         }
@@ -64,7 +64,7 @@ namespace ZalraRia.Thing.Runtime
             try { pending.Add(CruciblePlugin.RequestClient.InvokeAsync<IReadOnlyList<string>, IReadOnlyList<string>>(OperationId, args, System.Threading.CancellationToken.None)); }
             catch { Print("teleport_unknown"); }
         }
-        private static bool Active { get { return Plugin.Ready && CruciblePlugin.IsReady && CruciblePlugin.Session.AuthorityReady && ThingModules.Active(ThingModule.StepAside); } }
+        private static bool Active { get { return Plugin.Ready && CruciblePlugin.IsReady && CruciblePlugin.Session.AuthorityReady && ThingModules.Active(ThingModule.WorldTools); } }
         private static ZNetPeer Sender(AuthorityContext context)
         {
             if (context.IsLocal || !long.TryParse(context.SenderId, out var uid)) return null;
@@ -87,7 +87,7 @@ namespace ZalraRia.Thing.Runtime
         }
         private static bool Authorize(Grant grant, out ZDO caller, out ZDO target)
         {
-            caller = target = null; var net = ZNet.instance; var action = grant.Verb == "goto" ? ThingAction.TeleportToPlayer : ThingAction.TeleportPlayer;
+            caller = target = null; var net = ZNet.instance; var action = grant.Verb == "goto" ? ThingAction.TeleportTo : ThingAction.Bring;
             // Grants belong to one session generation. After a reconnect or a new session, every
             // older grant fails here.
             if (!Active || !ThingServer.CurrentAuthority || net == null || grant.Generation != CruciblePlugin.Session.Generation) return false;
@@ -97,7 +97,7 @@ namespace ZalraRia.Thing.Runtime
             { return p == grant.Target.Peer; }) || grant.Target.Peer.m_socket?.GetHostName() != grant.Target.Actor.Id) return false;
             // The host, or a caller who is an admin, is checked with no extra rights. Everyone
             // else is checked with their stored access level.
-            var role = net.IsDedicated() ? ThingRole.Dedicated : ThingRole.NonDedicated; var permitted = grant.Local || net.IsAdmin(grant.CallerId);
+            var role = net.IsDedicated() ? ThingRole.DedicatedServer : ThingRole.Host; var permitted = grant.Local || net.IsAdmin(grant.CallerId);
             if (!ActionCatalog.Visible(action, ThingModules.StepAside.AdminToolLoaded)
                 || !AdminCheck.Permits(AdminCheck.Decide(action, new RequestFacts(
                     role,
@@ -137,11 +137,11 @@ namespace ZalraRia.Thing.Runtime
                 if (!Authorize(decision, out var respondCaller, out var respondTarget)) { Notify(decision, "teleport_expired"); return Reply("teleport_expired"); }
                 return Move(context, decision);
             }
-            if (request.Count != 2 || (request[0] != "goto" && request[0] != "bring" || CommandParser.Parse(request).Kind != CommandKind.Player)) return Reply("teleport_usage");
+            if (request.Count != 2 || (request[0] != "goto" && request[0] != "bring" || CommandParser.Parse(request).Kind != CommandKind.Action)) return Reply("teleport_usage");
             // The host is recorded under the id "host". A remote caller counts as admin only when
             // the context and ZNet both agree.
             var callerId = context.IsLocal ? "host" : sender?.m_socket.GetHostName() ?? ""; var adminLevel = context.IsLocal || (context.IsAdmin && sender != null && ZNet.instance.IsAdmin(callerId));
-            var action = request[0] == "goto" ? ThingAction.TeleportToPlayer : ThingAction.TeleportPlayer; if (!context.IsLocal && sender == null || !adminLevel && !AdminPermissions.Covers(ThingAccess.Of(callerId), action)) return Reply("refused_not_admin");
+            var action = request[0] == "goto" ? ThingAction.TeleportTo : ThingAction.Bring; if (!context.IsLocal && sender == null || !adminLevel && !AdminPermissions.Covers(ThingAccess.Of(callerId), action)) return Reply("refused_not_admin");
             var online = ThingServer.Online();
             var match = PlayerMatch.Find(request[1].Trim(), online.Select(delegate (OnlinePlayer p)
             { return p.Actor; })); 
@@ -176,7 +176,7 @@ namespace ZalraRia.Thing.Runtime
             if (!task.IsCompleted) return OperationExecution<IReadOnlyList<string>>.Pending(delegate { return PromptResult(task, grant); });
             // Only a single "shown" reply counts as success. On any other outcome the grant is
             // dropped so the target cannot accept a prompt that was never confirmed.
-            if (task.Status != TaskStatus.RanToCompletion || task.Result.State != OperationState.Completed || task.Result.Reply.Count != 1 || task.Result.Reply[0] != "shown")
+            if (task.Status != TaskStatus.RanToCompletion || task.Result.State != OperationState.Succeeded || task.Result.Reply.Count != 1 || task.Result.Reply[0] != "shown")
             {
                 // Reading Exception marks a faulted task as observed.
                 _ = task.Exception;
@@ -203,10 +203,10 @@ namespace ZalraRia.Thing.Runtime
         {
             if (!task.IsCompleted) return OperationExecution<IReadOnlyList<string>>.Pending(delegate { return MoveResult(task, grant); });
             string key = "teleport_unknown";
-            if (task.Status == TaskStatus.RanToCompletion && task.Result.State == OperationState.Completed && task.Result.Reply.Count == 1) key = task.Result.Reply[0] == "accepted" ? "teleport_accepted" : "teleport_unavailable"; _ = task.Exception;
+            if (task.Status == TaskStatus.RanToCompletion && task.Result.State == OperationState.Succeeded && task.Result.Reply.Count == 1) key = task.Result.Reply[0] == "accepted" ? "teleport_accepted" : "teleport_unavailable"; _ = task.Exception;
             // "Executed" means only that the owning peer accepted the move command; arrival is
             // never confirmed.
-            ThingServer.Audit(new Actor(grant.CallerId, grant.CallerName), grant.Verb == "goto" ? ThingAction.TeleportToPlayer : ThingAction.TeleportPlayer, grant.Target.Actor, key == "teleport_accepted" ? AuditOutcome.Executed : AuditOutcome.Failed, key + "; native acceptance only, arrival not acknowledged"); Notify(grant, key);
+            ThingServer.Audit(new Actor(grant.CallerId, grant.CallerName), grant.Verb == "goto" ? ThingAction.TeleportTo : ThingAction.Bring, grant.Target.Actor, key == "teleport_accepted" ? AuditOutcome.Done : AuditOutcome.Failed, key + "; native acceptance only, arrival not acknowledged"); Notify(grant, key);
             return Reply(key);
         }
         private static Task<OperationResult<IReadOnlyList<string>>> SendOwner(long peer, string key, string[] request)
@@ -257,7 +257,7 @@ namespace ZalraRia.Thing.Runtime
                     if (task.IsCompleted)
                     {
                         pending.Remove(task);
-                        if (task.Status == TaskStatus.RanToCompletion && task.Result.State == OperationState.Completed) foreach (var line in task.Result.Reply) { Console.instance?.Print(line); MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, line, 0, null, false, true); }
+                        if (task.Status == TaskStatus.RanToCompletion && task.Result.State == OperationState.Succeeded) foreach (var line in task.Result.Reply) { Console.instance?.Print(line); MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, line, 0, null, false, true); }
                         else { _ = task.Exception; Print("teleport_unknown"); }
                     }
             ThingTeleportOwner.Tick();

@@ -48,7 +48,7 @@ public static class ThingTerrainCommands {
   public static bool Run(string[] args, bool fromUi = false) {
     if (args.Length == 0 ||
         !string.Equals(args[0], "terrain", StringComparison.OrdinalIgnoreCase)) return false;
-    if (operation is null || !ThingModules.Active(ThingModule.AdminCommands)) {
+    if (operation is null || !ThingModules.Active(ThingModule.WorldTools)) {
       Print("refused_product_off");
       return true;
     }
@@ -88,7 +88,7 @@ public static class ThingTerrainCommands {
 
     var zNet = ZNet.instance;
     if (zNet == null || !zNet.IsServer() ||
-        !ThingServer.Active || !ThingModules.Active(ThingModule.AdminCommands) || Plugin.Settings is null)
+        !ThingServer.Active || !ThingModules.Active(ThingModule.WorldTools) || Plugin.Settings is null)
       return Fail("refused_product_off");
     ZNetPeer? peer = null;
     if (!context.IsLocal && long.TryParse(context.SenderId,
@@ -110,9 +110,9 @@ public static class ThingTerrainCommands {
     // Only a remote sender needs both the transport admin flag and the server's own admin list; a
     // local call from the host counts as admin by itself.
     var admin = context.IsLocal || context.IsAdmin && zNet.IsAdmin(steamId);
-    var topology = zNet.IsDedicated() ? ThingRole.Dedicated :
-      zNet.GetPeers().Count > 0 ? ThingRole.ListenHost : ThingRole.Ordinary;
-    var verdict = AdminCheck.Decide(ThingAction.Terrain,
+    var topology = zNet.IsDedicated() ? ThingRole.DedicatedServer :
+      zNet.GetPeers().Count > 0 ? ThingRole.Host : ThingRole.SinglePlayer;
+    var verdict = AdminCheck.Decide(ThingAction.TerrainReset,
       new RequestFacts(topology, context.IsLocal, admin, false, false,
         admin ? AdminRight.None : ThingAccess.Of(steamId)),
       Plugin.Settings.Rules());
@@ -184,7 +184,7 @@ public static class ThingTerrainCommands {
         var localOutcome = ThingTerrain.Reset(stored.Center, stored.Radius, verdict, stored.PlayerId, out changed);
         return Finish(actor, stored.Radius, localOutcome, changed);
       } catch (Exception error) {
-        ThingServer.Audit(actor, ThingAction.Terrain, default, AuditOutcome.Unknown,
+        ThingServer.Audit(actor, ThingAction.TerrainReset, default, AuditOutcome.Failed,
           "outcome unknown; observed changes=" + changed + "; error=" + error.GetType().Name +
           "; no automatic retry");
         return OperationExecution<IReadOnlyList<string>>.RecoveryRequired();
@@ -193,7 +193,7 @@ public static class ThingTerrainCommands {
 
     string[] ownerRequest = {
       F(stored.Center.x), F(stored.Center.y), F(stored.Center.z), stored.Radius.ToString(CultureInfo.InvariantCulture),
-      stored.PlayerId.ToString(CultureInfo.InvariantCulture), verdict == Verdict.Admin ? "admin" : "own"
+      stored.PlayerId.ToString(CultureInfo.InvariantCulture), verdict == Verdict.Allowed ? "admin" : "own"
     };
     var task = CruciblePlugin.PeerCommandClient.SendAsync<IReadOnlyList<string>, IReadOnlyList<string>>(
       owner.ToString(CultureInfo.InvariantCulture), OwnerCommand, stored.Token, ownerRequest, CancellationToken.None);
@@ -206,7 +206,7 @@ public static class ThingTerrainCommands {
     // A remote sender is only accepted over a verified server connection. The radius 1–50 check
     // and the finite-coordinate checks below repeat the server's checks, because this peer does
     // not trust the wire data.
-    if ((!context.IsLocal && !context.ServerConnectionVerified) || !ThingModules.Active(ThingModule.AdminCommands) ||
+    if ((!context.IsLocal && !context.ServerConnectionVerified) || !ThingModules.Active(ThingModule.WorldTools) ||
         request.Count != 6) return OperationExecution<IReadOnlyList<string>>.Rejected("TerrainOwnerUnavailable");
     if (!float.TryParse(request[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x) ||
         !float.TryParse(request[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y) ||
@@ -218,7 +218,7 @@ public static class ThingTerrainCommands {
         float.IsNaN(z) || float.IsInfinity(z))
       return OperationExecution<IReadOnlyList<string>>.Rejected("MalformedTerrain");
     var center = new Vector3(x, y, z);
-    var outcome = request[5] == "admin" ? Verdict.Admin : Verdict.Own;
+    var outcome = request[5] == "admin" ? Verdict.Allowed : Verdict.AllowedOwnPiecesOnly;
     // The owner checks the area again against its own state, since ownership or terrain may have
     // changed after the server sent the command.
     var failure = ThingTerrain.Check(center, radius, outcome, playerId, true, false);
@@ -248,7 +248,7 @@ public static class ThingTerrainCommands {
         task.Result.Reply.Count != 2 ||
         !int.TryParse(task.Result.Reply[1], NumberStyles.None, CultureInfo.InvariantCulture, out var changes) ||
         changes < 0) {
-      ThingServer.Audit(actor, ThingAction.Terrain, default, AuditOutcome.Unknown,
+      ThingServer.Audit(actor, ThingAction.TerrainReset, default, AuditOutcome.Failed,
         "owner outcome unknown; no automatic retry");
       return OperationExecution<IReadOnlyList<string>>.RecoveryRequired();
     }
@@ -264,13 +264,13 @@ public static class ThingTerrainCommands {
     // A failure after some edits were reset leaves the area half-restored. That cannot be reported
     // as a clean refusal, so it goes to recovery instead of a retry.
     if (failure is not null && changes > 0) {
-      ThingServer.Audit(actor, ThingAction.Terrain, default, AuditOutcome.Unknown,
+      ThingServer.Audit(actor, ThingAction.TerrainReset, default, AuditOutcome.Failed,
         "partial terrain reset; observed changes=" + changes + "; failure=" + failure + "; no automatic retry");
       return OperationExecution<IReadOnlyList<string>>.RecoveryRequired();
     }
 
-    ThingServer.Audit(actor, ThingAction.Terrain, default,
-      failure is null ? AuditOutcome.Completed : AuditOutcome.Refused,
+    ThingServer.Audit(actor, ThingAction.TerrainReset, default,
+      failure is null ? AuditOutcome.Done : AuditOutcome.Refused,
       failure ?? "radius=" + radius + "; changes=" + changes);
     return OperationExecution<IReadOnlyList<string>>.Success(new[] {
       failure is null ? ThingText.Format("terrain_done", changes) : ThingText.Text(failure)
@@ -281,7 +281,7 @@ public static class ThingTerrainCommands {
     var currentGeneration = CruciblePlugin.Session.Generation;
     // A new session generation, or the module turning off, drops all client and server state at
     // once, so no reply from an earlier session is drawn or printed.
-    if (generation != currentGeneration || !ThingModules.Active(ThingModule.AdminCommands)) {
+    if (generation != currentGeneration || !ThingModules.Active(ThingModule.WorldTools)) {
       generation = currentGeneration;
       pending.Clear();
       uiPending.Clear();

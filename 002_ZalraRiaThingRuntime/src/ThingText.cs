@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using BepInEx;
 using BepInEx.Logging;
 using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Cyribex.Crucible.UI;

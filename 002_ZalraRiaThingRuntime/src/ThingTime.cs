@@ -38,18 +38,18 @@ namespace ZalraRia.Thing.Runtime {
             // freeze, so it never survives into another session.
             if (!Plugin.Ready || net == null || !net.IsServer() || !ReferenceEquals(net, bound)
                 || generation != CruciblePlugin.Session.Generation || !CruciblePlugin.Session.AuthorityReady
-                || !ThingModules.Active(ThingModule.Server) || Plugin.Settings == null) { state.Release(); bound = null; return false; }
+                || !ThingModules.Active(ThingModule.WorldTools) || Plugin.Settings == null) { state.Release(); bound = null; return false; }
             // The release check gets the setter's connection and admin-rights tests as callbacks,
             // plus the release-on-leave setting.
             bool changed = state.ShouldRelease(id => net.GetPeers().Any(peer => peer != null && peer.IsReady()
                 && peer.m_rpc != null && peer.m_rpc.IsConnected() && peer.m_socket?.GetHostName() == id),
-                id => net.IsAdmin(id) || AdminPermissions.Covers(ThingAccess.Of(id), ThingAction.WorldTime),
+                id => net.IsAdmin(id) || AdminPermissions.Covers(ThingAccess.Of(id), ThingAction.GlobalTime),
                 Plugin.Settings.Get(ThingSettings.World.GlobalTimeReleaseOnLeave));
             if (changed) {
                 // The resume is audited under the original setter's id with an empty name, since
                 // that actor is no longer present.
-                ThingServer.Audit(new Actor(state.SetBy, ""), ThingAction.WorldResume, default,
-                    AuditOutcome.Success, "time freeze owner left or lost admin rights");
+                ThingServer.Audit(new Actor(state.SetBy, ""), ThingAction.ReleaseTime, default,
+                    AuditOutcome.Done, "time freeze owner left or lost admin rights");
                 state.Release();
                 bound = null;
                 return false;
@@ -66,13 +66,13 @@ namespace ZalraRia.Thing.Runtime {
             // Local authority skips the admin checks; remote callers need server admin status or a
             // rights grant covering the requested action.
             if (!Plugin.Ready || net == null || !net.IsServer() || !ThingServer.Active || !CruciblePlugin.Session.AuthorityReady
-                || !ThingModules.Active(ThingModule.Server) || env == null
+                || !ThingModules.Active(ThingModule.WorldTools) || env == null
                 || (!localAuthority && !net.IsAdmin(admin.Id) && !AdminPermissions.Covers(ThingAccess.Of(admin.Id), command.Action)))
                 return ThingText.Text("time_unavailable");
-            if (command.Action == ThingAction.WorldResume) {
+            if (command.Action == ThingAction.ReleaseTime) {
                 state.Release();
                 bound = null;
-                ThingServer.Audit(admin, ThingAction.WorldResume, default, AuditOutcome.Success, "global time resumed");
+                ThingServer.Audit(admin, ThingAction.ReleaseTime, default, AuditOutcome.Done, "global time resumed");
                 return ThingText.Text("time_resumed");
             }
             double? target = TimeOfDay.Parse(command.Text);
@@ -86,7 +86,7 @@ namespace ZalraRia.Thing.Runtime {
             // Binding the instance and the generation here is what lets Maintain detect a later
             // session or server change.
             bound = net; generation = CruciblePlugin.Session.Generation;
-            ThingServer.Audit(admin, ThingAction.WorldTime, default, AuditOutcome.Success, command.Freeze ? "global time set and frozen" : "global time set");
+            ThingServer.Audit(admin, ThingAction.GlobalTime, default, AuditOutcome.Done, command.Freeze ? "global time set and frozen" : "global time set");
             return ThingText.Format(command.Freeze ? "time_frozen" : "time_set", TimeOfDay.Format(target.Value));
         }
         /// <summary>

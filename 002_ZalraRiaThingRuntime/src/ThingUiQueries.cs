@@ -4,7 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Thing.Admin;
 using ZalraRia.Thing.Moderation;
 using ZalraRia.Thing.UI;
@@ -42,8 +42,8 @@ namespace ZalraRia.Thing.Runtime
                 lines = ThingUiPage.Encode(args[1], offset, rows, "");
                 // Every page other than those named here, moderation included, is recorded as
                 // PageAudit.
-                ThingAction auditAction = args[1] == "admins" ? ThingAction.ListAdmins : (args[1] == "permitted" ? ThingAction.ListPermitted : (args[1] == "grants" ? ThingAction.ListGrants : (args[1] == "players" ? ThingAction.PageOnline : ThingAction.PageAudit)));
-                ThingServer.Audit(admin, auditAction, default, AuditOutcome.Ok, "UI page " + args[1] + " offset " + offset.ToString(CultureInfo.InvariantCulture));
+                ThingAction auditAction = args[1] == "admins" ? ThingAction.AdminListView : (args[1] == "permitted" ? ThingAction.PermitListView : (args[1] == "grants" ? ThingAction.GrantEdit : (args[1] == "players" ? ThingAction.ListPlayers : ThingAction.AuditView)));
+                ThingServer.Audit(admin, auditAction, default, AuditOutcome.Done, "UI page " + args[1] + " offset " + offset.ToString(CultureInfo.InvariantCulture));
             }
             catch { lines = new[] { ThingText.Text("ui_read_failed") }; }
             // A failure while building a page yields ui_read_failed and no audit entry, because

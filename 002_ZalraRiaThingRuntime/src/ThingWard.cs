@@ -65,7 +65,7 @@ namespace ZalraRia.Thing.Runtime {
             if (args.Length > 2 || args.Length == 2 && !args[1].Equals("on", StringComparison.OrdinalIgnoreCase) && !args[1].Equals("off", StringComparison.OrdinalIgnoreCase)) { Print("ward_usage"); return true; }
             // A toggle is refused until the local character has a network id and the connection is
             // ready, because requests carry that id.
-            if (operation == null || !ThingModules.Active(ThingModule.Server) || CharacterId().Length == 0 || !Connected()) { Print("ward_unavailable"); return true; }
+            if (operation == null || !ThingModules.Active(ThingModule.WorldTools) || CharacterId().Length == 0 || !Connected()) { Print("ward_unavailable"); return true; }
             long currentGeneration = CruciblePlugin.Session.Generation; string signedCharacter = CharacterId();
             // A new session wipes both server grants and client state; a character change on the
             // same session only resets the client side.
@@ -94,7 +94,7 @@ namespace ZalraRia.Thing.Runtime {
             // Admin status counts only when the context says so and the host's own admin list
             // agrees for that host name.
             bool signedAdmin = context.IsLocal || context.IsAdmin && id.Length > 0 && ZNet.instance.IsAdmin(id);
-            ThingRole role = ZNet.instance.IsDedicated() ? ThingRole.Dedicated : ZNet.instance.GetPeers().Count > 0 ? ThingRole.ListenWithPeers : ThingRole.SoloHost;
+            ThingRole role = ZNet.instance.IsDedicated() ? ThingRole.DedicatedServer : ZNet.instance.GetPeers().Count > 0 ? ThingRole.Host : ThingRole.SinglePlayer;
             Verdict verdict = AdminCheck.Decide(ThingAction.WardOverride, new RequestFacts(role,
                 context.IsLocal, signedAdmin, false, false, signedAdmin ? AdminRight.None : ThingAccess.Of(id)), Plugin.Settings.Rules());
             // A denied request still revokes any existing grant, and the reply reports off with
@@ -105,8 +105,8 @@ namespace ZalraRia.Thing.Runtime {
             if (!Resolve(id, peer, out Player player) || CharacterId(player) != request[1]) { context.MarkDecisionMade(); Revoke(id); return OperationExecution<IReadOnlyList<string>>.Success(new[] { "off", request[1], "ward_unavailable" }); }
             context.MarkDecisionMade();
             Actor actor = new(id, player.GetPlayerName());
-            if (request[0] == "off") { Revoke(id); ThingServer.Audit(actor, ThingAction.WardOverride, default, AuditOutcome.Success, "session override off"); }
-            else if (request[0]=="on") { grants.Grant(id); bindings[id]=new Binding{Peer=peer,Character=request[1],PlayerId=player.GetPlayerID(),Generation=context.Session.Generation}; ThingServer.Audit(actor, ThingAction.WardOverride, default, AuditOutcome.Success, "session override on"); }
+            if (request[0] == "off") { Revoke(id); ThingServer.Audit(actor, ThingAction.WardOverride, default, AuditOutcome.Done, "session override off"); }
+            else if (request[0]=="on") { grants.Grant(id); bindings[id]=new Binding{Peer=peer,Character=request[1],PlayerId=player.GetPlayerID(),Generation=context.Session.Generation}; ThingServer.Audit(actor, ThingAction.WardOverride, default, AuditOutcome.Done, "session override on"); }
             // A status request changes nothing; the reply is recomputed from the stored binding so
             // on, off and status all report the real state.
             bool active = grants.Has(id) && bindings.TryGetValue(id, out Binding next) && ReferenceEquals(next.Peer, peer) && next.Generation == context.Session.Generation && next.Character == request[1] && next.PlayerId == player.GetPlayerID();
@@ -135,10 +135,10 @@ namespace ZalraRia.Thing.Runtime {
                     return false;
                 return Resolve(id, binding.Peer, out Player player) && CharacterId(player) == binding.Character
                     && player.GetPlayerID() == binding.PlayerId;
-            })) { bindings.Remove(id); ThingServer.Audit(new Actor(id, ""), ThingAction.WardOverride, default, AuditOutcome.Success, "session override revoked"); }
+            })) { bindings.Remove(id); ThingServer.Audit(new Actor(id, ""), ThingAction.WardOverride, default, AuditOutcome.Done, "session override revoked"); }
             // Client state is reset whenever the character, module or connection changes, so an
             // old confirmation never applies.
-            if (character != signedCharacter || !ThingModules.Active(ThingModule.Server) || !Connected()) { ResetClient(); character=signedCharacter; return; }
+            if (character != signedCharacter || !ThingModules.Active(ThingModule.WorldTools) || !Connected()) { ResetClient(); character=signedCharacter; return; }
             if (settingsChanged) {
                 settingsChanged = false;
                 if (Plugin.Settings == null || !Plugin.Settings.Get(ThingSettings.World.WardOverrideAllowed)) confirmation.Clear();
@@ -150,7 +150,7 @@ namespace ZalraRia.Thing.Runtime {
                 // Replies that arrive after a toggle or character change are ignored; the newer
                 // request will be sent instead.
                 if (sentRevision == revision && sentCharacter == character) {
-                    IReadOnlyList<string> result = finished.Status == TaskStatus.RanToCompletion && finished.Result.State == OperationState.Completed ? finished.Result.Reply : null;
+                    IReadOnlyList<string> result = finished.Status == TaskStatus.RanToCompletion && finished.Result.State == OperationState.Succeeded ? finished.Result.Reply : null;
                     if (result != null && result.Count == 3 && result[1] == character && (result[0] == "on" || result[0] == "off")) {
                         // Confirmation is stamped with the send time, not the receive time, so its
                         // validity window starts when the request went out.
@@ -175,7 +175,7 @@ namespace ZalraRia.Thing.Runtime {
         private static void AfterLocalAccess(ref bool __result) {
             // Only ever turns a denial into access, never the reverse, and only while the
             // server-confirmed grant matches this session and character.
-            if (!__result && wanted && ThingModules.Active(ThingModule.Server) && Connected()
+            if (!__result && wanted && ThingModules.Active(ThingModule.WorldTools) && Connected()
                 && Plugin.Settings?.Get(ThingSettings.World.WardOverrideAllowed) == true
                 && confirmation.Allows(CruciblePlugin.Session.Generation, CharacterId(), Time.realtimeSinceStartupAsDouble)) __result = true;
         }

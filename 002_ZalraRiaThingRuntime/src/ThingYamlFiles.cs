@@ -329,8 +329,8 @@ internal static class ThingYamlFiles
             return Reply("config_stale");
         documents.Add(d.Token, d);
         ThingServer.Audit(admin,
-            ThingAction.FileRead, default,
-            AuditOutcome.Success,
+            ThingAction.RemoteConfigRead, default,
+            AuditOutcome.Done,
             "registered YAML read " +
             ThingConfigFiles.Relative(owner
                 .Path));
@@ -459,11 +459,11 @@ internal static class ThingYamlFiles
         }
 
         ThingServer.Audit(d.Admin,
-            ThingAction.FileEdit, default,
+            ThingAction.RemoteConfigWrite, default,
             apply ==
             "config_yaml_saved"
-                ? AuditOutcome.Success
-                : AuditOutcome.Failure,
+                ? AuditOutcome.Done
+                : AuditOutcome.Failed,
             "registered YAML " +
             ThingConfigFiles.Relative(d.Owner
                 .Path) + ": " + apply);

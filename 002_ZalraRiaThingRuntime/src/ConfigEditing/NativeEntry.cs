@@ -1,4 +1,6 @@
+using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Globalization;
@@ -30,10 +32,10 @@ public sealed class NativeEntry
     public SettingShape Shape { get; }
     public EditorChoice Editor => EditorSelector.Select(Shape, Attributes, Text());
     /// <summary>
-    /// Hotkey kinds look for CustomHotkeyDrawer first and fall back to CustomDrawer. Other kinds
+    /// Key kinds look for CustomHotkeyDrawer first and fall back to CustomDrawer. Other kinds
     /// try CustomDrawer twice, so both lookups give the same result.
     /// </summary>
-    public Delegate? CustomDrawer => Tags.First(Shape.Kind is SettingKind.KeyboardHotkey or SettingKind.Hotkey
+    public Delegate? CustomDrawer => Tags.First(Shape.Kind is SettingKind.KeyCode or SettingKind.KeyboardShortcut
         ? "CustomHotkeyDrawer" : "CustomDrawer") as Delegate ?? Tags.First("CustomDrawer") as Delegate;
     public string RawSerialized()
         => TomlTypeConverter.ConvertToString(Entry.BoxedValue, Entry.SettingType);
@@ -41,7 +43,7 @@ public sealed class NativeEntry
     {
         // A custom codec formats through the ObjToStr delegate. A null result becomes an empty
         // string.
-        if (EditorSelector.Codec(Shape, Attributes) == CodecChoice.NativeCustom)
+        if (EditorSelector.Codec(Shape, Attributes) == CodecChoice.ModDelegates)
             return (string)((Delegate)Attributes.ObjToStr).DynamicInvoke(Entry.BoxedValue) ?? "";
         // Without a TOML converter the text comes from ToString, and a null value shows as "".
         return !Shape.HasConverter ? Entry.BoxedValue?.ToString() ?? "" : RawSerialized();
@@ -51,16 +53,17 @@ public sealed class NativeEntry
         try
         {
             var codec = EditorSelector.Codec(Shape, Attributes);
-            // Read-only codecs refuse every edit before any conversion runs.
-            if (codec == CodecChoice.ReadOnly) return new(null, "", false, "Almanac cannot edit this type.");
+            // Without a codec every edit is refused before any conversion runs.
+            if (codec == CodecChoice.None) return new(null, "", false, "Almanac cannot edit this type.");
             object? value; bool clamped = false;
-            if (codec == CodecChoice.NativeCustom) value = ((Delegate)Attributes.StrToObj).DynamicInvoke(text);
+            if (codec == CodecChoice.ModDelegates) value = ((Delegate)Attributes.StrToObj).DynamicInvoke(text);
             else
             {
                 // Only these kinds go through ValueCodec first. It may rewrite the text and report
                 // clamping. Every other kind hands the raw text straight to the TOML converter.
-                if (Shape.Kind is SettingKind.Text or SettingKind.Number or SettingKind.Binary
-                    or SettingKind.Json or SettingKind.KeyboardHotkey or SettingKind.Hotkey)
+                if (Shape.Kind is SettingKind.String or SettingKind.Integer or SettingKind.Floating
+                    or SettingKind.Bool or SettingKind.Vector2 or SettingKind.Vector3 or SettingKind.Vector4
+                    or SettingKind.Quaternion or SettingKind.KeyCode or SettingKind.KeyboardShortcut)
                 {
                     var parsed = ValueCodec.Parse(Shape, text);
                     if (!parsed.Ok) return new(null, "", false, parsed.Error!);
@@ -126,12 +129,12 @@ public sealed class NativeEntry
         var type = entry.SettingType;
         string declared = type.FullName ?? type.Name;
         var kind = SettingShape.KindOf(declared);
-        // An enum whose kind is KeyboardHotkey keeps the hotkey shape instead of an enum shape.
-        var shape = type.IsEnum && kind != SettingKind.KeyboardHotkey
+        // An enum whose kind is KeyCode keeps the key shape instead of an enum shape.
+        var shape = type.IsEnum && kind != SettingKind.KeyCode
             ? SettingShape.Enum(declared, Enum.GetNames(type),
                 type.IsDefined(typeof(FlagsAttribute), false))
             : SettingShape.Of(kind, declared, TomlTypeConverter.CanConvert(type));
-        if (kind is SettingKind.KeyboardHotkey or SettingKind.Hotkey)
+        if (kind is SettingKind.KeyCode or SettingKind.KeyboardShortcut)
             shape = shape.WithKeyNames(Enum.GetNames(typeof(KeyCode)));
         var acceptable = entry.Description.AcceptableValues;
         if (acceptable == null) return shape;
