@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Time, Input, Debug and Application (not the engine): clocks and keys the example sets.
+// Stand-in for Unity's UnityEngine.Time, Input and Debug (not the engine): clocks and keys the example sets.
 using System;
 using System.Collections.Generic;
 
