@@ -1,10 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
 using ZalraRia.Thing.Example;
 
-// The start: `dotnet run --project example -- [config folder]`, then input lines (see README).
+// The start: `dotnet run --project example -- [config folder] [plug-in GUID ...]`, then input lines (see README).
 string folder = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "config");
-var host = new ThingHost(folder);
+var host = new ThingHost(folder, args.Skip(1).ToArray());
 string? line;
 while ((line = System.Console.In.ReadLine()) != null)
 {

@@ -22,13 +22,18 @@ public sealed class ThingHost
     private readonly GameObject manager;
     private readonly Dictionary<string, ZNetPeer> players = new(StringComparer.OrdinalIgnoreCase);
 
-    public ThingHost(string configFolder)
+    /// <param name="plugins">GUIDs of other stand-in plug-ins installed beside Thing (see stubs/AdminTool).</param>
+    public ThingHost(string configFolder, params string[] plugins)
     {
         Paths.ConfigPath = Path.GetFullPath(configFolder);
         ZNet.Host("Midgard", "Seedling", "Host", Path.Combine(Paths.ConfigPath, "world"));
         manager = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(manager);
         manager.AddComponent<ZalraRia.Cyribex.Crucible.Plugin>();
+        foreach (string guid in plugins)
+            manager.AddComponent(typeof(StandIns.AdminTool.AdminToolPlugin).Assembly.GetTypes()
+                .Single(t => t.GetCustomAttributes(typeof(BepInPlugin), false).Cast<BepInPlugin>().Any(p => p.GUID == guid)));
+        manager.AddComponent<DelveStandIn.DelvePlugin>();
         manager.AddComponent<ZalraRia.Thing.Runtime.Plugin>();
         RunFrame();
     }
@@ -77,6 +82,9 @@ public sealed class ThingHost
             case "where" when words.Length == 2 && Character(words[1]) is { } found:
                 output.Add(words[1] + " is at " + found.transform.position.x.ToString("0.#", CultureInfo.InvariantCulture) + " " +
                     found.transform.position.z.ToString("0.#", CultureInfo.InvariantCulture));
+                break;
+            case "items" when words.Length == 2 && Character(words[1]) is { } holder:
+                output.Add(words[1] + " holds: " + string.Join(", ", holder.GetInventory().GetAllItems().Select(i => i.m_dropPrefab!.name + " x" + i.m_stack)));
                 break;
             case "key" when words.Length >= 2:
                 KeyboardShortcut shortcut = KeyboardShortcut.Deserialize(Rest(1));

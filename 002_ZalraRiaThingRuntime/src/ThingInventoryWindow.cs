@@ -166,11 +166,12 @@ namespace ZalraRia.Thing.Runtime
         private static void Note(IReadOnlyList<string> lines)
         {
             string result = lines.Count > 0 ? lines[0] : "failed";
+            // Only outcomes that change the inventory trigger a reload; it runs first, so its
+            // pending note does not cover the result.
+            if (result == "stored" || result == "dropped" || result == "deleted" || result == "missing") Reload();
             // An "armed" reply reaching this point means another deletion already holds the slot,
             // so it is shown as busy.
             ThingPanel.Message(ThingPanel.Ui(result == "armed" ? "inventory_busy" : "inventory_" + result));
-            // Only outcomes that change the inventory trigger a reload.
-            if (result == "stored" || result == "dropped" || result == "deleted" || result == "missing") Reload();
         }
 
         private static string Label(ItemSlot slot)

@@ -6,6 +6,9 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using BepInEx.Configuration;
+using TMPro;
+using UnityEngine;
+using ZalraRia.Cyribex.Crucible.UI;
 
 namespace ZalraRia.Cyribex.Crucible
 {
@@ -105,6 +108,26 @@ namespace ZalraRia.Cyribex.Crucible
         }
 
         public static IConversionTarget Target(ConfigFile file) => new ConfigTarget(file);
+
+        static readonly HashSet<string> offered = new HashSet<string>();
+
+        /// <summary>The assistant: once per offer, a window with its preview and an Import button (always with a backup).</summary>
+        internal static void Assist()
+        {
+            if (!CyribexHeadless.AllowsUi) return;
+            foreach (ConversionRegistration offer in Offers.Where(o => offered.Add(o.Id)))
+            {
+                object preview = offer.Preview();
+                KitWindow window = KitWindow.Create("Conversion assistant", new Vector2(600, 220))!;
+                TMP_Text status = KitAlmanacDialog.Label(window.Panel, "Offer", offer.SourceName + " is installed: import its settings into "
+                    + (Plugin.Services.Find(offer.ProductId)?.Metadata.Name ?? offer.ProductId) + "?",
+                    new Vector2(20, -20), new Vector2(560, 100), 16);
+                KitButton.Create(window.Panel, "Import", "Import", () => status.text = offer.Apply(preview, new Dictionary<string, string>(), true)?.ToString() ?? "",
+                    new Vector2(20, -140), new Vector2(200, 40));
+                KitButton.Create(window.Panel, "Close", "Close", window.Close, new Vector2(380, -140), new Vector2(200, 40));
+                window.Open();
+            }
+        }
 
         sealed class ConfigTarget : IConversionTarget
         {

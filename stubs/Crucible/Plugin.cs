@@ -26,7 +26,7 @@ namespace ZalraRia.Cyribex.Crucible
         public static void Pump() => Exchange.Pump();
 
         void Awake() => instance = this;
-        void Update() => Pump();
+        void Update() { Pump(); CyribexConversion.Assist(); UI.KitMenu.Tick(); }
         void OnDestroy() { if (instance == this) instance = null; }
     }
 

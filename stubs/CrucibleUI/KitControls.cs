@@ -107,7 +107,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         }
     }
 
-    /// <summary>An on/off switch: a button whose label shows the state and whose click flips it.</summary>
+    /// <summary>An on/off switch: a button whose label shows the state ("[x]" or "[ ]" and the on or off text) and whose click flips it.</summary>
     public sealed class KitToggle
     {
         readonly string on, off;
@@ -128,7 +128,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         public static KitToggle Create(RectTransform parent, string name, bool value, Action<bool> changed, Vector2 position, Vector2 size, string on, string off)
         {
             KitToggle? toggle = null;
-            Button button = KitButton.Create(parent, name, value ? on : off, () => toggle!.Flip(), position, size);
+            Button button = KitButton.Create(parent, name, Caption(value, on, off), () => toggle!.Flip(), position, size);
             toggle = new KitToggle(button, value, changed, on, off);
             return toggle;
         }
@@ -137,9 +137,11 @@ namespace ZalraRia.Cyribex.Crucible.UI
         {
             Value = !Value;
             TMP_Text? label = Button.GetComponentInChildren<TMP_Text>(true);
-            if (label != null) label.text = Value ? on : off;
+            if (label != null) label.text = Caption(Value, on, off);
             changed(Value);
         }
+
+        static string Caption(bool value, string on, string off) => value ? "[x] " + on : "[ ] " + off;
 
         public void Tooltip(string title, string body) => KitTooltip.Set(Button.gameObject, title, body);
 

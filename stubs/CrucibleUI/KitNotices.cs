@@ -1,4 +1,4 @@
-// Replacement for the Crucible kit's on-screen notices (ZalraRia.Cyribex.Crucible.UI.KitNotices), not the kit: a notice is kept and printed for the side that shows it.
+// Replacement for the Crucible kit's on-screen notices (ZalraRia.Cyribex.Crucible.UI.KitNotices), not the kit: a notice is kept and shown on the screen of the side that shows it.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -42,7 +42,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         {
             string side = StandIn.Side == null ? "host" : StandIn.Side.m_playerName;
             shown.Add((side, notice));
-            System.Console.WriteLine("[notice to " + side + "] " + notice.Text);
+            MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, notice.Text);
         }
     }
 }

@@ -66,6 +66,7 @@ public class Player : Humanoid
 
     public long m_playerID;
     public float m_autoPickupRange = 2f;
+    public float m_maxInteractDistance = 5f;
     public float m_walkSpeed = 4f;
     public float m_runSpeed = 7f;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
@@ -145,6 +146,15 @@ public class Player : Humanoid
             body.linearVelocity = new Vector3(m_moveDir.x * speed, body.linearVelocity.y, m_moveDir.z * speed);
         }
         if (ReferenceEquals(this, m_localPlayer) && !IsDead()) AutoPickup();
+    }
+
+    /// <summary>The player's input on its own side: the Use key (E) interacts with the nearest drop within reach.</summary>
+    private void Update()
+    {
+        if (!ReferenceEquals(this, m_localPlayer) || IsDead() || !Input.GetKeyDown(KeyCode.E)) return;
+        ItemDrop? near = ItemDrop.s_instances.Where(d => d && !d.transform.parent && Vector3.Distance(d.transform.position, transform.position) <= m_maxInteractDistance)
+            .OrderBy(d => Vector3.Distance(d.transform.position, transform.position)).FirstOrDefault();
+        if (near != null) Interact(near.gameObject, false, false);
     }
 
     private void AutoPickup()
