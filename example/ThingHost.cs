@@ -79,6 +79,10 @@ public sealed class ThingHost
             case "move" when words.Length == 4 && Character(words[1]) is { } mover:
                 mover.transform.position = Ground(words[2], words[3]);
                 break;
+            case "walk" when words.Length == 4 && Character(words[1]) is { } walker:
+                Vector3 heading = new Vector3(Number(words[2]), 0, Number(words[3])).normalized;
+                StandIn.As(PeerOf(words[1]), () => walker.SetControls(heading, false, false, false, false, false, false, false, false, false, false, false));
+                break;
             case "where" when words.Length == 2 && Character(words[1]) is { } found:
                 output.Add(words[1] + " is at " + found.transform.position.x.ToString("0.#", CultureInfo.InvariantCulture) + " " +
                     found.transform.position.z.ToString("0.#", CultureInfo.InvariantCulture));
@@ -102,6 +106,8 @@ public sealed class ThingHost
             case "wait" when words.Length == 2 && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds):
                 for (float passed = 0; passed < seconds; passed += Frame)
                 {
+                    // Game time is real time: Thing's server counts it with a stopwatch.
+                    System.Threading.Thread.Sleep(TimeSpan.FromSeconds(Frame));
                     Time.Advance(Frame);
                     RunFrame();
                     output.AddRange(Shown());

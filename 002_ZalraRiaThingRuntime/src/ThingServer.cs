@@ -33,17 +33,8 @@ public static class ThingServer
     private static readonly PlayerFreezeSet frozen = new();
     private static readonly Dictionary<string, ZNetPeer> freezeConnections = new(StringComparer.Ordinal);
     private static readonly Dictionary<long, (PlayerFreezeUpdate Update, Actor Admin, Actor Target, double Sent)> pendingFreezes = new();
-    private static readonly GameClock clock = new();
+    private static readonly Stopwatch clock = new();
     private static double lastSecond = -1;
-
-    /// <summary>The game's real-time clock (Unity's time since startup), counted from the last Restart.</summary>
-    private sealed class GameClock
-    {
-        private double? start;
-        public TimeSpan Elapsed => start is double s ? TimeSpan.FromSeconds(UnityEngine.Time.realtimeSinceStartupAsDouble - s) : TimeSpan.Zero;
-        public void Restart() => start = UnityEngine.Time.realtimeSinceStartupAsDouble;
-        public void Reset() => start = null;
-    }
     private static double lastAnnouncement;
     private static double nextPrune;
 

@@ -137,7 +137,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
             // The topmost window first, as a mouse would reach it.
             foreach (var group in all.Where(e => kind(e.Control)).GroupBy(e => e.Window).Reverse())
             {
-                var exact = group.FirstOrDefault(e => Names(e.Control).Any(n => string.Equals(n, what, StringComparison.OrdinalIgnoreCase)));
+                var exact = group.FirstOrDefault(e => Names(e.Control).Any(n => n == what));
+                if (exact.Control == null) exact = group.FirstOrDefault(e => Names(e.Control).Any(n => string.Equals(n, what, StringComparison.OrdinalIgnoreCase)));
                 if (exact.Control != null) return exact;
                 var partial = group.Where(e => Names(e.Control).Any(n => n.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
                 if (partial.Count == 1) return partial[0];

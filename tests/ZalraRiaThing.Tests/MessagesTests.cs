@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using Xunit;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Cyribex.Crucible.UI;
 
 namespace ZalraRia.Thing.Tests;
@@ -47,6 +48,7 @@ public class MessagesTests
         try
         {
             Assert.Contains(World.Host.Run("thing announce list"), l => l.StartsWith("announce\t") && l.EndsWith("\t1\tMsg hello all"));
+            Assert.Contains("- 1|Msg hello all", CyribexDataFiles.Registered.Single(f => f.Name == "Thing.Announcements.yml").Read());
             World.Host.Run("join MsgDora 76561190000007002");
             World.Host.Run("wait 61");
             Assert.Equal(1, Notices("MsgDora", "Msg hello all"));
