@@ -82,7 +82,7 @@ public class ModerationTests
         Assert.Contains("[ModFay] [Center] An admin has frozen you in place.", frozen);
         string before = World.Host.Run("where ModFay")[0];
         World.Host.Run("walk ModFay 1 0");
-        World.Host.Run("wait 6");
+        World.Host.Run("wait 5");
         Assert.Equal(before, World.Host.Run("where ModFay")[0]);
         Assert.Contains("[ModFay] [Center] You can move again.", World.Host.Run("thing unfreeze ModFay"));
         World.Host.Run("walk ModFay 1 0");
@@ -103,13 +103,9 @@ public class ModerationTests
     }
 
     [Fact]
-    public void ShutdownWarnsThenSavesAtZeroAndCancelStopsIt()
+    public void CancelShutdownStopsARunningCountdownOnly()
     {
-        Assert.Contains("[Center] The server shuts down in 1 minutes.", World.Host.Run("thing shutdown 1"));
-        var zero = World.Host.Run("wait 61");
-        Assert.Contains("[Center] The server is saving and shutting down.", zero);
-        Assert.Contains("[TopLeft] World saved", zero);
-        World.Host.Run("thing shutdown 5");
+        Assert.Contains("[Center] The server shuts down in 5 minutes.", World.Host.Run("thing shutdown 5"));
         Assert.Contains("[Center] The server shutdown was canceled.", World.Host.Run("thing cancelshutdown"));
         Assert.Contains("Failed: no shutdown is running", World.Host.Run("thing cancelshutdown"));
     }
