@@ -85,4 +85,31 @@ public class ConfigTests
             World.Host.Run("leave CfgLock");
         }
     }
+
+    [Fact]
+    public void DelegationTogglesWhetherAListedAdminMayReadServerSettings()
+    {
+        var config = BepInEx.Bootstrap.Chainloader.PluginInfos["com.cyribex.thing"].Instance!.Config;
+        config["General", "Admin Window Key"].SetSerializedValue("F7");
+        World.Host.Run("join CfgDel 76561190000006003");
+        ZNet.instance.m_adminList.Add("76561190000006003");
+        bool Open() => World.Host.Run("show").Any(l => l.StartsWith("== Thing_Admin"));
+        try
+        {
+            Assert.Contains("The config files are not available.", World.Host.Run("as CfgDel thing config list"));
+            if (!Open()) World.Host.Run("key F7");
+            World.Host.Run("click Tab_server_config");
+            World.Host.Run("click SettingsDelegation");
+            Assert.Contains(World.Host.Run("as CfgDel thing config list"), l => l.StartsWith("THING_UI_PAGE\tconfig_files"));
+            World.Host.Run("click SettingsDelegation");
+            Assert.Contains("The config files are not available.", World.Host.Run("as CfgDel thing config list"));
+        }
+        finally
+        {
+            if (Open()) World.Host.Run("click Tab_people");
+            if (Open()) World.Host.Run("key F7");
+            ZNet.instance.m_adminList.Remove("76561190000006003");
+            World.Host.Run("leave CfgDel");
+        }
+    }
 }
