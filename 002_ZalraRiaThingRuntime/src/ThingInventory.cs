@@ -668,14 +668,7 @@ namespace ZalraRia.Thing.Runtime
             }
             Inventory inventory = player.GetInventory();
             ItemDrop.ItemData item = Find(inventory, slot);
-            if (item == null || Digest(WriteItem(item)) != digest)
-            {
-                return RejectSource(player, token, digest, character);
-            }
-            // When a reservation exists, the commit also requires the exact item instance that was
-            // reserved, not just an equal copy.
-            if (reserved.TryGetValue(token, out Reservation reservation) &&
-                (!ReferenceEquals(item, reservation.Item) || reservation.Payload != WriteItem(item)))
+            if (!Matches(item, token, digest))
             {
                 return RejectSource(player, token, digest, character);
             }
@@ -1471,6 +1464,17 @@ namespace ZalraRia.Thing.Runtime
             return result.State == OperationState.Succeeded ? result.Reply : null;
         }
 
+        /// <summary>
+        /// The item found for a token has the approved digest and, when a reservation exists, is
+        /// the exact item instance that was reserved, not just an equal copy.
+        /// </summary>
+        private static bool Matches(ItemDrop.ItemData item, string token, string digest)
+        {
+            return item != null && Digest(WriteItem(item)) == digest &&
+                (!reserved.TryGetValue(token, out Reservation reservation) ||
+                 ReferenceEquals(item, reservation.Item) && reservation.Payload == WriteItem(item));
+        }
+
         private static OperationExecution<IReadOnlyList<string>> Done(params string[] lines)
         {
             return OperationExecution<IReadOnlyList<string>>.Success(lines);
@@ -1504,9 +1508,7 @@ namespace ZalraRia.Thing.Runtime
                     return item != null && inventory != null && inventory.ContainsItem(item) && WriteItem(item) == preparedPayload;
                 }
                 item = Find(inventory, slot);
-                return item != null && Digest(WriteItem(item)) == digest &&
-                    (!reserved.TryGetValue(token, out Reservation reservation) ||
-                     ReferenceEquals(item, reservation.Item) && reservation.Payload == WriteItem(item));
+                return Matches(item, token, digest);
             }
             public void Prepare()
             {

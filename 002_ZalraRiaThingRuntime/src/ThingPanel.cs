@@ -42,6 +42,9 @@ public static class ThingPanel
     static string grantAsk = "";
     static float nextSelf;
 
+    /// <summary>An empty row under a list's content, for the list to fill.</summary>
+    internal static RectTransform Row(Transform parent) { var go = new GameObject("Row", typeof(RectTransform)); go.transform.SetParent(parent, false); return (RectTransform)go.transform; }
+
     internal static string Ui(string key) => ThingText.Text("ui_" + key);
     internal static bool CanAdmin
     {
@@ -279,7 +282,7 @@ public static class ThingPanel
         // The list shrinks to leave room below it: 200 for players with grant toggles, 250 for
         // other identity views, 350 otherwise.
         var height = identity && CanEditGrants ? 200f : (identity || editableIdentity ? 250f : 350f);
-        list = KitVirtualList.Create(content, "Rows", new Vector2(760f, height), parent => { var go = new GameObject("Row", typeof(RectTransform)); go.transform.SetParent(parent, false); return (RectTransform)go.transform; });
+        list = KitVirtualList.Create(content, "Rows", new Vector2(760f, height), Row);
         if (list != null) KitAlmanacDialog.Place(list.Root, new Vector2(220f, -120f), new Vector2(760f, height));
         if (identity) DrawPlayerActions();
         else if (editableIdentity) DrawGrantPage();

@@ -37,7 +37,7 @@ internal static partial class ThingPanelConfig
         KitAlmanacDialog? created=KitAlmanacDialog.Create(ThingPanel.Window,ThingPanel.Ui("tab_server_config"),new Vector2(820,660));if(created is null)return;
         dialog=created;offset=0;
         created.Own(()=>{if(dialog==created)Release();});
-        list=KitVirtualList.Create(created.Panel,"Rows",new Vector2(780,400),parent=>{var go=new GameObject("Row",typeof(RectTransform));go.transform.SetParent(parent,false);return (RectTransform)go.transform;});
+        list=KitVirtualList.Create(created.Panel,"Rows",new Vector2(780,400),ThingPanel.Row);
         if(list!=null)KitAlmanacDialog.Place(list.Root,new Vector2(20,-65),new Vector2(780,400));
         status=KitAlmanacDialog.Label(created.Panel,"Status","",new Vector2(20,-575),new Vector2(780,70),14);status.richText=false;
         Button open=KitButton.Create(created.Panel,"config_open",ThingPanel.Ui("config_open"),Inspect,new Vector2(20,-475),new Vector2(250,40));

@@ -47,7 +47,7 @@ internal static class ThingPanelMessages
         if (created == null) return;
         editor = created; offset = 0;
         created.Own(() => { if (editor == created) Release(); });
-        list = KitVirtualList.Create(created.Panel, "Rows", new Vector2(760f, 400f), parent => { var go = new GameObject("Row", typeof(RectTransform)); go.transform.SetParent(parent, false); return (RectTransform)go.transform; });
+        list = KitVirtualList.Create(created.Panel, "Rows", new Vector2(760f, 400f), ThingPanel.Row);
         if (list != null) KitAlmanacDialog.Place(list.Root, new Vector2(20f, -65f), new Vector2(760f, 400f));
         status = KitAlmanacDialog.Label(created.Panel, "Status", "", new Vector2(20f, -575f), new Vector2(760f, 70f), 14f);
         status.richText = false;

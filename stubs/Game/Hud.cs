@@ -7,7 +7,6 @@ using UnityEngine;
 /// <summary>Stand-in world: a value for each side (the host and every connected client), not part of the game.</summary>
 public sealed class PerSide<T>
 {
-    private static readonly List<WeakReference<PerSide<T>>> all = new List<WeakReference<PerSide<T>>>();
     private readonly Func<T> make;
     private bool hasHost;
     private T host = default!;
