@@ -12,4 +12,11 @@ internal static class World
 {
     internal static readonly ThingHost Host =
         new(Path.Combine(Path.GetTempPath(), "thing-tests-" + Guid.NewGuid().ToString("N")));
+
+    /// <summary>
+    /// Starts the world when the test assembly loads, so a test that first reads the plug-in list
+    /// or Thing's settings finds Thing loaded, whichever test runs first.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Start() => _ = Host;
 }
