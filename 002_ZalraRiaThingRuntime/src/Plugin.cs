@@ -153,7 +153,7 @@ public sealed class Plugin : BaseUnityPlugin
         ThingPickup.Tick();
         ThingPanel.Tick();
 
-        // Both hotkeys sit behind the WardBypass module guard, so the drop hotkey also stops when
+        // Both hotkeys sit behind the WorldTools module guard, so the drop hotkey also stops when
         // that module steps aside or the kit is off.
         if (Settings is { } settings && ThingModules.Active(ThingModule.WorldTools))
         {

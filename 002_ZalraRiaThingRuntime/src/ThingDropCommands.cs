@@ -318,7 +318,7 @@ public static class ThingDropCommands
                 ? ownerRemoved : 0;
             return Recovery(caller.Actor, removed + trusted, "partial or invalid owner receipt");
         }
-        // The owner count is added before the Failed check, but on that path only the refusal is
+        // The owner count is added before the Refused check, but on that path only the refusal is
         // audited.
         removed += ownerRemoved;
         if (receipt == DropReceiptOutcome.Refused)

@@ -557,7 +557,7 @@ public static class ThingPanel
             Add("mute", () => Moderate("mute"), 220f, y + 46f, 170f, 1, 21);
             Add("unmute", () => { var id = SelectedPlayer(); if (id == null) return; Send(["unmute", id]); }, 410f, y + 46f, 170f, 2, 21);
         }
-        // Teleport needs the right, or a held Summon action, and the action must be visible in the
+        // Teleport needs the right, or a held Bring action, and the action must be visible in the
         // catalog.
         if (Holds(AdminRight.Teleport) && ActionCatalog.Visible(ThingAction.Bring, ThingModules.StepAside.AdminToolLoaded))
         {

@@ -41,7 +41,7 @@ namespace ZalraRia.Thing.Runtime
                     : (args[1] == "grants" ? ThingAccess.Rows() : AuditTail());
                 lines = ThingUiPage.Encode(args[1], offset, rows, "");
                 // Every page other than those named here, moderation included, is recorded as
-                // PageAudit.
+                // AuditView.
                 ThingAction auditAction = args[1] == "admins" ? ThingAction.AdminListView : (args[1] == "permitted" ? ThingAction.PermitListView : (args[1] == "grants" ? ThingAction.GrantEdit : (args[1] == "players" ? ThingAction.ListPlayers : ThingAction.AuditView)));
                 ThingServer.Audit(admin, auditAction, default, AuditOutcome.Done, "UI page " + args[1] + " offset " + offset.ToString(CultureInfo.InvariantCulture));
             }

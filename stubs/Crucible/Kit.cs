@@ -42,8 +42,8 @@ namespace ZalraRia.Cyribex.Crucible
 
     public static class CyribexHeadless
     {
-        /// <summary>False on a process without screens (a dedicated server); the example may set it.</summary>
-        public static bool AllowsUi { get; set; } = true;
+        /// <summary>False on a process without screens (a dedicated server).</summary>
+        public static bool AllowsUi { get; } = true;
     }
 
     public enum InputContext
