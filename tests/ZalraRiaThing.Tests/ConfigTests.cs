@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -111,5 +112,43 @@ public class ConfigTests
             ZNet.instance.m_adminList.Remove("76561190000006003");
             World.Host.Run("leave CfgDel");
         }
+    }
+
+    /// <summary>
+    /// Thing reads the plug-in list only at its start, so these run the example as the README starts
+    /// it, with the admin tool's GUID, in a folder of their own, and read its output.
+    /// </summary>
+    static string[] ExampleWithAdminTool(string folder, params string[] lines)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+        foreach (string arg in new[] { typeof(Example.ThingHost).Assembly.Location, folder, "com.icecub.valheimadmintool" }) start.ArgumentList.Add(arg);
+        using Process example = Process.Start(start)!;
+        example.StandardInput.Write(string.Join("\n", lines.Append("quit")) + "\n");
+        string output = example.StandardOutput.ReadToEnd();
+        example.WaitForExit();
+        return output.Split('\n');
+    }
+
+    [Fact]
+    public void ImportWritesTheAdminToolsHotkeysWithABackup()
+    {
+        string folder = Directory.CreateTempSubdirectory("thing-import-").FullName;
+        File.WriteAllText(Path.Combine(folder, "com.icecub.valheimadmintool.cfg"), "[Hotkeys]\nWardOverride = LeftControl + W\nRemoveDrops = LeftAlt + Delete\n");
+        string[] output = ExampleWithAdminTool(folder, "wait 0.1", "show", "click Import");
+        Assert.Contains(output, l => l.Contains("Valheim_Admin_Tool is installed: import its settings into Thing?"));
+        Assert.Contains(output, l => l.Contains("Imported 2 hotkeys from Valheim_Admin_Tool."));
+        string[] cfg = File.ReadAllLines(Path.Combine(folder, "com.cyribex.thing.cfg"));
+        Assert.Contains("Ward Override Key = LeftControl + W", cfg);
+        Assert.Contains("Remove Drops Key = LeftAlt + Delete", cfg);
+        Assert.Single(Directory.GetFiles(folder, "com.cyribex.thing.cfg.*.bak"));
+    }
+
+    [Fact]
+    public void WorldToolsStepAsideForTheAdminToolWhileModerationStays()
+    {
+        string[] output = ExampleWithAdminTool(Directory.CreateTempSubdirectory("thing-aside-").FullName,
+            "join Aside 76561190000006004", "thing terrain 5", "thing kick Aside bye");
+        Assert.Contains("Thing is not active right now.", output);
+        Assert.Contains("Done: kick Aside (76561190000006004)", output);
     }
 }

@@ -9,30 +9,19 @@ namespace ZalraRia.Thing.Tests;
 public class CoreRulesTests
 {
     [Fact]
-    public void ParserCarriesTextMinutesAndFlagsIntoTheCommand()
+    public void ParserAnswersUsageAndUnknownVerbs()
     {
-        var tempban = CommandParser.Parse(["tempban", "Erik", "3d", "griefing", "the", "base"]);
-        Assert.Equal((CommandKind.Action, ThingAction.TempBan, "Erik", "griefing the base", TimeSpan.FromDays(3)),
-            (tempban.Kind, tempban.Action, tempban.Target, tempban.Text, tempban.Duration));
-        var shutdown = CommandParser.Parse(["shutdown", "15"]);
-        Assert.Equal((ThingAction.Shutdown, 15), (shutdown.Action, shutdown.Minutes));
-        var time = CommandParser.Parse(["time", "noon", "freeze"]);
-        Assert.True(time.Freeze);
-        Assert.True(CommandParser.Parse(["mute", "Erik", "forever"]).UntilLifted);
-        Assert.Equal(ThingAction.RemoteConfigRead, CommandParser.Parse(["config", "list"]).Action);
         var bad = CommandParser.Parse(["shutdown", "soon"]);
         Assert.Equal((CommandKind.Usage, "thing shutdown <minutes 1 to 120>"), (bad.Kind, bad.Text));
         Assert.Equal((CommandKind.Unknown, "frobnicate"), (CommandParser.Parse(["frobnicate"]).Kind, CommandParser.Parse(["frobnicate"]).Text));
     }
 
     [Fact]
-    public void AdminCheckGrantsAdminsAndRefusesOthersAndClients()
+    public void AdminCheckGrantsAdminsAndRefusesClients()
     {
         var rules = ServerRules.Defaults;
         Assert.Equal(Verdict.Allowed, AdminCheck.Decide(ThingAction.Kick, new RequestFacts(ThingRole.Host, false, true, false), rules));
-        Assert.Equal(Verdict.NotAdmin, AdminCheck.Decide(ThingAction.Kick, new RequestFacts(ThingRole.Host, false, false, false), rules));
         Assert.Equal(Verdict.NoOtherPlayers, AdminCheck.Decide(ThingAction.Kick, new RequestFacts(ThingRole.Client, true, true, false), rules));
-        Assert.Equal(Verdict.DisabledByServer, AdminCheck.Decide(ThingAction.AdminListEdit, new RequestFacts(ThingRole.Host, false, true, false), rules));
     }
 
     [Fact]

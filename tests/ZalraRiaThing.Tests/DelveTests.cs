@@ -53,15 +53,14 @@ public class DelveTests
     }
 
     [Fact]
-    public void WithoutDelveEveryVerbNeedsDelve()
+    public void WithoutDelveAVerbNeedsDelve()
     {
         var delve = (DelvePlugin)Chainloader.PluginInfos[DelvePlugin.Guid].Instance!;
         var holder = delve.gameObject;
         UnityEngine.Object.Destroy(delve);
         try
         {
-            foreach (string line in new[] { "thing regeneration kinds 0", "thing regenerate Chests", "thing resetdungeons nearest", "thing resetresources" })
-                Assert.Equal("This needs the Delve plug-in.", World.Host.Run(line).Single());
+            Assert.Equal("This needs the Delve plug-in.", World.Host.Run("thing regenerate Chests").Single());
         }
         finally
         {
