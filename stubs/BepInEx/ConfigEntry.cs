@@ -1,6 +1,5 @@
 // Stand-in for BepInEx.Configuration entries and acceptable-value constraints (not the mod loader).
 using System;
-using System.Linq;
 using System.Text;
 using BepInEx.Logging;
 
@@ -33,7 +32,7 @@ namespace BepInEx.Configuration
             try { BoxedValue = TomlTypeConverter.ConvertToValue(value, SettingType); }
             catch (Exception e)
             {
-                ConfigLog.Source.LogWarning("Config value of setting \"" + Definition + "\" could not be parsed and will be ignored. Reason: " + e.Message + "; Value: " + value);
+                ConfigLog.Source.LogWarning(Definition + " keeps its value; \"" + value + "\" does not read as " + SettingType.Name + ": " + e.Message);
             }
         }
 
@@ -42,16 +41,11 @@ namespace BepInEx.Configuration
 
         protected void OnSettingChanged() => ConfigFile.OnSettingChanged(this);
 
-        /// <summary>The comment lines BepInEx writes above an entry.</summary>
+        /// <summary>The entry's description, as comment lines above its value.</summary>
         internal void WriteDescription(StringBuilder text)
         {
             if (Description.Description.Length > 0)
                 text.AppendLine("## " + Description.Description.Replace("\n", "\n## "));
-            text.AppendLine("# Setting type: " + SettingType.Name);
-            text.AppendLine("# Default value: " + TomlTypeConverter.ConvertToString(DefaultValue, SettingType));
-            if (Description.AcceptableValues != null) text.AppendLine(Description.AcceptableValues.ToDescriptionString());
-            else if (SettingType.IsEnum)
-                text.AppendLine("# Acceptable values: " + string.Join(", ", Enum.GetNames(SettingType)));
         }
     }
 
@@ -93,14 +87,13 @@ namespace BepInEx.Configuration
         public Type ValueType { get; }
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
-        public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
         public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
         {
-            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("minValue has to be lower than maxValue");
+            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("The range's minimum is above its maximum.");
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -116,21 +109,6 @@ namespace BepInEx.Configuration
         }
 
         public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-        public override string ToDescriptionString() => "# Acceptable value range: From " + MinValue + " to " + MaxValue;
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed");
-            AcceptableValues = acceptableValues;
-        }
-
-        public virtual T[] AcceptableValues { get; }
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T typed && AcceptableValues.Any(x => x.Equals(typed));
-        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => x.ToString()));
     }
 
     static class ConfigLog

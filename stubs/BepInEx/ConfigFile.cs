@@ -31,14 +31,11 @@ namespace BepInEx.Configuration
 
         public ConfigEntryBase this[ConfigDefinition key] => entries[key];
         public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
-        public ICollection<ConfigDefinition> Keys => entries.Keys;
-        public int Count => entries.Count;
-        public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
 
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription? configDescription = null)
         {
             if (!TomlTypeConverter.CanConvert(typeof(T)))
-                throw new ArgumentException("Type " + typeof(T) + " is not supported by the config system.");
+                throw new ArgumentException(typeof(T) + " has no .cfg text form.");
             if (entries.TryGetValue(configDefinition, out ConfigEntryBase existing))
                 return existing as ConfigEntry<T> ?? throw new InvalidOperationException(configDefinition + " is already bound as " + existing.SettingType.Name + ".");
             var entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
@@ -51,9 +48,6 @@ namespace BepInEx.Configuration
             if (SaveOnConfigSet) Save();
             return entry;
         }
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription? configDescription = null) =>
-            Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
@@ -92,16 +86,10 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, Render(), new UTF8Encoding(false));
         }
 
-        /// <summary>The file's text: a header, then each section with its entries and the kept unknown keys.</summary>
+        /// <summary>The file's text: each section with its entries and the kept unknown keys.</summary>
         internal string Render()
         {
             var text = new StringBuilder();
-            if (OwnerMetadata != null)
-            {
-                text.AppendLine("## Settings file was created by plugin " + OwnerMetadata.Name + " v" + OwnerMetadata.Version);
-                text.AppendLine("## Plugin GUID: " + OwnerMetadata.GUID);
-                text.AppendLine();
-            }
             var all = entries.Keys.Select(d => (d, (ConfigEntryBase?)entries[d], (string?)null))
                 .Concat(orphans.Select(o => (o.Key, (ConfigEntryBase?)null, (string?)o.Value)));
             foreach (var section in all.GroupBy(x => x.Item1.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
@@ -153,8 +141,6 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition? other) => other is not null && Section == other.Section && Key == other.Key;
         public override bool Equals(object? obj) => obj is ConfigDefinition other && Equals(other);
         public override int GetHashCode() => (Section, Key).GetHashCode();
-        public static bool operator ==(ConfigDefinition? a, ConfigDefinition? b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(ConfigDefinition? a, ConfigDefinition? b) => !(a == b);
         public override string ToString() => Section + "." + Key;
     }
 

@@ -8,7 +8,6 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0,
         Fatal = 1,
         Error = 2,
         Warning = 4,
@@ -40,7 +39,7 @@ namespace BepInEx.Logging
         public object Data { get; }
         public LogLevel Level { get; }
         public ILogSource Source { get; }
-        public override string ToString() => $"[{Level,-7}: {Source.SourceName}] {Data}";
+        public override string ToString() => $"{Level} {Source.SourceName}: {Data}";
     }
 
     public class ManualLogSource : ILogSource, IDisposable
@@ -54,10 +53,8 @@ namespace BepInEx.Logging
         public string SourceName { get; }
 
         public void Log(LogLevel level, object data) => Logger.Write(new LogEventArgs(data, level, this));
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
         public void Dispose() => Logger.Sources.Remove(this);

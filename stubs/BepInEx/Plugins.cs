@@ -27,14 +27,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion)
-        {
-            this.DependencyGUID = DependencyGUID;
-            MinimumVersion = System.Version.TryParse(MinimumDependencyVersion, out var parsed) ? parsed : new Version(0, 0);
-        }
-
-        public string DependencyGUID { get; }
-        public Version MinimumVersion { get; }
+        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) { }
     }
 
     public class PluginInfo

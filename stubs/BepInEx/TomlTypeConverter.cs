@@ -25,7 +25,7 @@ namespace BepInEx.Configuration
 
         public static string ConvertToString(object? value, Type valueType)
         {
-            if (!CanConvert(valueType)) throw new InvalidOperationException("Cannot convert from type " + valueType);
+            if (!CanConvert(valueType)) throw new InvalidOperationException(valueType + " has no .cfg text form.");
             switch (value)
             {
                 case null: return "";
@@ -43,11 +43,9 @@ namespace BepInEx.Configuration
             }
         }
 
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T))!;
-
         public static object? ConvertToValue(string value, Type valueType)
         {
-            if (!CanConvert(valueType)) throw new InvalidOperationException("Cannot convert to type " + valueType.Name);
+            if (!CanConvert(valueType)) throw new InvalidOperationException(valueType.Name + " has no .cfg text form.");
             if (valueType == typeof(string)) return Unescape(value);
             if (valueType == typeof(bool)) return bool.Parse(value);
             if (valueType.IsEnum) return Enum.Parse(valueType, value, true);
@@ -136,13 +134,13 @@ namespace BepInEx.Configuration
         {
             try
             {
-                KeyCode[] keys = (str ?? "").Split(new[] { ' ', '+', ',', ';', '|' }, StringSplitOptions.RemoveEmptyEntries)
+                KeyCode[] keys = (str ?? "").Split(new[] { " + " }, StringSplitOptions.RemoveEmptyEntries)
                     .Select(name => (KeyCode)Enum.Parse(typeof(KeyCode), name)).ToArray();
                 return keys.Length == 0 ? Empty : new KeyboardShortcut(keys);
             }
             catch (SystemException e)
             {
-                ConfigLog.Source.LogError("Failed to read keybind from settings: " + e.Message);
+                ConfigLog.Source.LogError("\"" + str + "\" is not a shortcut (keys joined by \" + \"); it is left empty: " + e.Message);
                 return Empty;
             }
         }
@@ -151,7 +149,6 @@ namespace BepInEx.Configuration
 
         /// <summary>True on the frame the main key goes down while every modifier is held.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
 
         public override string ToString() => MainKey == KeyCode.None ? "Not set" : Serialize();
         public override bool Equals(object? obj) => obj is KeyboardShortcut other && MainKey == other.MainKey && Modifiers.SequenceEqual(other.Modifiers);

@@ -203,8 +203,5 @@ namespace ZalraRia.Cyribex.Crucible
             tracked[entry] = (productId, scope, blockWhenNotAllowed);
 
         public static void Untrack(ConfigEntryBase entry) => tracked.Remove(entry);
-
-        public static bool IsBlocked(ConfigEntryBase entry) =>
-            tracked.TryGetValue(entry, out var t) && t.Blocked && !CyribexAuthority.Decide(t.Product, t.Scope, true).Allowed;
     }
 }

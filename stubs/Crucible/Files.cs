@@ -77,7 +77,6 @@ namespace ZalraRia.Cyribex.Crucible
         {
             Id = id;
             ProductId = productId;
-            SourceGuid = sourceGuid;
             SourceName = sourceName;
             this.available = available;
             this.preview = preview;
@@ -86,7 +85,6 @@ namespace ZalraRia.Cyribex.Crucible
 
         public string Id { get; }
         public string ProductId { get; }
-        public string SourceGuid { get; }
         public string SourceName { get; }
         public bool Available => available();
         public object Preview() => preview();

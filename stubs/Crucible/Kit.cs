@@ -13,14 +13,9 @@ namespace ZalraRia.Cyribex.Crucible
     {
         readonly ManualLogSource source;
 
-        CyribexLog(ManualLogSource source, string name)
-        {
-            this.source = source;
-            Name = name;
-        }
+        CyribexLog(ManualLogSource source) => this.source = source;
 
-        public string Name { get; }
-        public static CyribexLog For(ManualLogSource source, string name) => new CyribexLog(source, name);
+        public static CyribexLog For(ManualLogSource source, string name) => new CyribexLog(source);
         public void Verbose(string text) => source.LogDebug(text);
         public void Info(string text) => source.LogInfo(text);
         public void Warning(string text) => source.LogWarning(text);
@@ -72,8 +67,7 @@ namespace ZalraRia.Cyribex.Crucible
         /// <summary>The shortcut went down this frame and no text field takes the keys.</summary>
         public static bool Pressed(KeyboardShortcut shortcut, InputContext context) => !Typing && shortcut.IsDown();
 
-        /// <summary>The stand-in world has no gamepad: a pad button is down from PadPress until consumed.</summary>
-        public static void PadPress(PadButton button) => pads.Add(button);
+        /// <summary>The stand-in world has no gamepad, so no pad button is ever down.</summary>
         public static bool PadDown(PadButton button) => !Typing && pads.Contains(button);
         public static void PadConsume(PadButton button) => pads.Remove(button);
     }
@@ -107,14 +101,9 @@ namespace ZalraRia.Cyribex.Crucible
 
     public sealed class MischiefDecision
     {
-        internal MischiefDecision(bool allowed, ConfigBlockReason reason)
-        {
-            Allowed = allowed;
-            Reason = reason;
-        }
+        internal MischiefDecision(bool allowed) => Allowed = allowed;
 
         public bool Allowed { get; }
-        public ConfigBlockReason Reason { get; }
     }
 
     /// <summary>The server's word on mischief categories; the stand-in server permits them while the product is active.</summary>
@@ -130,8 +119,8 @@ namespace ZalraRia.Cyribex.Crucible
         /// <summary>For a peer's request: permitted while that peer is still connected.</summary>
         public static MischiefDecision DecideForPeer(ZRpc? rpc, MischiefCategory category) =>
             rpc != null && rpc.IsConnected()
-                ? new MischiefDecision(true, ConfigBlockReason.None)
-                : new MischiefDecision(false, ConfigBlockReason.ActiveSyncLost);
+                ? new MischiefDecision(true)
+                : new MischiefDecision(false);
     }
 
     /// <summary>Another tool a product steps aside for, by GUID and name.</summary>

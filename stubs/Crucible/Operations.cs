@@ -11,14 +11,9 @@ namespace ZalraRia.Cyribex.Crucible
 {
     public sealed class OperationDescriptor
     {
-        public OperationDescriptor(string id, Version version)
-        {
-            Id = id;
-            Version = version;
-        }
+        public OperationDescriptor(string id, Version version) => Id = id;
 
         public string Id { get; }
-        public Version Version { get; }
     }
 
     public interface IOperationCodec<TRequest, TReply>
@@ -104,8 +99,7 @@ namespace ZalraRia.Cyribex.Crucible
         public bool IsAdmin { get; }
         /// <summary>The server's session when the request arrived.</summary>
         public SessionSnapshot Session { get; }
-        public bool DecisionMade { get; private set; }
-        public void MarkDecisionMade() => DecisionMade = true;
+        public void MarkDecisionMade() { }
     }
 
     /// <summary>What a peer knows about a command the server sent it.</summary>
@@ -124,8 +118,7 @@ namespace ZalraRia.Cyribex.Crucible
         public bool ServerConnectionVerified { get; }
         /// <summary>The receiving peer's session when the command arrived.</summary>
         public SessionSnapshot Session { get; }
-        public bool DecisionMade { get; private set; }
-        public void MarkDecisionMade() => DecisionMade = true;
+        public void MarkDecisionMade() { }
     }
 
     public sealed class OperationRegistry
@@ -136,7 +129,7 @@ namespace ZalraRia.Cyribex.Crucible
         public IDisposable Register<TRequest, TReply>(ProductRegistration owner, OperationDescriptor descriptor,
             IOperationCodec<TRequest, TReply> codec, Func<AuthorityContext, TRequest, OperationExecution<TReply>> handler,
             Func<AuthorityContext, bool>? admit = null) =>
-            Exchange.Add(owner, Handlers, descriptor.Id, new OperationHandler<TRequest, TReply>(descriptor, codec, handler, admit));
+            Exchange.Add(owner, Handlers, descriptor.Id, new OperationHandler<TRequest, TReply>(codec, handler, admit));
     }
 
     public sealed class PeerCommandRegistry
@@ -146,21 +139,19 @@ namespace ZalraRia.Cyribex.Crucible
         /// <summary>Registers a peer-side handler for commands the server sends.</summary>
         public IDisposable Register<TRequest, TReply>(ProductRegistration owner, OperationDescriptor descriptor,
             IOperationCodec<TRequest, TReply> codec, Func<PeerCommandContext, TRequest, OperationExecution<TReply>> handler) =>
-            Exchange.Add(owner, Handlers, descriptor.Id, new PeerCommandHandler<TRequest, TReply>(descriptor, codec, handler));
+            Exchange.Add(owner, Handlers, descriptor.Id, new PeerCommandHandler<TRequest, TReply>(codec, handler));
     }
 
     sealed class OperationHandler<TRequest, TReply>
     {
-        internal OperationHandler(OperationDescriptor descriptor, IOperationCodec<TRequest, TReply> codec,
+        internal OperationHandler(IOperationCodec<TRequest, TReply> codec,
             Func<AuthorityContext, TRequest, OperationExecution<TReply>> handle, Func<AuthorityContext, bool>? admit)
         {
-            Descriptor = descriptor;
             Codec = codec;
             Handle = handle;
             Admit = admit;
         }
 
-        internal OperationDescriptor Descriptor { get; }
         internal IOperationCodec<TRequest, TReply> Codec { get; }
         internal Func<AuthorityContext, TRequest, OperationExecution<TReply>> Handle { get; }
         internal Func<AuthorityContext, bool>? Admit { get; }
@@ -168,15 +159,13 @@ namespace ZalraRia.Cyribex.Crucible
 
     sealed class PeerCommandHandler<TRequest, TReply>
     {
-        internal PeerCommandHandler(OperationDescriptor descriptor, IOperationCodec<TRequest, TReply> codec,
+        internal PeerCommandHandler(IOperationCodec<TRequest, TReply> codec,
             Func<PeerCommandContext, TRequest, OperationExecution<TReply>> handle)
         {
-            Descriptor = descriptor;
             Codec = codec;
             Handle = handle;
         }
 
-        internal OperationDescriptor Descriptor { get; }
         internal IOperationCodec<TRequest, TReply> Codec { get; }
         internal Func<PeerCommandContext, TRequest, OperationExecution<TReply>> Handle { get; }
     }

@@ -33,7 +33,6 @@ namespace ZalraRia.Cyribex.Crucible
     public enum MultiplayerPolicy
     {
         Optional,
-        ClientOnly,
         RequiredSameVersion
     }
 
@@ -44,20 +43,10 @@ namespace ZalraRia.Cyribex.Crucible
         {
             Id = id;
             Name = name;
-            Version = version;
-            ContractVersion = contractVersion;
-            MinimumContractVersion = minimumContractVersion;
-            Multiplayer = multiplayer;
-            Family = family;
         }
 
         public string Id { get; }
         public string Name { get; }
-        public Version Version { get; }
-        public Version ContractVersion { get; }
-        public Version MinimumContractVersion { get; }
-        public MultiplayerPolicy Multiplayer { get; }
-        public string Family { get; }
     }
 
     /// <summary>A product's hold on the kit: what it added goes away when it is disposed.</summary>

@@ -39,21 +39,19 @@ namespace ZalraRia.Cyribex.Crucible
         IReadOnlyDictionary<string, string> current = new Dictionary<string, string>();
         string language = "";
 
-        CyribexTranslations(BepInPlugin owner, ProductTranslations translations, string? forcedLanguage)
+        CyribexTranslations(ProductTranslations translations, string? forcedLanguage)
         {
-            Owner = owner;
             Translations = translations;
             this.forcedLanguage = forcedLanguage;
             Update();
         }
 
-        public BepInPlugin Owner { get; }
         public ProductTranslations Translations { get; }
 
         /// <summary>Registers a product's texts; <paramref name="language"/> pins a language, null follows the player's.</summary>
         public static CyribexTranslations Register(BepInPlugin owner, ProductTranslations translations, string? language, ManualLogSource log)
         {
-            var catalog = new CyribexTranslations(owner, translations, language);
+            var catalog = new CyribexTranslations(translations, language);
             registered.RemoveAll(c => c.Translations.ProductId == translations.ProductId);
             registered.Add(catalog);
             log.LogDebug("Translations for " + translations.ProductId + ": " + string.Join(", ",

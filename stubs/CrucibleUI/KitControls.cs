@@ -53,19 +53,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
 
     public static class KitTooltip
     {
-        public static void Set(GameObject go, string title, string body)
-        {
-            KitTooltipText tip = go.GetComponent<KitTooltipText>() ?? go.AddComponent<KitTooltipText>();
-            tip.Title = title;
-            tip.Body = body;
-        }
-    }
-
-    /// <summary>The tooltip a control shows on hover.</summary>
-    public sealed class KitTooltipText : MonoBehaviour
-    {
-        public string Title = "";
-        public string Body = "";
+        /// <summary>The stand-in screens have no pointer to hover, so no tooltip is ever shown or kept.</summary>
+        public static void Set(GameObject go, string title, string body) { }
     }
 
     public static class KitButton

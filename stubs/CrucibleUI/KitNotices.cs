@@ -6,29 +6,12 @@ namespace ZalraRia.Cyribex.Crucible.UI
 {
     public enum KitNoticeKind { Status }
 
-    /// <summary>A notice. The callers pass only positional values; the meaning of the last three flags is not known from them, only Text and Kind are used here.</summary>
+    /// <summary>A notice. The callers pass only positional values; the meaning of the last three flags is not known from them, only Text is used here.</summary>
     public sealed class KitNotice
     {
-        public KitNotice(string text, KitNoticeKind kind, string key, int priority, Sprite? icon, bool centre, bool sticky, bool replace)
-        {
-            Text = text;
-            Kind = kind;
-            Key = key;
-            Priority = priority;
-            Icon = icon;
-            Centre = centre;
-            Sticky = sticky;
-            Replace = replace;
-        }
+        public KitNotice(string text, KitNoticeKind kind, string key, int priority, Sprite? icon, bool centre, bool sticky, bool replace) => Text = text;
 
         public string Text { get; }
-        public KitNoticeKind Kind { get; }
-        public string Key { get; }
-        public int Priority { get; }
-        public Sprite? Icon { get; }
-        public bool Centre { get; }
-        public bool Sticky { get; }
-        public bool Replace { get; }
     }
 
     public static class KitNotices

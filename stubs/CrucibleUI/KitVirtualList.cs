@@ -9,13 +9,11 @@ namespace ZalraRia.Cyribex.Crucible.UI
     {
         public KitVirtualRow(string key, float height, Action<RectTransform> bind, Action<RectTransform>? unbind = null)
         {
-            Key = key;
             Height = height;
             Bind = bind;
             Unbind = unbind;
         }
 
-        public string Key { get; }
         public float Height { get; }
         public Action<RectTransform> Bind { get; }
         public Action<RectTransform>? Unbind { get; }

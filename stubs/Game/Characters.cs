@@ -20,7 +20,7 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character
 {
-    public Inventory m_inventory = new Inventory("Inventory", 8, 4);
+    public Inventory m_inventory = new Inventory(8, 4);
 
     public Inventory GetInventory() => m_inventory;
 
@@ -77,7 +77,6 @@ public class Player : Humanoid
     public Quaternion m_teleportTargetRot = Quaternion.identity;
     public Vector3 m_moveDir;
     public bool m_run;
-    public bool m_crouch;
     private float lastStep = float.NaN;
 
     private void Awake()
@@ -109,7 +108,6 @@ public class Player : Humanoid
     {
         m_moveDir = movedir;
         m_run = run || autoRun;
-        m_crouch = crouch;
     }
 
     /// <summary>
@@ -245,9 +243,6 @@ public class PlayerProfile
         m_filename = string.Concat(playerName.Where(char.IsLetterOrDigit)).ToLowerInvariant();
     }
 
-    public string GetName() => m_playerName;
-    public long GetPlayerID() => m_playerID;
-
     /// <summary>Takes the character's inventory and custom data into the profile.</summary>
     public void SavePlayerData(Player player)
     {
@@ -291,7 +286,6 @@ public class Game : MonoBehaviour
 [Flags]
 public enum SaveSystemSessionFlags
 {
-    None = 0,
     NOT_SAVING = 1,
     PlayerArchetypeSessionFlag = 2,
 }

@@ -63,14 +63,7 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
-        public Terminal Context;
-        public ConsoleEventArgs(string line, Terminal context)
-        {
-            FullLine = line;
-            Context = context;
-            Args = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-        }
+        public ConsoleEventArgs(string line) => Args = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
         public int Length => Args.Length;
         public string this[int i] => Args[i];
     }
@@ -79,15 +72,13 @@ public class Terminal : MonoBehaviour
     {
         public string Command;
         public string Description;
-        public bool IsCheat;
         private readonly ConsoleEvent action;
 
         /// <summary>A new command registers itself with the console.</summary>
-        public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
+        public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
             Command = command;
             Description = description;
-            IsCheat = isCheat;
             this.action = action;
             commands[command] = this;
         }
@@ -108,7 +99,7 @@ public class Terminal : MonoBehaviour
     /// <summary>Runs a typed line on the current side: "help" lists the commands, otherwise the first word names one.</summary>
     public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
     {
-        var args = new ConsoleEventArgs((text ?? "").Trim(), this);
+        var args = new ConsoleEventArgs((text ?? "").Trim());
         if (args.Length == 0) return;
         if (args[0].Equals("help", StringComparison.OrdinalIgnoreCase))
         {
@@ -129,7 +120,7 @@ public class Console : Terminal
 
 public static class Talker
 {
-    public enum Type { Whisper, Normal, Shout, Ping }
+    public enum Type { Normal = 1, Shout, Ping }
 }
 
 public class Chat : Terminal

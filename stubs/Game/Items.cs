@@ -203,7 +203,6 @@ public class ItemDrop : MonoBehaviour
             public string m_name = "";
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
-            public float m_maxDurability = 100f;
             public bool m_autoStack = true;
             public bool m_equipable;
         }
@@ -212,13 +211,12 @@ public class ItemDrop : MonoBehaviour
 
 public class Inventory
 {
-    public string m_name;
     public int m_width;
     public int m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action? m_onChanged;
 
-    public Inventory(string name, int w, int h) { m_name = name; m_width = w; m_height = h; }
+    public Inventory(int w, int h) { m_width = w; m_height = h; }
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
@@ -292,7 +290,6 @@ public class ObjectDB : MonoBehaviour
     public List<GameObject> m_items = new List<GameObject>();
 
     public GameObject? GetItemPrefab(string name) => m_items.FirstOrDefault(i => i.name == name);
-    public GameObject? GetItemPrefab(int hash) => m_items.FirstOrDefault(i => i.name.GetStableHashCode() == hash);
 
     /// <summary>Stand-in: the items this world knows (name, shown name, stack size, qualities, equipment).</summary>
     internal void Populate()

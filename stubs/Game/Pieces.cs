@@ -7,7 +7,6 @@ using UnityEngine;
 public class Piece : MonoBehaviour
 {
     public static readonly List<Piece> s_allPieces = new List<Piece>();
-    public string m_name = "";
     public long m_creator;
 
     private void Awake() { if (!ZNetView.m_forceDisableInit) s_allPieces.Add(this); }
@@ -15,7 +14,6 @@ public class Piece : MonoBehaviour
 
     public long GetCreator() => m_creator;
     public void SetCreator(long uid) { m_creator = uid; GetComponent<ZNetView>()?.GetZDO()?.Set("creator", uid); }
-    public bool IsCreator() => Player.m_localPlayer != null && m_creator == Player.m_localPlayer.GetPlayerID();
 
     /// <summary>Stand-in: builds a piece of the given size, standing on <paramref name="position"/>, made by player <paramref name="creator"/>.</summary>
     public static Piece Place(string name, Vector3 position, Vector3 size, long creator)
@@ -27,7 +25,6 @@ public class Piece : MonoBehaviour
         box.size = size;
         box.center = new Vector3(0, size.y / 2, 0);
         Piece piece = go.AddComponent<Piece>();
-        piece.m_name = name;
         piece.SetCreator(creator);
         return piece;
     }
@@ -74,11 +71,7 @@ public class PrivateArea : MonoBehaviour
 /// <summary>What a dead player leaves: their carried items.</summary>
 public class TombStone : MonoBehaviour { }
 
-public class Container : MonoBehaviour
-{
-    public Inventory m_inventory = new Inventory("Chest", 5, 2);
-    public Inventory GetInventory() => m_inventory;
-}
+public class Container : MonoBehaviour { }
 
 public class Fish : MonoBehaviour { }
 

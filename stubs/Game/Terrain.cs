@@ -246,17 +246,6 @@ public class TerrainModifier : MonoBehaviour
         if (m_smooth && m_smoothRadius > radius) radius = m_smoothRadius;
         return radius;
     }
-
-    /// <summary>Stand-in: places a levelling modifier, owned by the current side.</summary>
-    public static TerrainModifier Place(Vector3 position, float radius)
-    {
-        var go = new GameObject("mud_road");
-        go.transform.position = position;
-        go.AddComponent<ZNetView>();
-        TerrainModifier modifier = go.AddComponent<TerrainModifier>();
-        modifier.m_levelRadius = radius;
-        return modifier;
-    }
 }
 
 /// <summary>Grass and small plants; resetting an area makes them grow back there.</summary>

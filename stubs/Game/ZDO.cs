@@ -41,7 +41,6 @@ public class ZDO
     public void SetPosition(Vector3 pos) { position = pos; if (m_view != null) m_view.transform.position = pos; }
 
     public long GetOwner() => owner;
-    public bool HasOwner() => owner != 0;
     public bool IsOwner() => owner == ZNet.GetUID();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -59,9 +58,6 @@ public class ZDO
     public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), (object)value);
     public void Set(int hash, string value) => Set(hash, (object)value);
     public void Set(int hash, long value) => Set(hash, (object)value);
-    public void Set(int hash, int value) => Set(hash, (object)value);
-    public void Set(int hash, float value) => Set(hash, (object)value);
-    public void Set(int hash, bool value) => Set(hash, (object)value);
     private void Set(int hash, object value) { values[hash] = value; m_dataRevision++; }
 
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
@@ -74,7 +70,6 @@ public class ZDO
     public int GetInt(int hash, int defaultValue = 0) => values.TryGetValue(hash, out object v) && v is int i ? i : defaultValue;
     public float GetFloat(string name, float defaultValue = 0) => GetFloat(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0) => values.TryGetValue(hash, out object v) && v is float f ? f : defaultValue;
-    public byte[]? GetByteArray(string name) => values.TryGetValue(name.GetStableHashCode(), out object v) ? v as byte[] : null;
 }
 
 public class ZDOMan

@@ -26,7 +26,6 @@ public class ZRpc
 {
     private readonly ISocket socket;
     public ZRpc(ISocket socket) { this.socket = socket; }
-    public ISocket GetSocket() => socket;
     public bool IsConnected() => socket.IsConnected();
 }
 
@@ -97,8 +96,6 @@ public class ZNet : MonoBehaviour
         return side.m_serverPeer != null && m_peers.Contains(side) ? new List<ZNetPeer> { side.m_serverPeer } : new List<ZNetPeer>();
     }
 
-    public List<ZNetPeer> GetConnectedPeers() => GetPeers().Where(p => p.IsReady()).ToList();
-    public int GetNrOfPlayers() => m_peers.Count + 1;
     public ZNetPeer? GetPeer(long uid) => GetPeers().FirstOrDefault(p => p.m_uid == uid);
     public ZNetPeer? GetPeer(ZRpc rpc) => GetPeers().FirstOrDefault(p => ReferenceEquals(p.m_rpc, rpc));
     public ZNetPeer? GetPeerByPlayerName(string name) => GetPeers().FirstOrDefault(p => p.m_playerName == name);
@@ -131,7 +128,6 @@ public class ZNet : MonoBehaviour
     // ---- time ----
 
     public double GetTimeSeconds() { Advance(); return m_netTime; }
-    public float GetWrappedDayTimeSeconds() => (float)(GetTimeSeconds() % (EnvMan.instance != null ? EnvMan.instance.m_dayLengthSec : 1800));
     public void SetNetTime(double time) { Advance(); m_netTime = time; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -303,7 +299,7 @@ public class ZNet : MonoBehaviour
 /// <summary>The game's file location (where a list or save lives).</summary>
 public static class FileHelpers
 {
-    public enum FileSource { Local, Cloud, Legacy }
+    public enum FileSource { Local }
     public enum FileHelperType { Binary, Json }
 
     public class FileLocation

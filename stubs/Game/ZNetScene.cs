@@ -37,7 +37,6 @@ public class ZNetView : MonoBehaviour
 
     public bool IsValid() => this && GetZDO() != null && ZDOMan.instance?.GetZDO(m_zdo!.m_uid) == m_zdo;
     public bool IsOwner() => IsValid() && m_zdo!.IsOwner();
-    public void ClaimOwnership() { if (IsValid()) m_zdo!.SetOwner(ZNet.GetUID()); }
     public void Destroy() => ZNetScene.instance?.Destroy(gameObject);
 }
 

@@ -28,7 +28,6 @@ public class ZPackage
     public void Write(float data) => writer.Write(data);
     public void Write(double data) => writer.Write(data);
     public void Write(bool data) => writer.Write(data);
-    public void Write(byte data) => writer.Write(data);
     public void Write(string data) => writer.Write(data ?? "");
     public void Write(byte[] data) { writer.Write(data.Length); writer.Write(data); }
     public void Write(ZPackage package) => Write(package.GetArray());
@@ -43,7 +42,6 @@ public class ZPackage
     public float ReadSingle() => reader.ReadSingle();
     public double ReadDouble() => reader.ReadDouble();
     public bool ReadBool() => reader.ReadBoolean();
-    public byte ReadByte() => reader.ReadByte();
     public string ReadString() => reader.ReadString();
     public byte[] ReadByteArray() { int count = reader.ReadInt32(); return reader.ReadBytes(count); }
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
@@ -67,8 +65,6 @@ public struct Vector2i : System.IEquatable<Vector2i>
     public bool Equals(Vector2i other) => x == other.x && y == other.y;
     public override bool Equals(object? obj) => obj is Vector2i other && Equals(other);
     public override int GetHashCode() => x * 73856093 ^ y * 19349663;
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 

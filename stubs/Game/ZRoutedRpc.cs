@@ -18,20 +18,10 @@ public class ZRoutedRpc
 
     public long GetServerPeerID() => StandIn.As(null, () => ZNet.GetUID());
 
-    public void Register(string name, Action<long> f) => functions[name.GetStableHashCode()] = (sender, p) => f(sender);
-    public void Register<T>(string name, Action<long, T> f) => functions[name.GetStableHashCode()] = (sender, p) => f(sender, Read<T>(p));
     public void Register<T, U>(string name, Action<long, T, U> f) =>
         functions[name.GetStableHashCode()] = (sender, p) => { T t = Read<T>(p); U u = Read<U>(p); f(sender, t, u); };
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) =>
-        functions[name.GetStableHashCode()] = (sender, p) => { T t = Read<T>(p); U u = Read<U>(p); V v = Read<V>(p); f(sender, t, u, v); };
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) =>
         functions[name.GetStableHashCode()] = (sender, p) => { T t = Read<T>(p); U u = Read<U>(p); V v = Read<V>(p); B b = Read<B>(p); f(sender, t, u, v, b); };
-
-    public void Unregister(string name) => functions.Remove(name.GetStableHashCode());
-
-    /// <summary>To the server.</summary>
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) =>
-        InvokeRoutedRPC(GetServerPeerID(), ZDOID.None, methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) =>
         InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);

@@ -42,8 +42,6 @@ namespace Jotunn.Managers
 
         public static CommandManager Instance { get; } = new CommandManager();
 
-        public IReadOnlyList<ConsoleCommand> CustomCommands => commands;
-
         public void AddConsoleCommand(ConsoleCommand command)
         {
             if (commands.Any(c => string.Equals(c.Name, command.Name, StringComparison.OrdinalIgnoreCase)))
@@ -52,28 +50,12 @@ namespace Jotunn.Managers
             // As Jotunn does: the game's console learns the command too ("help" lists it, a typed line runs it).
             new Terminal.ConsoleCommand(command.Name, command.Help, args => command.Run(args.Args.Skip(1).ToArray()));
         }
-
-        /// <summary>The game console's part: splits a typed line and runs the command it names, on the current side.</summary>
-        public bool TryRun(string line)
-        {
-            string[] words = (line ?? "").Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-            if (words.Length == 0) return false;
-            ConsoleCommand? command = commands.FirstOrDefault(c => string.Equals(c.Name, words[0], StringComparison.OrdinalIgnoreCase));
-            if (command == null) return false;
-            command.Run(words.Skip(1).ToArray());
-            return true;
-        }
     }
 
     public sealed class ConfigurationSynchronizationEventArgs : EventArgs
     {
-        public ConfigurationSynchronizationEventArgs(bool initialSynchronization, HashSet<string> updatedPluginGUIDs)
-        {
-            InitialSynchronization = initialSynchronization;
-            UpdatedPluginGUIDs = updatedPluginGUIDs;
-        }
+        public ConfigurationSynchronizationEventArgs(HashSet<string> updatedPluginGUIDs) => UpdatedPluginGUIDs = updatedPluginGUIDs;
 
-        public bool InitialSynchronization { get; }
         public HashSet<string> UpdatedPluginGUIDs { get; }
     }
 
@@ -110,7 +92,7 @@ namespace Jotunn.Managers
                     changed.Add(plugin.Metadata.GUID);
             cached.Clear();
             if (changed.Count == 0 || ZNet.instance == null || !ZNet.instance.IsServer()) return;
-            foreach (ZNetPeer peer in ZNet.instance.GetPeers().ToArray()) Send(peer, false, changed);
+            foreach (ZNetPeer peer in ZNet.instance.GetPeers().ToArray()) Send(peer, changed);
         }
 
         /// <summary>The first sync a client gets when it connects: every managed plugin's values.</summary>
@@ -118,11 +100,11 @@ namespace Jotunn.Managers
         {
             var guids = new HashSet<string>(Chainloader.PluginInfos.Values
                 .Where(p => p.Instance != null && ShouldManageConfig(p.Instance.Config)).Select(p => p.Metadata.GUID));
-            Send(peer, true, guids);
+            Send(peer, guids);
         }
 
-        static void Send(ZNetPeer peer, bool initial, HashSet<string> guids) =>
-            StandIn.As(peer, () => OnConfigurationSynchronized?.Invoke(Instance, new ConfigurationSynchronizationEventArgs(initial, guids)));
+        static void Send(ZNetPeer peer, HashSet<string> guids) =>
+            StandIn.As(peer, () => OnConfigurationSynchronized?.Invoke(Instance, new ConfigurationSynchronizationEventArgs(guids)));
 
         static IEnumerable<ConfigFile> ManagedFiles() =>
             Chainloader.PluginInfos.Values.Where(p => p.Instance != null).Select(p => p.Instance!.Config);
@@ -136,31 +118,17 @@ namespace Jotunn.Utils
 {
     public enum CompatibilityLevel
     {
-        NotEnforced,
-        VersionCheckOnly,
-        EveryoneMustHaveMod,
-        ClientMustHaveMod,
-        ServerMustHaveMod
+        EveryoneMustHaveMod
     }
 
     public enum VersionStrictness
     {
-        None,
-        Major,
-        Minor,
-        Patch
+        Minor
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
-        {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
-        }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) { }
     }
 }

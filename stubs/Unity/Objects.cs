@@ -40,8 +40,6 @@ namespace UnityEngine
 
         internal virtual void OnDestroying() => destroyed = true;
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T copy = Instantiate(original, null);
@@ -72,9 +70,6 @@ namespace UnityEngine
 
         public Transform transform { get; private set; }
         public int layer { get; set; }
-        public GameObject gameObject => this;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -85,7 +80,6 @@ namespace UnityEngine
             foreach (Type type in components) if (type != typeof(RectTransform) && type != typeof(Transform)) AddComponent(type);
         }
 
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
@@ -215,13 +209,11 @@ namespace UnityEngine
         public override string name { get => gameObject.name; set => gameObject.name = value; }
 
         public T? GetComponent<T>() where T : class => gameObject.GetComponent<T>();
-        public T[] GetComponents<T>() where T : class => gameObject.GetComponents<T>();
         public T? GetComponentInChildren<T>() where T : class => gameObject.GetComponentInChildren<T>();
         public T? GetComponentInChildren<T>(bool includeInactive) where T : class => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() where T : class => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T? GetComponentInParent<T>() where T : class => gameObject.GetComponentInParent<T>();
-        public T? GetComponentInParent<T>(bool includeInactive) where T : class => gameObject.GetComponentInParent<T>(includeInactive);
 
         internal Component Clone() => (Component)MemberwiseClone();
 
@@ -322,8 +314,6 @@ namespace UnityEngine
             set => SetParent(value, true);
         }
 
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public Vector3 position
@@ -341,8 +331,6 @@ namespace UnityEngine
         public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
 
         static Vector3 Descale(Vector3 v, Vector3 s) => new(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
-
-        public void SetParent(Transform? value) => SetParent(value, true);
 
         public void SetParent(Transform? value, bool worldPositionStays)
         {
@@ -364,18 +352,6 @@ namespace UnityEngine
         {
             for (Transform? t = this; t != null; t = t.parentTransform) if (ReferenceEquals(t, other)) return true;
             return false;
-        }
-
-        /// <summary>Finds a child by name, or by a slash-separated path of names.</summary>
-        public Transform? Find(string path)
-        {
-            Transform? at = this;
-            foreach (string part in path.Split('/'))
-            {
-                at = at?.children.FirstOrDefault(c => c.gameObject.name == part);
-                if (at == null) return null;
-            }
-            return at;
         }
 
         internal virtual void CopyTo(Transform other)

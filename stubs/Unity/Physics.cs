@@ -4,14 +4,13 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore }
 
     public sealed class Rigidbody : Component
     {
         public Vector3 linearVelocity { get; set; }
         public bool isKinematic { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     }
 
     public class Collider : Component
@@ -51,18 +50,12 @@ namespace UnityEngine
     {
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
-        public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider.transform;
     }
 
     public struct LayerMask
     {
         static readonly List<string> names = new() { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-
-        public int value { get; set; }
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int value) => new() { value = value };
 
         /// <summary>Layer names are given numbers as they are first asked for (Unity's first six stay).</summary>
         public static int NameToLayer(string name)
@@ -74,8 +67,6 @@ namespace UnityEngine
             names.Add(name);
             return names.Count - 1;
         }
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Count ? names[layer] : "";
 
         public static int GetMask(params string[] layerNames)
         {
@@ -115,14 +106,10 @@ namespace UnityEngine
             {
                 point = new Vector3(origin.x, height, origin.z),
                 normal = Vector3.up,
-                distance = origin.y - height,
                 collider = Ground(),
             };
             return true;
         }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) =>
-            Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
 
         /// <summary>Enabled colliders on active objects in the masked layers whose bounds reach into the capsule.</summary>
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)

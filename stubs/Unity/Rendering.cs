@@ -8,20 +8,13 @@ namespace UnityEngine
 
     public sealed class Material : Object
     {
-        public Material(Shader shader)
-        {
-            this.shader = shader;
-            name = shader.name;
-        }
-
-        public Shader shader { get; set; }
+        public Material(Shader shader) => name = shader.name;
     }
 
     public sealed class Sprite : Object { }
 
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
         public Material? sharedMaterial { get; set; }
     }
 

@@ -7,16 +7,13 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; private set; }
-        public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         public static double realtimeSinceStartupAsDouble { get; private set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
 
         /// <summary>Stand-in: lets game time pass (every clock moves by the given seconds, as one frame).</summary>
         public static void Advance(float seconds)
         {
-            deltaTime = seconds;
             time += seconds;
             unscaledTime += seconds;
             realtimeSinceStartupAsDouble += seconds;
