@@ -118,9 +118,7 @@ namespace ZalraRia.Cyribex.Crucible
 
         /// <summary>For a peer's request: permitted while that peer is still connected.</summary>
         public static MischiefDecision DecideForPeer(ZRpc? rpc, MischiefCategory category) =>
-            rpc != null && rpc.IsConnected()
-                ? new MischiefDecision(true)
-                : new MischiefDecision(false);
+            new MischiefDecision(rpc != null && rpc.IsConnected());
     }
 
     /// <summary>Another tool a product steps aside for, by GUID and name.</summary>
