@@ -309,7 +309,7 @@ namespace ZalraRia.Thing.Runtime
                     // a fresh, unattached read of the file on disk binds to the same text;
                     // anything else reports an unknown result rather than success.
                     string visible = native.RawSerialized();
-                    var configFile = new ConfigFile(file.Path, false);
+                    var configFile = new ConfigFile(file.Path, false) { SaveOnConfigSet = false };
                     // The three-parameter generic Bind overload taking a ConfigDefinition is
                     // picked by reflection because the setting type is only known at run time.
                     var bound = (ConfigEntryBase)typeof(ConfigFile).GetMethods()

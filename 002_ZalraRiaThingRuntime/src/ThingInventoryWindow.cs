@@ -136,8 +136,12 @@ namespace ZalraRia.Thing.Runtime
                 // while the prompt is open.
                 if (!ThingPanel.CanMutateInventory) return;
                 if (!delete) { Send(new[] { "take", playerId, slot.Text }); return; }
+                var owner = window;
                 ThingPanelJobs.Start(new[] { "delete", playerId, slot.Text }, lines =>
                 {
+                    // A token armed for a window that was closed or reopened meanwhile is released
+                    // at once, with no prompt.
+                    if (lines.Count == 2 && lines[0] == "armed" && window != owner) { ThingPanelJobs.Start(new[] { "release", lines[1] }, _ => { }, "cyribex.thing.inventory"); return; }
                     // The server answers a first delete with "armed" and a token instead of
                     // deleting; the item is removed only when a second request carries that token
                     // back.

@@ -130,7 +130,7 @@ internal static class ThingMessages {
       else {
         // The file is reread from disk so Done requires the entry, the disk copy and the effective
         // setting to all hold the desired text.
-        var diskEntry = new ConfigFile(settings.File.ConfigFilePath, false)
+        var diskEntry = new ConfigFile(settings.File.ConfigFilePath, false) { SaveOnConfigSet = false }
           .Bind(entry.Definition, "", entry.Description);
         result = string.Equals(entry.Value, desired, StringComparison.Ordinal)
           && string.Equals(diskEntry.Value, desired, StringComparison.Ordinal)

@@ -276,7 +276,7 @@ public static class ThingPanel
         // cycle in the same order.
         if (tab == 4) Add(query == "delve" ? "delve_actions" : query == "delve_actions" ? "delve_due" : query == "delve_due" ? "delve_nearest" : query == "delve_nearest" ? "delve_nature" : "delve_kinds", () => { query = query == "delve" ? "delve_actions" : query == "delve_actions" ? "delve_due" : query == "delve_due" ? "delve_nearest" : query == "delve_nearest" ? "delve_nature" : "delve"; offset = 0; selected = ""; page = null; Draw(); }, 820f, 65f, 160f, 4, 1);
         // The caption reads ledger while on audit, but the click switches to the moderation query.
-        if (tab == 1) Add(query == "audit" ? "ledger" : "audit", () => { query = query == "audit" ? "moderation" : "audit"; offset = 0; selected = ""; Refresh(); }, 820f, 65f, 160f, 4, 1);
+        if (tab == 1) Add(query == "audit" ? "ledger" : "audit", () => { query = query == "audit" ? "moderation" : "audit"; offset = 0; selected = ""; page = null; Draw(); }, 820f, 65f, 160f, 4, 1);
         var identity = tab == 0 && query == "players" && CruciblePlugin.Session.Role != SessionRole.SinglePlayer;
         var editableIdentity = tab == 0 && query == "grants";
         // The list shrinks to leave room below it: 200 for players with grant toggles, 250 for

@@ -71,6 +71,8 @@ public static class ThingServer
         // A different ZNet instance means a new world; its data is loaded before anything below
         // uses it.
         if (!ReferenceEquals(current, net)) Load(current);
+        // A load that failed left Thing inactive; the next tick loads again.
+        if (net == null) return;
         ThingMessages.Tick();
 
         double now = clock.Elapsed.TotalSeconds;
@@ -435,6 +437,8 @@ public static class ThingServer
         catch (Exception e)
         {
             log?.Warning("Thing server data could not be loaded: " + e.GetType().Name + ": " + e.Message);
+            // Thing stays inactive, so no save overwrites the unread ledger.
+            Unload();
         }
     }
 

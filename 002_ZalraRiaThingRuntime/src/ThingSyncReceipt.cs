@@ -37,8 +37,9 @@ namespace ZalraRia.Thing.Runtime {
                 SessionSnapshot session = CruciblePlugin.Session;
                 if (session.Role != SessionRole.Client || !session.AuthorityReady || session.WorldId == 0L
                     || string.IsNullOrEmpty(session.SessionId)) { return -1L; }
-                // A sync seen before the session id was known adopts the first valid session here.
-                if (epoch.Length == 0) { epoch = session.SessionId; world = session.WorldId; }
+                // A sync seen before the session id or world id was known adopts the first valid
+                // session (with that session id, when one was seen) here.
+                if (world == 0L && (epoch.Length == 0 || epoch == session.SessionId)) { epoch = session.SessionId; world = session.WorldId; }
                 if (epoch != session.SessionId || world != session.WorldId) { return -1L; }
                 return session.Generation;
             }

@@ -14,7 +14,7 @@ namespace ZalraRia.Thing.Tests;
 
 public class ConfigTests
 {
-    static string ThingCfg => Path.Combine(Paths.ConfigPath, "com.cyribex.thing.cfg");
+    internal static string ThingCfg => Path.Combine(Paths.ConfigPath, "com.cyribex.thing.cfg");
 
     static string FileId(string kind, string name) =>
         World.Host.Run("thing config list").Select(l => l.Split('\t')).Single(p => p[0] == kind && p[2] == name)[1];
@@ -40,6 +40,7 @@ public class ConfigTests
         {
             Assert.StartsWith("THING_CONFIG_WRITE\t", Set(entry, entry.Version, "true")[0]);
             Assert.Contains("Kick Reason Required = true", File.ReadAllLines(ThingCfg));
+            Assert.Contains("## Days the audit log keeps its daily files.", File.ReadAllLines(ThingCfg));
             Assert.NotEmpty(Directory.GetFiles(Paths.ConfigPath, "com.cyribex.thing.cfg.*.bak"));
             Assert.Contains("The setting changed meanwhile. Refresh and try again.", Set(entry, entry.Version, "false"));
             Assert.Contains("A reason is required.", World.Host.Run("thing kick CfgKick"));

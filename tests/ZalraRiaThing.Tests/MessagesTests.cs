@@ -26,6 +26,7 @@ public class MessagesTests
     {
         string hash = MotdHash();
         Assert.Contains(Saved, World.Host.Run($"thing motd set {hash} Welcome Msg world"));
+        Assert.Contains("## Days the audit log keeps its daily files.", File.ReadAllLines(ConfigTests.ThingCfg));
         Assert.Contains(Stale, World.Host.Run($"thing motd set {hash} Other"));
         try
         {

@@ -58,6 +58,15 @@ public class ModerationTests
         Assert.Contains($"Done: ban ModCarl ({id})", World.Host.Run("thing ban ModCarl cheating"));
         World.Host.Run("wait 2");
         Assert.Contains("ModCarl was refused by the server.", World.Host.Run($"join ModCarl {id}"));
+        // A ledger that can't be read when the world loads is not saved over, and loads once it can be.
+        using (new FileStream(ThingPaths.LedgerFile, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            ThingServer.Unload();
+            World.Host.Run("wait 0.1");
+            World.Host.Run($"thing tempban {temp} 1m test");
+        }
+        World.Host.Run("wait 0.1");
+        Assert.True(ThingServer.Ledger.Bans.ContainsKey(id));
         Assert.Contains($"Done: unban {id}", World.Host.Run($"thing unban {id}"));
         Assert.DoesNotContain("ModCarl was refused by the server.", World.Host.Run($"join ModCarl {id}"));
 

@@ -78,7 +78,7 @@ namespace ZalraRia.Thing.Admin {
                 I(ThingAction.GrantEdit,          "grant",        AdminPage.People),
                 I(ThingAction.InventoryView,      "inv-view",     AdminPage.People, true),
                 I(ThingAction.InventoryTake,      "inv-take",     AdminPage.People, true),
-                I(ThingAction.InventoryDelete,    "inv-delete",   AdminPage.People, true),
+                I(ThingAction.InventoryDelete,    "inv-delete",   AdminPage.People, true,  true),
             });
 
         /// <summary>Looked up by <see cref="ThingAction"/>.</summary>
