@@ -219,10 +219,10 @@ namespace ZalraRia.Thing.ConfigEditing.Values
             {
                 // Each option goes through the same parser, so "TRUE" in the list matches a typed
                 // "true". An option that fails to parse is compared by its raw text instead.
-                ParseResult as_option = ParseKind(shape, option);
+                ParseResult optionResult = ParseKind(shape, option);
                 // The comparison is ordinal and uses the normalised text, so for a string kind the
                 // match is case-sensitive.
-                if (string.Equals(as_option.Ok ? as_option.Text : option, parsed.Text, StringComparison.Ordinal))
+                if (string.Equals(optionResult.Ok ? optionResult.Text : option, parsed.Text, StringComparison.Ordinal))
                 {
                     return parsed;
                 }
