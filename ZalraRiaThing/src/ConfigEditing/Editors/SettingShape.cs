@@ -128,10 +128,10 @@ public sealed class SettingShape
         int tick = full.IndexOf('`');
         if (tick >= 0)
         {
-            var short1 = TagObject.ShortTypeName(full.Substring(0, tick));
+            var shortName = TagObject.ShortTypeName(full.Substring(0, tick));
             // Only these three generic containers count as lists; any other generic, a Dictionary
             // included, is Other.
-            if (short1 == "List" || short1 == "IList" || short1 == "HashSet") return SettingKind.List;
+            if (shortName == "List" || shortName == "IList" || shortName == "HashSet") return SettingKind.List;
             return SettingKind.Other;
         }
         // Matching on the short name means a type with the same last name from any namespace gets
