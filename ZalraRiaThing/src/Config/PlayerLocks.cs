@@ -23,11 +23,11 @@ namespace ZalraRia.Thing.Config
 
             // The id is trimmed for the lookup because Decode stores trimmed keys. A null id is
             // not guarded here.
-            if (!serverBinds || !list.IsLocked(id) || !values.TryGetValue(id.Trim(), out var server))
+            if (!serverBinds || !list.IsLocked(id) || !values.TryGetValue(id.Trim(), out var serverText))
             {
                 return new PlayerLock(false, null);
             }
-            return new PlayerLock(true, server);
+            return new PlayerLock(true, serverText);
         }
     }
 }
