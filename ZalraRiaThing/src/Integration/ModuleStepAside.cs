@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace ZalraRia.Thing.Integration
 {
-    /// <summary>Bepinex plugin facts reduced to identity and display name.</summary>
+    /// <summary>BepInEx plugin facts reduced to identity and display name.</summary>
     public readonly struct InstalledPlugin
     {
         public InstalledPlugin(string guid, string name)
