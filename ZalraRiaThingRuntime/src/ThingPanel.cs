@@ -96,8 +96,7 @@ public static class ThingPanel
         ThingInventoryWindow.Tick();
         if (Plugin.Settings == null || !Plugin.Ready || !Plugin.AllowsUi) { ResetWindow(); return; }
         var input = window?.IsOpen == true ? InputContext.Platform : InputContext.World;
-        var key = CyribexInput.Pressed(Plugin.Settings.ShortcutValue(ThingSettings.General.AdminWindowKey), input);
-        if (key)
+        if (CyribexInput.Pressed(Plugin.Settings.ShortcutValue(ThingSettings.General.AdminWindowKey), input))
         {
             if (window?.IsOpen == true) ResetWindow();
             else Open();
@@ -267,8 +266,8 @@ public static class ThingPanel
         Add("refresh", Refresh, 220f, 65f, 180f, 1, 1);
         // Pages are 12 rows; previous clamps at 0 and next stops once offset+12 reaches the total,
         // so 24 rows allow offsets 0 and 12 only.
-        Add("previous", () => { offset = Math.Max(0, offset - 12); Refresh(); }, 420f, 65f, 180f, 2, 1);
-        Add("next", () => { if (page != null && offset + 12 < page.Total) { offset += 12; Refresh(); } }, 620f, 65f, 180f, 3, 1);
+        Add("previous", () => { offset = Math.Max(0, offset - ThingUiPage.PageSize); Refresh(); }, 420f, 65f, 180f, 2, 1);
+        Add("next", () => { if (page != null && offset + ThingUiPage.PageSize < page.Total) { offset += ThingUiPage.PageSize; Refresh(); } }, 620f, 65f, 180f, 3, 1);
         // Cycles players, permitted, admins, grants and back, clearing selection and grant state,
         // because row keys and identities differ per list.
         if (tab == 0 && CanEditGrants) Add(query, () => { query = query == "players" ? "permitted" : query == "permitted" ? "admins" : query == "admins" ? "grants" : "players"; offset = 0; selected = ""; shownFor = ""; shownReady = false; page = null; Draw(); }, 820f, 65f, 160f, 4, 1);
