@@ -26,7 +26,7 @@ namespace ZalraRia.Thing.Runtime
             if (!fromLocalAuthority && !requesterIsAdmin && !playersOnly) { lines = new[] { ThingText.Text("refused_not_admin") }; return true; }
             // `playersOnly` is the bounded online-player picker used by the visible admin's Access Players
             // page. It intentionally reads only the already authorized canonical peer list, never logs.
-            if (args.Count != 3 || !ThingUiPage.AdminReadPage(args[1]) || !int.TryParse(args[2], NumberStyles.None, CultureInfo.InvariantCulture, out int offset) || offset < 0 || offset >= 10000 || (playersOnly && args[1] != "players"))
+            if (args.Count != 3 || !ThingUiPage.AdminReadPage(args[1]) || !int.TryParse(args[2], NumberStyles.None, CultureInfo.InvariantCulture, out int offset) || offset < 0 || offset >= ThingUiPage.MaxTotal || (playersOnly && args[1] != "players"))
             { lines = new[] { ThingText.Text(playersOnly && args.Count == 3 && args[1] != "players" ? "refused_not_admin" : "ui_read_invalid") }; return true; }
             try
             {
