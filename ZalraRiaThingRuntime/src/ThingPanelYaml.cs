@@ -59,7 +59,7 @@ internal static class ThingPanelYaml
             {
                 // Every chunk must be 6144 bytes, or whatever is left at the end; for example a
                 // total of 10000 reads 6144 and then 3856.
-                if(!YamlTransfer.TryChunk(lines,Token,at,out var bytes)||bytes.Length!=Math.Min(6144,Total-at)){Failed(lines);return;}
+                if(!YamlTransfer.TryChunk(lines,Token,at,out var bytes)||bytes.Length!=Math.Min(YamlTransfer.ChunkBytes,Total-at)){Failed(lines);return;}
                 Read.AddRange(bytes);At+=bytes.Length;Get();
             });
         }
@@ -79,7 +79,7 @@ internal static class ThingPanelYaml
             {
                 // Text whose encoded form is over 1 MiB, or that cannot be encoded, is refused
                 // before any write.
-                try{return YamlTransfer.Bytes(text).Length>1048576?ThingPanel.Ui("invalid"):null;}
+                try{return YamlTransfer.Bytes(text).Length>YamlTransfer.MaxBytes?ThingPanel.Ui("invalid"):null;}
                 catch{return ThingPanel.Ui("invalid");}
             },text=>
             {
@@ -96,7 +96,7 @@ internal static class ThingPanelYaml
                 Request(["config","yaml-commit",Token],lines=>{Token="";Message(string.Join("\n",lines));active=null;});
                 return;
             }
-            var end=At+Math.Min(6144,Proposed.Length-At);
+            var end=At+Math.Min(YamlTransfer.ChunkBytes,Proposed.Length-At);
             var args=new[]{"config","yaml-put",Token,At.ToString(CultureInfo.InvariantCulture)}.Concat(YamlTransfer.Pack(Proposed.Skip(At).Take(end-At).ToArray())).ToArray();
             Request(args,lines=>
             {

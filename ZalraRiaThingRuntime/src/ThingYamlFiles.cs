@@ -203,7 +203,7 @@ internal static class ThingYamlFiles
                         request.Offset,
                         d.Original.Skip(
                                 request.Offset)
-                            .Take(6144)
+                            .Take(YamlTransfer.ChunkBytes)
                             .ToArray());
                 case "yaml-begin":
                     // Only one upload per document; the declared total is reserved against the
@@ -282,12 +282,12 @@ internal static class ThingYamlFiles
         string text = owner.Read();
         // The text is refused above 1 MiB in characters or UTF-8 bytes, or when 32 documents are
         // already staged.
-        if (text.Length > 1048576 ||
-            Encoding.UTF8.GetByteCount(text) > 1048576 ||
+        if (text.Length > YamlTransfer.MaxBytes ||
+            Encoding.UTF8.GetByteCount(text) > YamlTransfer.MaxBytes ||
             documents.Count >= 32)
             return Reply("config_invalid");
         byte[] bytes = YamlTransfer.Bytes(text);
-        if (bytes.Length > 1048576 ||
+        if (bytes.Length > YamlTransfer.MaxBytes ||
             Reserved + bytes.Length > Budget)
             return Reply(
                 "config_invalid");
