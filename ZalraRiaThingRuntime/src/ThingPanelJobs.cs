@@ -211,7 +211,7 @@ internal static class ThingPanelLists
                     {
                         // Values over 1024 bytes once converted for transfer are rejected before
                         // parsing.
-                        if (YamlTransfer.Bytes(value).Length > 1024)
+                        if (YamlTransfer.Bytes(value).Length > ConfigListDocument.MaxValueBytes)
                         {
                             return ThingPanel.Ui("invalid");
                         }
