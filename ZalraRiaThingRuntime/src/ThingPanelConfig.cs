@@ -168,7 +168,7 @@ internal static partial class ThingPanelConfig
         EditorChoice selection=EditorSelector.Fallback(d.Shape,d.Attributes,d.Current);
         ColorValue existing=default;
         // Flipping the toggle closes the window and saves at once, with no Apply step.
-        if(selection.Kind==EditorKind.Toggle){var window=KitAlmanacDialog.Create(owner.Window,title,new Vector2(500,220));if(window is null)return;var toggle=KitToggle.Create(window.Panel,"Value",bool.TryParse(d.Current,out bool value)&&value,value2=>{window.Dispose();Save(d,value2?"true":"false");},new Vector2(20,-65),new Vector2(460,40),ThingPanel.Ui("on"),ThingPanel.Ui("off"));
+        if(selection.Kind==EditorKind.Toggle){var window=KitAlmanacDialog.Create(owner.Window,title,new Vector2(500,220));if(window is null)return;var toggle=KitToggle.Create(window.Panel,"Value",bool.TryParse(d.Current,out bool value)&&value,on=>{window.Dispose();Save(d,on?"true":"false");},new Vector2(20,-65),new Vector2(460,40),ThingPanel.Ui("on"),ThingPanel.Ui("off"));
             toggle.Tooltip(title,d.Description+(d.Attributes.RequiresRestart?"\n"+ThingPanel.Ui("config_restart"):""));window.Window.Focusable(toggle.Button,0,0);window.Own(toggle.Dispose);
             Close(window,150);return;}
         if(d.Shape.AcceptableList!=null||d.Shape.Kind==SettingKind.Enum){IReadOnlyList<string> choices=d.Shape.AcceptableList??d.Shape.EnumNames;bool flags=d.Shape.IsFlags&&d.Shape.AcceptableList==null;
