@@ -126,7 +126,7 @@ internal static class ThingPanelJobs
             return;
         }
         var task = pending;
-        var local = receive;
+        var callback = receive;
         var fail = failed;
         // Clears state before invoking callbacks, so a callback may call Start again without
         // hitting Busy.
@@ -147,7 +147,7 @@ internal static class ThingPanelJobs
         var result = task.Result;
         if (result.State == OperationState.Succeeded)
         {
-            if (local != null) local(result.Reply!);
+            if (callback != null) callback(result.Reply!);
         }
         else if (fail != null) fail();
         else ThingPanel.Message(ThingText.Format(ZalraRia.Thing.Commands.RemoteAdmin.TextKey(result.Code), result.Code));
