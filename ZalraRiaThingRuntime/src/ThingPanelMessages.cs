@@ -108,7 +108,7 @@ internal static class ThingPanelMessages
             // text.
             var caption = (selected.ToString(CultureInfo.InvariantCulture)==row.Id?"> ":"") +
                 ThingText.Format("ui_announcement_every", row.Caption)+"\n"+row.Detail;
-            var button = KitButton.Create(rect,"Select",caption,()=>{if(int.TryParse(row.Id,NumberStyles.None,CultureInfo.InvariantCulture,out var changed)){selected=changed;Render();}},new(0,-2),new(740,68));
+            var button = KitButton.Create(rect,"Select",caption,()=>{if(int.TryParse(row.Id,NumberStyles.None,CultureInfo.InvariantCulture,out var index)){selected=index;Render();}},new(0,-2),new(740,68));
             var text = button.GetComponentInChildren<TMP_Text>(true);
             // Rich text is turned off so announcement text shows as written instead of being read
             // as markup.
