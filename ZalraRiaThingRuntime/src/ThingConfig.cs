@@ -126,15 +126,15 @@ namespace ZalraRia.Thing.Runtime {
         private void PublishLockedValues() {
             if (!CruciblePlugin.IsReady || CruciblePlugin.Session.Role == SessionRole.Client)
                 return;
-            string key = LockedValues.Compose(LockList.Parse(((ConfigEntry<string>)entries[
+            string composed = LockedValues.Compose(LockList.Parse(((ConfigEntry<string>)entries[
                 ThingSettings.General.LockedPlayerSettings]).Value),
                 delegate(string id) {
                     ThingSetting setting = ThingSettings.Find(id);
                     ConfigEntryBase entry; return setting == null || !entries.TryGetValue(setting,
                         out entry) ? null : entry.GetSerializedValue(); });
-            if (key == lockedValues.Value) { return; }
+            if (composed == lockedValues.Value) { return; }
             ConfigAmendResult result = CyribexConfig.Amend(lockedValues, Product,
-                ConfigScope.ServerAuthoritative, key);
+                ConfigScope.ServerAuthoritative, composed);
             log.Verbose("Locked player values: " + result.Route + (result.Applied ? " applied" : " not applied"));
         }
         private void ReadLocks(bool force) {
@@ -144,9 +144,9 @@ namespace ZalraRia.Thing.Runtime {
                 if (lockList.Unknown.Count > 0 || lockList.NotLockable.Count > 0) { log.Warning("Locked Player Settings: " + lockList.Describe()); }
                 else { log.Verbose("Locked Player Settings: " + lockList.Describe()); }
             }
-            string key = CyribexConfig.Effective(lockedValues, Product,
+            string effective = CyribexConfig.Effective(lockedValues, Product,
                 ConfigScope.ServerAuthoritative, "");
-            if (force || key != valuesText) { valuesText = key; values = LockedValues.Decode(key); }
+            if (force || effective != valuesText) { valuesText = effective; values = LockedValues.Decode(effective); }
         }
         private PlayerLock Lock(ThingSetting setting) {
             return PlayerLocks.Evaluate(setting.Id, ServerBinds(), lockList, values);
@@ -188,7 +188,7 @@ namespace ZalraRia.Thing.Runtime {
         private void BindSetting(ThingSetting setting) {
             ConfigEntryBase entry;
             if (setting.Hotkey) {
-                string text = (string)(object)setting.DefaultValue;
+                string text = (string)setting.DefaultValue;
                 entry = CyribexConfig.Bind(file, setting.Section, setting.Key,
                     text.Length == 0 ? KeyboardShortcut.Empty : KeyboardShortcut.Deserialize(text),
                     setting.Description, Map(setting.Scope));
@@ -198,7 +198,7 @@ namespace ZalraRia.Thing.Runtime {
                 else {
                     ThingSetting<int> intSetting = setting as ThingSetting<int>;
                     if (intSetting != null) entry = Bind(intSetting,
-                        new AcceptableValueRange<int>((int)(object)intSetting.Minimum, (int)(object)intSetting.Maximum));
+                        new AcceptableValueRange<int>((int)intSetting.Minimum, (int)intSetting.Maximum));
                     else {
                         ThingSetting<string> stringSetting = setting as ThingSetting<string>;
                         if (stringSetting != null) entry = Bind(stringSetting, null);
