@@ -135,7 +135,7 @@ namespace ZalraRia.Thing.Runtime
         /// </summary>
         static ConfigEntryBase[] Entries(FileItem item) => item.File == null ? System.Array.Empty<ConfigEntryBase>() : item.File.Select(p => p.Value)
             .Where(e => !Sensitive(e) && (!CyribexConfig.TryGetMetadata(e, out var meta) || meta.Visibility == ConfigVisibility.Visible)
-                && (ConfigEditing.NativeTags.Read((object[])e.Description.Tags).Attributes.Browsable is not false)
+                && (ConfigEditing.NativeTags.Read(e.Description.Tags).Attributes.Browsable is not false)
                 && (CyribexConfig.TryGetMetadata(e, out _) || !ThingExternalConfig.Inspect(e).Hidden))
             .OrderBy(e => e.Definition.Section, StringComparer.Ordinal).ThenBy(e => e.Definition.Key, StringComparer.Ordinal).Take(10000).ToArray();
         /// <summary>
@@ -265,9 +265,9 @@ namespace ZalraRia.Thing.Runtime
             // flag set only if the acceptable values allow it.
             if (!parsed.Valid && native.Shape.Kind == SettingKind.Enum && native.Shape.IsFlags && request.Value == "0")
             {
-                var bit = System.Enum.ToObject(entry.SettingType, 0);
-                if (entry.Description.AcceptableValues == null || entry.Description.AcceptableValues.IsValid(bit))
-                    parsed = new(bit, TomlTypeConverter.ConvertToString(bit, entry.SettingType), false, null);
+                var none = System.Enum.ToObject(entry.SettingType, 0);
+                if (entry.Description.AcceptableValues == null || entry.Description.AcceptableValues.IsValid(none))
+                    parsed = new(none, TomlTypeConverter.ConvertToString(none, entry.SettingType), false, null);
             }
             // The serialized value is capped at 4096 UTF-8 bytes.
             if (!parsed.Valid || utf8.GetByteCount(parsed.Serialized) > 4096)
