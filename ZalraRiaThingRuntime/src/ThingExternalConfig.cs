@@ -216,7 +216,7 @@ namespace ZalraRia.Thing.Runtime
                     {
                         MethodInfo shouldManage = typeof(Jotunn.Managers.SynchronizationManager).GetMethod(
                             "ShouldManageConfig",
-                            BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static,
+                            Members,
                             null, new[] { typeof(ConfigFile) }, null);
                         if (Jotunn.Managers.SynchronizationManager.Instance == null ||
                             !(shouldManage?.Invoke(Jotunn.Managers.SynchronizationManager.Instance,
@@ -244,13 +244,11 @@ namespace ZalraRia.Thing.Runtime
                     if (adminAttributes == null || !(Read(adminAttributes, "IsAdminOnly") is bool managed) || !managed)
                         return facts;
                     Jotunn.Managers.SynchronizationManager synchronization = Jotunn.Managers.SynchronizationManager.Instance;
-                    bool jotunnManaged;
                     if (synchronization == null ||
                         !(typeof(Jotunn.Managers.SynchronizationManager).GetMethod("ShouldManageConfig",
-                        BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static,
-                        null, new[] { typeof(ConfigFile) }, null)?.Invoke(synchronization, new object[] { entry.ConfigFile }) is bool jotunn))
+                        Members,
+                        null, new[] { typeof(ConfigFile) }, null)?.Invoke(synchronization, new object[] { entry.ConfigFile }) is bool jotunnManaged))
                         return facts;
-                    jotunnManaged = jotunn;
                     facts.Kind = jotunnManaged ? "Jotunn" : "NativeBound";
                     facts.System = synchronization;
                     facts.Data = entry;
@@ -258,11 +256,11 @@ namespace ZalraRia.Thing.Runtime
                     {
                         facts.Cache = typeof(Jotunn.Managers.SynchronizationManager).GetMethod(
                             "CacheConfigurationValues",
-                            BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static,
+                            Members,
                             null, Type.EmptyTypes, null);
                         facts.Send = typeof(Jotunn.Managers.SynchronizationManager).GetMethod(
                             "SynchronizeChangedConfig",
-                            BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static,
+                            Members,
                             null, Type.EmptyTypes, null);
                         // A Jotunn entry is writable only when both the cache and send methods
                         // exist, since Apply calls both.
