@@ -347,7 +347,7 @@ internal static class ThingYamlFiles
             !d.Upload.Take(out string text))
             return Reply("config_invalid");
         bool attempted = false;
-        string apply =
+        string result =
             "config_failed";
         try
         {
@@ -414,13 +414,13 @@ internal static class ThingYamlFiles
                     1);
             // Saved only when Apply reports success and both the registration and raw file read
             // back exactly the uploaded text.
-            apply = done &&
+            result = done &&
                     disk == text &&
                     fileText == text
                 ? "config_yaml_saved"
                 : "config_unknown";
             // Old backups are pruned only after a confirmed save; a failed delete is ignored.
-            if (apply ==
+            if (result ==
                 "config_yaml_saved")
                 foreach (string old in
                          RemoteConfig
@@ -453,21 +453,21 @@ internal static class ThingYamlFiles
         }
         catch
         {
-            apply = attempted
+            result = attempted
                 ? "config_unknown"
                 : "config_failed";
         }
 
         ThingServer.Audit(d.Admin,
             ThingAction.RemoteConfigWrite, default,
-            apply ==
+            result ==
             "config_yaml_saved"
                 ? AuditOutcome.Done
                 : AuditOutcome.Failed,
             "registered YAML " +
             ThingConfigFiles.Relative(d.Owner
-                .Path) + ": " + apply);
-        return Reply(apply);
+                .Path) + ": " + result);
+        return Reply(result);
     }
 
     private sealed class Document
