@@ -397,12 +397,12 @@ public static class ThingPanel
         if (target == null || target.Kind != "player") { Message(Ui("select_player")); return; }
         // tempban and mute take a duration before the reason; mute also skips the final
         // confirmation step, as warn does.
-        bool muteRule = verb == "mute", temporary = verb == "tempban" || muteRule;
+        bool mute = verb == "mute", temporary = verb == "tempban" || mute;
         var title = Ui(verb);
         var detail = target.Caption;
-        var captions = temporary ? [Ui(muteRule ? "mute_duration" : "duration"), Ui("reason")] : new[] { Ui("reason") };
+        var captions = temporary ? [Ui(mute ? "mute_duration" : "duration"), Ui("reason")] : new[] { Ui("reason") };
         // Defaults are 30m for mute and 24h for tempban when no setting is present.
-        var defaults = temporary ? [muteRule ? (Plugin.Settings?.Get(ThingSettings.Moderation.MuteDefaultMinutes) ?? 30).ToString(CultureInfo.InvariantCulture) + "m" : (Plugin.Settings?.Get(ThingSettings.Moderation.TempBanDefaultHours) ?? 24).ToString(CultureInfo.InvariantCulture) + "h", ""] : new[] { "" };
+        var defaults = temporary ? [mute ? (Plugin.Settings?.Get(ThingSettings.Moderation.MuteDefaultMinutes) ?? 30).ToString(CultureInfo.InvariantCulture) + "m" : (Plugin.Settings?.Get(ThingSettings.Moderation.TempBanDefaultHours) ?? 24).ToString(CultureInfo.InvariantCulture) + "h", ""] : new[] { "" };
         ThingPanelForms.Open(title, detail, captions, defaults, values => temporary ? [verb, target.Id, values[0], values[1]] : [verb, target.Id, values[0]], verb is not "warn" and not "mute");
     }
 
