@@ -178,7 +178,7 @@ public static class MessageEditing {
                 lines.RemoveAt(entries[request.Index]); break;
             case "clear":
                 // Removes from the bottom so earlier positions stay valid while deleting.
-                foreach (int at2 in entries.Reverse()) lines.RemoveAt(at2); break;
+                foreach (int position in entries.Reverse()) lines.RemoveAt(position); break;
             default: throw new ArgumentException("Invalid announcement action.");
         }
         return string.Join("\n", lines);
