@@ -109,7 +109,7 @@ public static class MessageEditing {
             if (args.Count < 6 || !Number(args[3], 0, 999, out index)) return false;
             position = 4;
         } else if (action != "add") return false;
-        if (args.Count <= position + 1 || !Number(args[position], 1, 1440, out int minutes) ||
+        if (args.Count <= position + 1 || !Number(args[position], 1, Announcements.MaxMinutes, out int minutes) ||
             !TryText(args, position + 1, out string text) || !TextValid(text, false))
             return false;
         request = new MessageEditRequest(kind, action, args[2], index, minutes, text.Trim());
@@ -137,7 +137,7 @@ public static class MessageEditing {
             if (value.Length >= 2 && value[0] is '"' or '\'' && value[^1] == value[0])
                 value = value.Substring(1, value.Length - 2);
             int split = value.IndexOf('|');
-            if (split >= 0 && value.Substring(split + 1).Trim().Length > 500)
+            if (split >= 0 && value.Substring(split + 1).Trim().Length > Announcements.MaxText)
                 problems.Add("AnnouncementTextTooLong");
         }
         return problems;
@@ -209,7 +209,7 @@ public sealed class MessageDocument {
             !MessageEditing.Version(head[2]) || !int.TryParse(head[3], NumberStyles.None,
                 CultureInfo.InvariantCulture, out int index) || index is < 0 or >= 1000 ||
             !int.TryParse(head[4], NumberStyles.None, CultureInfo.InvariantCulture, out int minutes) ||
-            (head[1] == "motd" ? minutes != 0 : minutes is < 1 or > 1440) ||
+            (head[1] == "motd" ? minutes != 0 : minutes is < 1 or > Announcements.MaxMinutes) ||
             lines[1] != "--utf8" || !MessageEditing.TryText(lines, 1, out string text) ||
             !MessageEditing.TextValid(text, head[1] == "motd", head[1] == "motd")) return false;
         document = new MessageDocument(head[1], head[2], index, minutes, text);
