@@ -89,16 +89,16 @@ namespace ZalraRia.Thing.RemoteConfig {
                     case "yaml-read":
                         if (args.Count != 4 || !int.TryParse(args[3],
                             NumberStyles.None, CultureInfo.InvariantCulture, out int offset)
-                            || offset < 0 || offset > 1048576) return false;
+                            || offset < 0 || offset > YamlTransfer.MaxBytes) return false;
                         parsed.Offset = offset; break;
                     case "yaml-begin":
                         if (args.Count != 5 || !int.TryParse(args[3], NumberStyles.None,
-                            CultureInfo.InvariantCulture, out int total) || total < 0 || total > 1048576
+                            CultureInfo.InvariantCulture, out int total) || total < 0 || total > YamlTransfer.MaxBytes
                             || !MessageEditing.Version(args[4])) return false;
                         parsed.Total = total; parsed.Version = args[4]; break;
                     case "yaml-put":
                         if (args.Count < 5 || !int.TryParse(args[3], NumberStyles.None,
-                            CultureInfo.InvariantCulture, out int put) || put < 0 || put > 1048576) return false;
+                            CultureInfo.InvariantCulture, out int put) || put < 0 || put > YamlTransfer.MaxBytes) return false;
                         try { parsed.Bytes = YamlTransfer.Unpack(args.Skip(4).ToArray()); } catch { return false; }
                         // An empty chunk is refused, so every put writes at least one byte.
                         if (parsed.Bytes.Length == 0) return false;
