@@ -129,7 +129,7 @@ namespace ZalraRia.Thing.RemoteConfig {
             // NumberStyles.None rules out signs, spaces and separators, so the int.Parse below
             // sees only plain digits that already passed this check.
             if (args.Count > offsetIndex && (!int.TryParse(args[offsetIndex], NumberStyles.None,
-                    CultureInfo.InvariantCulture, out int parsedOffset) || parsedOffset < 0 || parsedOffset >= 10000))
+                    CultureInfo.InvariantCulture, out int parsedOffset) || parsedOffset < 0 || parsedOffset >= UI.ThingUiPage.MaxTotal))
                 return false;
             parsed.Offset = args.Count > offsetIndex ? int.Parse(args[offsetIndex], CultureInfo.InvariantCulture) : 0;
             request = parsed;
