@@ -50,7 +50,7 @@ namespace ZalraRia.Thing.WorldAdmin
         {
             int maximum = Math.Max(1, serverMaximum);
             if (float.IsNaN(requested) || float.IsInfinity(requested)) return 1;
-            return (int)Math.Min(maximum, Math.Max(1d, Math.Round((double)requested, MidpointRounding.AwayFromZero)));
+            return (int)Math.Min(maximum, Math.Max(1d, Math.Round(requested, MidpointRounding.AwayFromZero)));
         }
 
         public static TerrainOutcome Decide(Verdict verdict, long requester, float centerX, float centerZ,
