@@ -251,13 +251,13 @@ public readonly struct ItemSlot
     private bool SameFields(ItemSlot other) => Prefab == other.Prefab && Stack == other.Stack &&
         Quality == other.Quality && X == other.X && Y == other.Y &&
         Crafter == other.Crafter && Variant == other.Variant;
-    /// <summary>Compatibility comparison: matching legacy 7-field slots and exact v2 slots.</summary>
+    /// <summary>Compatibility comparison: matching legacy 7-field slots and exact 9-field slots.</summary>
     public bool Same(ItemSlot other) => SameFields(other) && Durability == other.Durability &&
         ImageDigest == other.ImageDigest;
-    /// <summary>Move-time candidate test: v2 candidates additionally bind durability + digest.</summary>
+    /// <summary>Move-time candidate test: 9-field candidates additionally bind durability + digest.</summary>
     public bool Matches(ItemSlot item) => SameFields(item) &&
         (!HasIdentity || (Durability == item.Durability && ImageDigest == item.ImageDigest));
-    /// <summary>Escrow payload test: a v2 record binds the payload's independent digest.</summary>
+    /// <summary>Escrow payload test: a 9-field record binds the payload's independent digest.</summary>
     public bool MatchesPayload(ItemSlot decoded, string digest) => SameFields(decoded) &&
         (!HasIdentity || ImageDigest == digest);
 }
