@@ -52,7 +52,7 @@ namespace ZalraRia.Thing.Admin {
         public bool Change(long world, string platform, AdminRight bit, bool on) {
             // The bit must be exactly one flag (n & (n-1) is zero only for a power of two) and
             // fall within the low seven bits, 127. For example 8 passes, 12 fails.
-            if (!Key(world, platform) || bit == AdminRight.None || ((int)bit & ((int)bit - 1)) != 0 || (127 & (int)bit) == 0) return false;
+            if (!Key(world, platform) || bit == AdminRight.None || ((int)bit & ((int)bit - 1)) != 0 || ((int)AdminRight.All & (int)bit) == 0) return false;
             var rows = Rows(world);
             rows.TryGetValue(platform, out var current);
             var next = on ? current | bit : current & ~bit;
