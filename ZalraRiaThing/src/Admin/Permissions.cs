@@ -385,9 +385,9 @@ public sealed class TransferLedger
     private static bool Actor(string id) =>
         id == "host" || id == "server" || GameListIdentity.Valid(id);
     /// <summary>
-    /// Tokens are 32 lowercase hex chars; the length reuses MaxActive, which happens to be 32.
+    /// Tokens are 32 lowercase hex chars.
     /// </summary>
-    private static bool Token(string token) => token != null && token.Length == MaxActive &&
+    private static bool Token(string token) => token != null && token.Length == 32 &&
         token.All(c => (c >= '0' && c <= '9') || (c >= 'a' && c <= 'f'));
 }
 
