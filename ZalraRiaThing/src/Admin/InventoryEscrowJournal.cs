@@ -92,7 +92,7 @@ public sealed class InventoryEscrowJournal
             // WriteThrough plus Flush(true) push bytes to disk before the rename, so a crash
             // leaves either the old or the new record.
             using (var file = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None,
-                MaxRecords, FileOptions.WriteThrough))
+                4096, FileOptions.WriteThrough))
             {
                 file.Write(body, 0, body.Length);
                 file.Write(digest, 0, digest.Length);
