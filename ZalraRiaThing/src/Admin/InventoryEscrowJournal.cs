@@ -157,15 +157,15 @@ public sealed class InventoryEscrowJournal
             long world = reader.ReadInt64();
             // Field maximums are byte counts: token 32, ids 640, slot text 1024, payload 11000,
             // pickup 512.
-            string token = Read(reader, DigestBytes);
+            string token = Read(reader, 32);
             string admin = Read(reader, 640);
             string target = Read(reader, 640);
             if (!ItemSlot.TryParse(Read(reader, 1024), out var item)) throw new InvalidDataException("Invalid escrow item slot.");
             string payload = Read(reader, MaxPayloadBytes);
             string pickup = Read(reader, 512);
             var state = (EscrowState)reader.ReadInt32();
-            string sourceCharacter = Read(reader, DigestBytes);
-            string receiverCharacter = Read(reader, DigestBytes);
+            string sourceCharacter = Read(reader, 32);
+            string receiverCharacter = Read(reader, 32);
             var record = new EscrowRecord(world, token, admin, target, item, payload, pickup, state,
                 sourceCharacter, receiverCharacter);
             // The body must be consumed exactly and the file name must equal its token, so a
@@ -208,13 +208,13 @@ public sealed class InventoryEscrowJournal
         if (record.State is < EscrowState.Prepared or > EscrowState.DeleteCancelled)
             throw new ArgumentException("Invalid escrow state.");
         // The source and receiver characters are either empty or a non-zero character id.
-        if (record.SourceCharacter == null || record.SourceCharacter.Length > DigestBytes ||
+        if (record.SourceCharacter == null || record.SourceCharacter.Length > 32 ||
             (record.SourceCharacter.Length != 0 &&
              (!long.TryParse(record.SourceCharacter, NumberStyles.AllowLeadingSign,
                  CultureInfo.InvariantCulture, out long sourceCharacter) ||
               sourceCharacter == 0)))
             throw new ArgumentException("Invalid escrow source character.");
-        if (record.ReceiverCharacter == null || record.ReceiverCharacter.Length > DigestBytes ||
+        if (record.ReceiverCharacter == null || record.ReceiverCharacter.Length > 32 ||
             (record.ReceiverCharacter.Length != 0 &&
              (!long.TryParse(record.ReceiverCharacter, NumberStyles.AllowLeadingSign,
                  CultureInfo.InvariantCulture, out long receiverCharacter) ||
