@@ -367,8 +367,7 @@ public sealed class TransferLedger
     /// </summary>
     private ItemMove Begin(string admin, string target, ItemSlot slot, string token, bool delete)
     {
-        bool actor = admin == "host" || admin == "server" || GameListIdentity.Valid(admin);
-        if (!actor || !GameListIdentity.Valid(target) || admin == target ||
+        if (!Actor(admin) || !GameListIdentity.Valid(target) || admin == target ||
             !Token(token) || string.IsNullOrEmpty(slot.Prefab) || moves.ContainsKey(token)) return null;
         // One active request per target and per admin, so two moves cannot race over the same
         // inventory.
