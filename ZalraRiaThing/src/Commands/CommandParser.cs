@@ -109,7 +109,7 @@ namespace ZalraRia.Thing.Commands
                 // the ui-read usage line.
                 return words.Count == 3 && ThingUiPage.AdminReadPage(words[1])
                     && int.TryParse(words[2], NumberStyles.None, CultureInfo.InvariantCulture, out int readOffset)
-                    && readOffset >= 0 && readOffset < 10000
+                    && readOffset >= 0 && readOffset < ThingUiPage.MaxTotal
                     ? new ParsedCommand(CommandKind.Status, ThingAction.ListPlayers)
                     : new ParsedCommand(CommandKind.Usage, ThingAction.ListPlayers, "",
                         "thing ui-read <players|permitted|admins|grants|moderation|audit> <offset>");
