@@ -316,7 +316,7 @@ namespace ZalraRia.Thing.Commands
                     // Only whole minutes from 1 to 120 are accepted, and they are passed in the
                     // offset slot.
                     return rest.Count == 1 && int.TryParse(rest[0], NumberStyles.None,
-                            CultureInfo.InvariantCulture, out int minutes) && minutes >= 1 && minutes <= 120
+                            CultureInfo.InvariantCulture, out int minutes) && minutes >= 1 && minutes <= ShutdownCountdown.MaxMinutes
                         ? new ParsedCommand(CommandKind.Action, action, minutes: minutes)
                         : Usage_();
 
