@@ -975,7 +975,7 @@ namespace ZalraRia.Thing.Runtime
                 ZNetPeer peer = ZNet.instance.GetPeers().FirstOrDefault(p => p.m_uid == uid);
                 return peer == null ? null : ZDOMan.instance.GetZDO(peer.m_characterID);
             }
-            return ((Player.m_localPlayer as Component)?.GetComponent<ZNetView>())?.GetZDO();
+            return Player.m_localPlayer?.GetComponent<ZNetView>()?.GetZDO();
         }
 
         private static ZDO Pickup(EscrowRecord record)

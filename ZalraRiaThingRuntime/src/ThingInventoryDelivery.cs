@@ -73,7 +73,7 @@ internal static class ThingInventoryDelivery
         // afterwards.
         if (retired.Count >= MaxRetired) return "unchanged";
         if (SaveSystem.HasSessionFlag(SaveSystemSessionFlags.NOT_SAVING)) return "unchanged";
-        Inventory inventory = ((Humanoid)player).GetInventory();
+        Inventory inventory = player.GetInventory();
         // Checked before the receipt is written so a full inventory leaves no receipt behind.
         if (inventory is null || inventory.FindEmptySlot(inventory.TopFirst(item)).x < 0) return "unchanged";
         bool mutated = false;
