@@ -391,9 +391,9 @@ namespace ZalraRia.Thing.Runtime
                     // The target's character must still carry the player id reported with the
                     // reservation. First throws if the target peer left, and the catch below
                     // handles that.
-                    ZDO receiverObject = ZDOMan.instance.GetZDO(ZNet.instance.GetPeers().First(p => p.m_uid == work.TargetUid).m_characterID)
+                    ZDO sourceObject = ZDOMan.instance.GetZDO(ZNet.instance.GetPeers().First(p => p.m_uid == work.TargetUid).m_characterID)
                         ?? throw new InvalidOperationException("Source character changed");
-                    if (receiverObject.GetLong(ZDOVars.s_playerID, 0) != sourceId)
+                    if (sourceObject.GetLong(ZDOVars.s_playerID, 0) != sourceId)
                     {
                         throw new InvalidOperationException("Source character changed");
                     }
@@ -1334,10 +1334,10 @@ namespace ZalraRia.Thing.Runtime
                         work.ReceiverForgotten = true;
                         work.CleanupTask = null;
                     }
-                    else if (Receiver(work.Admin.Id, out long staged, out string stagedCharacter))
+                    else if (Receiver(work.Admin.Id, out long receiverUid, out string receiverCharacter))
                     {
-                        work.CleanupTask = Send(staged, work.Token + ":forget-delivery:" + Guid.NewGuid().ToString("N"),
-                            "forget-delivery", work.Token, Digest(work.Payload), stagedCharacter, work.Record.ReceiverCharacter);
+                        work.CleanupTask = Send(receiverUid, work.Token + ":forget-delivery:" + Guid.NewGuid().ToString("N"),
+                            "forget-delivery", work.Token, Digest(work.Payload), receiverCharacter, work.Record.ReceiverCharacter);
                     }
                 }
                 if (work.SourceForgotten && work.ReceiverForgotten) recovering.Remove(work.Token);
