@@ -509,11 +509,11 @@ namespace ZalraRia.Thing.Runtime
             IReadOnlyList<string> request)
         {
             // Retired tokens are only remembered for the current session generation.
-            long issue = CruciblePlugin.Session.Generation;
-            if (retiredGeneration != issue)
+            long current = CruciblePlugin.Session.Generation;
+            if (retiredGeneration != current)
             {
                 retiredSource.Clear();
-                retiredGeneration = issue;
+                retiredGeneration = current;
             }
             if (!Plugin.Ready || context.Session.Generation != generation ||
                 !context.IsLocal && !context.ServerConnectionVerified || request.Count < 2)
@@ -1389,11 +1389,11 @@ namespace ZalraRia.Thing.Runtime
                 .FirstOrDefault(p => p.Actor.Id == work.Target.Id).Peer;
             if (peer != null)
             {
-                string prefix = work.Kind == "destroy" ? "forget-delete" : "forget";
+                string command = work.Kind == "destroy" ? "forget-delete" : "forget";
                 work.SourceTask = Send(
                     peer.m_uid,
                     work.Token + ":forget:" + Guid.NewGuid().ToString("N"),
-                    prefix,
+                    command,
                     work.Token,
                     Digest(work.Payload),
                     CharacterOf(peer),
@@ -1440,12 +1440,12 @@ namespace ZalraRia.Thing.Runtime
         private static Task<OperationResult<IReadOnlyList<string>>> Send(
             long peer,
             string key,
-            string prefix,
+            string command,
             params string[] values)
         {
             // The first element is the command name and the values follow. Keys combine token,
             // step and a fresh Guid, so each retry is a distinct request.
-            List<string> request = new List<string>(values.Length + 1) { prefix };
+            List<string> request = new List<string>(values.Length + 1) { command };
             request.AddRange(values);
             return CruciblePlugin.PeerCommandClient.SendAsync<IReadOnlyList<string>, IReadOnlyList<string>>(
                 peer.ToString(CultureInfo.InvariantCulture),
