@@ -886,9 +886,9 @@ namespace ZalraRia.Thing.Runtime
             {
                 return false;
             }
-            ZNetView zone = player.GetComponent<ZNetView>();
+            ZNetView view = player.GetComponent<ZNetView>();
             // A ZDO is only accepted when this client is its owner.
-            ZDO zdo = zone != null && zone.IsValid() && zone.IsOwner() ? zone.GetZDO() : null;
+            ZDO zdo = view != null && view.IsValid() && view.IsOwner() ? view.GetZDO() : null;
             return zdo != null && zdo.m_uid.ToString() == character;
         }
 
@@ -905,8 +905,8 @@ namespace ZalraRia.Thing.Runtime
             if (adminId == "host" || adminId == "server")
             {
                 Player local = Player.m_localPlayer;
-                ZNetView zone = local ? local.GetComponent<ZNetView>() : null;
-                ZDO zdo = zone != null && zone.IsValid() ? zone.GetZDO() : null;
+                ZNetView view = local ? local.GetComponent<ZNetView>() : null;
+                ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : null;
                 if (zdo == null || zdo.m_uid.IsNone() || local.IsDead()) return false;
                 uid = ZNet.GetUID();
                 character = zdo.m_uid.ToString();
@@ -931,14 +931,14 @@ namespace ZalraRia.Thing.Runtime
                 instance = UnityEngine.Object.Instantiate(item.m_dropPrefab, receiverObject.GetPosition() + Vector3.up, Quaternion.identity);
                 drop = instance.GetComponent<ItemDrop>();
                 if (drop == null) throw new InvalidOperationException("Pickup not created");
-                ZNetView zone = drop.GetComponent<ZNetView>();
-                if (zone == null || !zone.IsValid()) throw new InvalidOperationException("Pickup has no network identity");
-                zone.GetZDO().Set(Seal, token);
-                zone.GetZDO().Set(Distinct, true);
+                ZNetView view = drop.GetComponent<ZNetView>();
+                if (view == null || !view.IsValid()) throw new InvalidOperationException("Pickup has no network identity");
+                view.GetZDO().Set(Seal, token);
+                view.GetZDO().Set(Distinct, true);
                 // The pickup must be owned by the server, or its seal and item data could be
                 // changed by a client.
-                zone.GetZDO().SetOwner(ZNet.GetUID());
-                if (!zone.IsOwner()) throw new InvalidOperationException("Pickup is not server owned");
+                view.GetZDO().SetOwner(ZNet.GetUID());
+                if (!view.IsOwner()) throw new InvalidOperationException("Pickup is not server owned");
                 drop.m_itemData = item.Clone();
                 if (item.m_quality > 1)
                 {
@@ -951,7 +951,7 @@ namespace ZalraRia.Thing.Runtime
                 {
                     throw new InvalidOperationException("Drop callback changed the reserved item");
                 }
-                ItemDrop.SaveToZDO(drop.m_itemData, zone.GetZDO());
+                ItemDrop.SaveToZDO(drop.m_itemData, view.GetZDO());
                 ThingInventoryPickup.Protect(drop);
                 return drop;
             }
@@ -959,8 +959,8 @@ namespace ZalraRia.Thing.Runtime
             {
                 if (drop != null)
                 {
-                    ZNetView zone = drop.GetComponent<ZNetView>();
-                    if (zone != null && zone.IsValid()) DestroyPickup(zone.GetZDO());
+                    ZNetView view = drop.GetComponent<ZNetView>();
+                    if (view != null && view.IsValid()) DestroyPickup(view.GetZDO());
                     else UnityEngine.Object.Destroy(drop.gameObject);
                 }
                 else if (instance != null) UnityEngine.Object.Destroy(instance);
