@@ -634,7 +634,7 @@ namespace ZalraRia.Thing.Runtime
                 return ReferenceEquals(existing.Item, item) && existing.Payload == payload ? payload : "";
             }
             // Past 32 open reservations, every reservation is dropped. Commits for dropped tokens
-            // then rely only on the digest check at line 615.
+            // then rely only on the digest check in Matches.
             if (reserved.Count >= 32)
             {
                 reserved.Clear();
@@ -677,7 +677,7 @@ namespace ZalraRia.Thing.Runtime
                 player.UnequipItem(item);
             }
             // The receipt is written before the item is removed. If the character save is
-            // interrupted, a repeated commit finds the receipt and answers from it at line 605
+            // interrupted, a repeated commit finds the receipt and answers from it above
             // instead of removing a second item.
             player.m_customData[Receipt] = marker;
             try
@@ -1129,7 +1129,7 @@ namespace ZalraRia.Thing.Runtime
             }
             context.MarkDecisionMade();
             // The first claim pins the receiving player id. Later claims from a different
-            // character are denied at line 1032.
+            // character are denied above.
             if (work.Record.State == EscrowState.Released)
             {
                 Persist(work, EscrowState.ClaimRequested, null, current);
@@ -1163,7 +1163,7 @@ namespace ZalraRia.Thing.Runtime
             if (Matches(work, ReplyOf(work.Task), "stored", work.Record.ReceiverCharacter))
             {
                 // Claimed is journaled before the pickup is destroyed. After a crash, recovery at
-                // line 1218 destroys any pickup that remains.
+                // the Claimed state destroys any pickup that remains.
                 Persist(work, EscrowState.Claimed);
                 DestroyPickup(Pickup(work.Record));
                 ThingServer.Audit(work.Admin, ThingAction.InventoryTake, work.Target, AuditOutcome.Done,
@@ -1560,7 +1560,7 @@ namespace ZalraRia.Thing.Runtime
         {
             /// <summary>
             /// Requests are limited to 8 lines and replies to 64. Both stay under the one-byte
-            /// count written at line 1430.
+            /// count written in Pack.
             /// </summary>
             public byte[] EncodeRequest(IReadOnlyList<string> value) { return Pack(value, 8); }
             public IReadOnlyList<string> DecodeRequest(byte[] bytes) { return Unpack(bytes, 8); }
