@@ -85,8 +85,7 @@ namespace ZalraRia.Thing.Runtime
             {
                 try
                 {
-                    IReadOnlyList<EscrowRecord> records = journal.LoadAll(world);
-                    foreach (EscrowRecord record in records)
+                    foreach (EscrowRecord record in journal.LoadAll(world))
                     {
                         recovering[record.Token] = Recovery(record);
                     }
@@ -604,7 +603,6 @@ namespace ZalraRia.Thing.Runtime
             List<string> lines = new List<string> { "items" };
             // A missing inventory reports "empty".
             if (inventory == null) return new[] { "empty" };
-            ItemSlot parsed = default(ItemSlot);
             foreach (ItemDrop.ItemData item in inventory.GetAllItems())
             {
                 if (item?.m_shared == null || item.m_dropPrefab == null) continue;
@@ -612,7 +610,7 @@ namespace ZalraRia.Thing.Runtime
                 // limit.
                 if (lines.Count > 48) break;
                 ItemSlot visible = SlotOf(item, true);
-                if (ItemSlot.TryParse(visible.Text, out parsed)) lines.Add(visible.Text);
+                if (ItemSlot.TryParse(visible.Text, out _)) lines.Add(visible.Text);
             }
             return lines.Count == 1 ? new[] { "empty" } : lines;
         }
@@ -742,8 +740,7 @@ namespace ZalraRia.Thing.Runtime
         /// </summary>
         private static string ReceiptText(string token, string digest, string character)
         {
-            long world = ZNet.instance.GetWorldUID();
-            return world.ToString(CultureInfo.InvariantCulture) + ":" + character + ":" + token + ":" + digest;
+            return ZNet.instance.GetWorldUID().ToString(CultureInfo.InvariantCulture) + ":" + character + ":" + token + ":" + digest;
         }
 
         private static OperationExecution<IReadOnlyList<string>> Destroy(
