@@ -66,11 +66,11 @@ namespace ZalraRia.Thing.Runtime {
             // A toggle is refused until the local character has a network id and the connection is
             // ready, because requests carry that id.
             if (operation == null || !ThingModules.Active(ThingModule.WorldTools) || CharacterId().Length == 0 || !Connected()) { Print("ward_unavailable"); return true; }
-            long currentGeneration = CruciblePlugin.Session.Generation; string signedCharacter = CharacterId();
+            long currentGeneration = CruciblePlugin.Session.Generation; string currentCharacter = CharacterId();
             // A new session wipes both server grants and client state; a character change on the
             // same session only resets the client side.
-            if (generation != currentGeneration) { Reset(); generation = currentGeneration; character = signedCharacter; }
-            else if (character != signedCharacter) { ResetClient(); character = signedCharacter; }
+            if (generation != currentGeneration) { Reset(); generation = currentGeneration; character = currentCharacter; }
+            else if (character != currentCharacter) { ResetClient(); character = currentCharacter; }
             // With no argument the flag flips; a toggle sent again before the reply arrives flips
             // it back.
             wanted = args.Length == 1 ? !wanted : args[1].Equals("on", StringComparison.OrdinalIgnoreCase);
@@ -93,10 +93,10 @@ namespace ZalraRia.Thing.Runtime {
             string id = context.IsLocal ? "host" : peer?.m_socket?.GetHostName() ?? "";
             // Admin status counts only when the context says so and the host's own admin list
             // agrees for that host name.
-            bool signedAdmin = context.IsLocal || context.IsAdmin && id.Length > 0 && ZNet.instance.IsAdmin(id);
+            bool admin = context.IsLocal || context.IsAdmin && id.Length > 0 && ZNet.instance.IsAdmin(id);
             ThingRole role = ZNet.instance.IsDedicated() ? ThingRole.DedicatedServer : ZNet.instance.GetPeers().Count > 0 ? ThingRole.Host : ThingRole.SinglePlayer;
             Verdict verdict = AdminCheck.Decide(ThingAction.WardOverride, new RequestFacts(role,
-                context.IsLocal, signedAdmin, false, false, signedAdmin ? AdminRight.None : ThingAccess.Of(id)), Plugin.Settings.Rules());
+                context.IsLocal, admin, false, false, admin ? AdminRight.None : ThingAccess.Of(id)), Plugin.Settings.Rules());
             // A denied request still revokes any existing grant, and the reply reports off with
             // the verdict's text key.
             if (!AdminCheck.Permits(verdict)) { context.MarkDecisionMade(); Revoke(id); return OperationExecution<IReadOnlyList<string>>.Success(new[] { "off", request[1], AdminCheck.TextKey(verdict) }); }
@@ -109,7 +109,7 @@ namespace ZalraRia.Thing.Runtime {
             else if (request[0]=="on") { grants.Grant(id); bindings[id]=new Binding{Peer=peer,Character=request[1],PlayerId=player.GetPlayerID(),Generation=context.Session.Generation}; ThingServer.Audit(actor, ThingAction.WardOverride, default, AuditOutcome.Done, "session override on"); }
             // A status request changes nothing; the reply is recomputed from the stored binding so
             // on, off and status all report the real state.
-            bool active = grants.Has(id) && bindings.TryGetValue(id, out Binding next) && ReferenceEquals(next.Peer, peer) && next.Generation == context.Session.Generation && next.Character == request[1] && next.PlayerId == player.GetPlayerID();
+            bool active = grants.Has(id) && bindings.TryGetValue(id, out Binding binding) && ReferenceEquals(binding.Peer, peer) && binding.Generation == context.Session.Generation && binding.Character == request[1] && binding.PlayerId == player.GetPlayerID();
             return OperationExecution<IReadOnlyList<string>>.Success(new[] { active ? "on" : "off", request[1], active ? "ward_on" : "ward_off" });
         }
         private static bool Resolve(string id, ZNetPeer peer, out Player player) {
@@ -123,8 +123,8 @@ namespace ZalraRia.Thing.Runtime {
             return player && player.GetPlayerID() != 0 && CharacterId(player).Length > 0;
         }
         public static void Tick() {
-            long currentGeneration = CruciblePlugin.Session.Generation; string signedCharacter = CharacterId();
-            if (generation != currentGeneration) { Reset(); generation = currentGeneration; character = signedCharacter; }
+            long currentGeneration = CruciblePlugin.Session.Generation; string currentCharacter = CharacterId();
+            if (generation != currentGeneration) { Reset(); generation = currentGeneration; character = currentCharacter; }
             // The prune callback returns true to keep a grant; when it returns false the grant is
             // dropped, its binding removed and the revocation audited.
             if (ZNet.instance && ZNet.instance.IsServer()) foreach (string id in grants.Prune(id => {
@@ -138,7 +138,7 @@ namespace ZalraRia.Thing.Runtime {
             })) { bindings.Remove(id); ThingServer.Audit(new Actor(id, ""), ThingAction.WardOverride, default, AuditOutcome.Done, "session override revoked"); }
             // Client state is reset whenever the character, module or connection changes, so an
             // old confirmation never applies.
-            if (character != signedCharacter || !ThingModules.Active(ThingModule.WorldTools) || !Connected()) { ResetClient(); character=signedCharacter; return; }
+            if (character != currentCharacter || !ThingModules.Active(ThingModule.WorldTools) || !Connected()) { ResetClient(); character=currentCharacter; return; }
             if (settingsChanged) {
                 settingsChanged = false;
                 if (Plugin.Settings == null || !Plugin.Settings.Get(ThingSettings.World.WardOverrideAllowed)) confirmation.Clear();
