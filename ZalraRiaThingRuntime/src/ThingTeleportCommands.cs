@@ -140,8 +140,8 @@ namespace ZalraRia.Thing.Runtime
             if (request.Count != 2 || (request[0] != "goto" && request[0] != "bring" || CommandParser.Parse(request).Kind != CommandKind.Action)) return Reply("teleport_usage");
             // The host is recorded under the id "host". A remote caller counts as admin only when
             // the context and ZNet both agree.
-            var callerId = context.IsLocal ? "host" : sender?.m_socket.GetHostName() ?? ""; var adminLevel = context.IsLocal || (context.IsAdmin && sender != null && ZNet.instance.IsAdmin(callerId));
-            var action = request[0] == "goto" ? ThingAction.TeleportTo : ThingAction.Bring; if (!context.IsLocal && sender == null || !adminLevel && !AdminPermissions.Covers(ThingAccess.Of(callerId), action)) return Reply("refused_not_admin");
+            var callerId = context.IsLocal ? "host" : sender?.m_socket.GetHostName() ?? ""; var admin = context.IsLocal || (context.IsAdmin && sender != null && ZNet.instance.IsAdmin(callerId));
+            var action = request[0] == "goto" ? ThingAction.TeleportTo : ThingAction.Bring; if (!context.IsLocal && sender == null || !admin && !AdminPermissions.Covers(ThingAccess.Of(callerId), action)) return Reply("refused_not_admin");
             var online = ThingServer.Online();
             var match = PlayerMatch.Find(request[1].Trim(), online.Select(delegate (OnlinePlayer p)
             { return p.Actor; })); 
