@@ -133,10 +133,10 @@ public static class ThingDropCommands
         var actorId = context.IsLocal ? "host" : peer?.m_socket?.GetHostName() ?? "";
         var caller = new Caller { Actor = new(actorId, peer?.m_playerName ?? ""), Peer = peer, IsLocal = context.IsLocal,
             ContextAdmin = context.IsAdmin, Generation = context.Session.Generation };
-        var bad = Authorize(caller, null, out var player);
-        if (bad != null)
+        var refusal = Authorize(caller, null, out var player);
+        if (refusal != null)
         {
-            return Message(bad);
+            return Message(refusal);
         }
 
         var radius = Plugin.Settings.Get(ThingSettings.World.RemoveDropsRadius);
@@ -184,10 +184,10 @@ public static class ThingDropCommands
             return Message("drops_expired");
         }
 
-        bad = Authorize(caller, approved, out player);
-        if (bad != null)
+        refusal = Authorize(caller, approved, out player);
+        if (refusal != null)
         {
-            return Message(bad);
+            return Message(refusal);
         }
 
         // The area is scanned again and kept only where an approval was shown in the preview, so
@@ -275,15 +275,15 @@ public static class ThingDropCommands
         }
         // Rights are checked again before every batch. Once any stacks have been removed, a
         // refusal is reported as needing recovery rather than as a plain refusal.
-        var refreshed = Authorize(caller, approved, out _);
-        if (refreshed != null)
+        var refusal = Authorize(caller, approved, out _);
+        if (refusal != null)
         {
             if (removed > 0)
             {
-                return Recovery(caller.Actor, removed, "authorization changed: " + refreshed);
+                return Recovery(caller.Actor, removed, "authorization changed: " + refusal);
             }
-            ThingServer.Audit(caller.Actor, ThingAction.RemoveDrops, default, AuditOutcome.Refused, "before removal: " + refreshed);
-            return Message(refreshed);
+            ThingServer.Audit(caller.Actor, ThingAction.RemoveDrops, default, AuditOutcome.Refused, "before removal: " + refusal);
+            return Message(refusal);
         }
         var next = batches.Dequeue();
         var task = CruciblePlugin.PeerCommandClient.SendAsync<IReadOnlyList<string>, IReadOnlyList<string>>(next.Owner.ToString(CultureInfo.InvariantCulture),
