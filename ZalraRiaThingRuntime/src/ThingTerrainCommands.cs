@@ -218,14 +218,14 @@ public static class ThingTerrainCommands {
         float.IsNaN(z) || float.IsInfinity(z))
       return OperationExecution<IReadOnlyList<string>>.Rejected("MalformedTerrain");
     var center = new Vector3(x, y, z);
-    var outcome = request[5] == "admin" ? Verdict.Allowed : Verdict.AllowedOwnPiecesOnly;
+    var verdict = request[5] == "admin" ? Verdict.Allowed : Verdict.AllowedOwnPiecesOnly;
     // The owner checks the area again against its own state, since ownership or terrain may have
     // changed after the server sent the command.
-    var failure = ThingTerrain.Check(center, radius, outcome, playerId, true, false);
+    var failure = ThingTerrain.Check(center, radius, verdict, playerId, true, false);
     if (failure is not null) return OperationExecution<IReadOnlyList<string>>.Success(new[] { failure, "0" });
     context.MarkDecisionMade();
     try {
-      var localFailure = ThingTerrain.Reset(center, radius, outcome, playerId, out var changed, false);
+      var localFailure = ThingTerrain.Reset(center, radius, verdict, playerId, out var changed, false);
       return OperationExecution<IReadOnlyList<string>>.Success((new[] {
         localFailure ?? "ok", changed.ToString(CultureInfo.InvariantCulture)
       }));
