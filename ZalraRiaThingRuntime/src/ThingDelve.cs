@@ -200,18 +200,17 @@ internal static class ThingDelve
         var position = source.GetPosition();
         if (float.IsNaN(position.x) || float.IsInfinity(position.x) || float.IsNaN(position.z) || float.IsInfinity(position.z)) return Reply("delve_position_unknown");
         var requested = Call("nearest", new[] { F(position.x), F(position.z) }.Concat(Caller(peer, true)).ToArray());
-        var value = requested.Count == 1 ? requested[0] : Array.Empty<string>();
-        if (value.Length == 1 && value[0] == "none") return Reply("delve_nearest_none");
-        if (value.Length == 1 && value[0] == "position_unknown") return Reply("delve_position_unknown");
-        var queued = value.Length == 3 && value[0] == "queued";
+        var fields = requested.Count == 1 ? requested[0] : Array.Empty<string>();
+        if (fields.Length == 1 && fields[0] == "none") return Reply("delve_nearest_none");
+        if (fields.Length == 1 && fields[0] == "position_unknown") return Reply("delve_position_unknown");
+        var queued = fields.Length == 3 && fields[0] == "queued";
         // Only "queued" with 3 fields or "refused" with 2 are accepted. Any other shape is
         // reported as unavailable and is not audited.
-        if (!queued && (value.Length != 2 || value[0] != "refused")) return Reply("delve_unavailable");
-        var outcome = queued ? value[2] : value[1];
+        if (!queued && (fields.Length != 2 || fields[0] != "refused")) return Reply("delve_unavailable");
+        var outcome = queued ? fields[2] : fields[1];
         ThingServer.Audit(caller, ThingAction.ResetDungeons, default, queued ? AuditOutcome.Done : AuditOutcome.Failed, "Delve nearest known site " + outcome + (queued ? " queued for one guarded evaluation" : " refused"));
         if (!queued) return Reply("delve_nearest_refused");
-        IReadOnlyList<string> replies = new[] { ThingText.Format("delve_nearest_queued", value[1], outcome) };
-        return replies;
+        return new[] { ThingText.Format("delve_nearest_queued", fields[1], outcome) };
     }
     private static IReadOnlyList<string> Surface(bool nature, Actor caller, ZNetPeer peer, bool local)
     {
