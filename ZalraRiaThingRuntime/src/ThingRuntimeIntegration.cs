@@ -18,11 +18,11 @@ internal static class ThingTeleportOwner {
    // The prompt is rejected while another prompt or a move is active. It also requires a
    // 32-character token, a requester text of at most 200 characters, and that the target character
    // is the local player who owns it.
-   if(request[0]=="prompt"&&request.Count==5){if(prompt!=null||moving||recovering||request[1].Length!=32||request[2] is not("goto" or "bring")||request[3].Length>200||!Local(request[4],out Player? _))return Reply("unavailable");KitWindow? w=KitWindow.Create("Thing_TeleportConsent",new Vector2(620,270));if(w==null)return Reply("unavailable");prompt=w;generation=context.Session.Generation;server=ZNet.instance?.GetServerPeer();token=request[1];character=request[4];promptExpires=Time.realtimeSinceStartup+30;
+   if(request[0]=="prompt"&&request.Count==5){if(prompt!=null||moving||recovering||request[1].Length!=32||request[2] is not("goto" or "bring")||request[3].Length>Moderation.Reasons.MaxLength||!Local(request[4],out Player? _))return Reply("unavailable");KitWindow? w=KitWindow.Create("Thing_TeleportConsent",new Vector2(620,270));if(w==null)return Reply("unavailable");prompt=w;generation=context.Session.Generation;server=ZNet.instance?.GetServerPeer();token=request[1];character=request[4];promptExpires=Time.realtimeSinceStartup+30;
     TMPro.TMP_Text t=KitAlmanacDialog.Label(w.Panel,"Title",ThingText.Text("teleport_prompt_title"),new(20,-16),new(580,35),22);if(KitCanvas.Heading!=null)t.font=KitCanvas.Heading;KitCanvas.Fit(t);
     KitAlmanacDialog.Label(w.Panel,"Request",ThingText.Format(request[2]=="goto"?"teleport_prompt_goto":"teleport_prompt_bring",request[3]),new(20,-65),new(580,100),17).richText=false;
     var accept=KitButton.Create(w.Panel,"Accept",ThingText.Text("teleport_accept"),()=>ClosePrompt(true),new(20,-210),new(270,40));var decline=KitButton.Create(w.Panel,"Decline",ThingText.Text("teleport_decline"),()=>ClosePrompt(false,true),new(330,-210),new(270,40));w.Focusable(accept,0);w.Focusable(decline,1);w.Closed+=Closed;w.Open();return Reply("shown");}
-   if(request[0]!="move"||request.Count!=5||moving||recovering||!Local(request[1],out Player? p)||p.IsTeleporting()||!Cooldown(p)||!float.TryParse(request[2],NumberStyles.Float,CultureInfo.InvariantCulture,out float x)||!float.TryParse(request[3],NumberStyles.Float,CultureInfo.InvariantCulture,out float y)||!float.TryParse(request[4],NumberStyles.Float,CultureInfo.InvariantCulture,out float z))return Reply("unavailable");
+   if(request[0]!="move"||request.Count!=5||moving||recovering||!Local(request[1],out Player? p)||p.IsTeleporting()||!CooledDown(p)||!float.TryParse(request[2],NumberStyles.Float,CultureInfo.InvariantCulture,out float x)||!float.TryParse(request[3],NumberStyles.Float,CultureInfo.InvariantCulture,out float y)||!float.TryParse(request[4],NumberStyles.Float,CultureInfo.InvariantCulture,out float z))return Reply("unavailable");
    // Both the target and the current position must be valid before any state changes. The current
    // position is kept as departure so the player can be sent back.
    Vector3 target=new(x,y,z);if(!ThingTeleportCommands.Valid(target)||!ThingTeleportCommands.Valid(p.transform.position))return Reply("unavailable");ClosePrompt(false);generation=context.Session.Generation;server=ZNet.instance?.GetServerPeer();character=request[1];actor=p;departure=p.transform.position;destination=target;context.MarkDecisionMade();
@@ -33,7 +33,7 @@ internal static class ThingTeleportOwner {
  /// <summary>
  /// Values below 2 are treated as still cooling down.
  /// </summary>
- static bool Cooldown(Player player)=>cooldown?.GetValue(player) is float value&&value>=2;
+ static bool CooledDown(Player player)=>cooldown?.GetValue(player) is float value&&value>=2;
  static void Closed()=>ClosePrompt(false,true);
  /// <summary>
  /// The response is read before the state is cleared, and only sent when the window existed, the
@@ -49,7 +49,7 @@ internal static class ThingTeleportOwner {
   if(Time.realtimeSinceStartup>=moveExpires){moving=recovering=false;actor=null;Report("teleport_unknown");return;}if(p.IsTeleporting())return;
   // The return teleport waits until the cooldown reads at least 2 again, and actor is cleared
   // first so that Tick stops tracking this player afterwards.
-  if(recovering){if(!Cooldown(p))return;recovering=false;actor=null;p.TeleportTo(departure,p.transform.rotation,true);Report("teleport_unsafe");return;}
+  if(recovering){if(!CooledDown(p))return;recovering=false;actor=null;p.TeleportTo(departure,p.transform.rotation,true);Report("teleport_unsafe");return;}
   // More than 2 metres of horizontal drift from the destination after teleporting counts as a
   // failed move, and the player is sent back to the departure point.
   if(Vector2.Distance(new(destination.x,destination.z),new(p.transform.position.x,p.transform.position.z))>2){Recover();return;}
