@@ -100,12 +100,12 @@ internal static class ThingMessages {
     var entry = (BepInEx.Configuration.ConfigEntry<string>)settings.Entry(ThingSettings.Communication.MessageOfTheDay);
     // The version hashes the config file bytes plus the bound entry value and the effective
     // setting, so a change to any of the three makes an edit stale.
-    string PotionVersion() => FileVersion.Hash(ReadBounded(settings.File.ConfigFilePath).Concat(utf8.GetBytes("\n" + entry.Value + "\n" + settings.Get(ThingSettings.Communication.MessageOfTheDay))).ToArray());
+    string MotdVersion() => FileVersion.Hash(ReadBounded(settings.File.ConfigFilePath).Concat(utf8.GetBytes("\n" + entry.Value + "\n" + settings.Get(ThingSettings.Communication.MessageOfTheDay))).ToArray());
     if (request.Action == "get") {
       ThingServer.Audit(admin, ThingAction.MessageOfTheDay, default, AuditOutcome.Done, "message of the day read");
-      return new MessageDocument("motd", PotionVersion(), 0, 0, settings.Get(ThingSettings.Communication.MessageOfTheDay)).Encode();
+      return new MessageDocument("motd", MotdVersion(), 0, 0, settings.Get(ThingSettings.Communication.MessageOfTheDay)).Encode();
     }
-    if (!string.Equals(request.Version, PotionVersion(), StringComparison.OrdinalIgnoreCase)) return Reply("message_stale");
+    if (!string.Equals(request.Version, MotdVersion(), StringComparison.OrdinalIgnoreCase)) return Reply("message_stale");
     var desired = request.Action == "clear" ? "" : request.Text;
     var target = CyribexConversion.Target(settings.File);
     bool started = false;
@@ -114,10 +114,10 @@ internal static class ThingMessages {
       var transaction = CyribexConfig.AmendBatch("com.cyribex.thing", new ConfigEntryBase[] { entry }, () => {
           // The version is checked before and after the backup so a change made while backing up
           // is still reported as stale rather than overwritten.
-          if (!string.Equals(request.Version, PotionVersion(), StringComparison.OrdinalIgnoreCase))
+          if (!string.Equals(request.Version, MotdVersion(), StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("StaleMessageSource");
           target.Backup();
-          if (!string.Equals(request.Version, PotionVersion(), StringComparison.OrdinalIgnoreCase))
+          if (!string.Equals(request.Version, MotdVersion(), StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("StaleMessageSource");
           // From here on a failure may have left the file partly changed, so it is reported as
           // Unknown instead of Failed.
