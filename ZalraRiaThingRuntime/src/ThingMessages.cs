@@ -123,7 +123,7 @@ internal static class ThingMessages {
           // Unknown instead of Failed.
           started = true;
           target.WriteAtomic(new Dictionary<string, object?> { [entry.Definition.Section + "." + entry.Definition.Key] = desired });
-        }, ((ThingSetting)ThingSettings.Communication.MessageOfTheDay).Key);
+        }, ThingSettings.Communication.MessageOfTheDay.Key);
       // A transaction that did not apply after writing started cannot prove the file is unchanged,
       // hence Unknown.
       if (!transaction.Applied) result = started ? WriteResult.Unknown : WriteResult.Failed;
