@@ -18,14 +18,14 @@ internal static class ThingChatMute
     internal static void Initialize()
     {
         if (harmony != null) return;
-        var value = new Harmony("com.cyribex.thing.chat-mute");
+        var patcher = new Harmony("com.cyribex.thing.chat-mute");
         try
         {
-            value.Patch(AccessTools.Method(typeof(ZRoutedRpc), "RPC_RoutedRPC"),
+            patcher.Patch(AccessTools.Method(typeof(ZRoutedRpc), "RPC_RoutedRPC"),
                 new HarmonyMethod(typeof(ThingChatMute), nameof(BeforeIncoming)));
-            harmony = value;
+            harmony = patcher;
         }
-        catch { value.UnpatchSelf(); throw; }
+        catch { patcher.UnpatchSelf(); throw; }
     }
     /// <summary>
     /// Returning true lets the routed RPC through; false drops it. Any unmet precondition lets the
