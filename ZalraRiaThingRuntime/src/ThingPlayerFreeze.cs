@@ -38,10 +38,10 @@ public static class ThingPlayerFreeze {
     TryPatch(patcher, AccessTools.Method(typeof(Player), "UpdatePlacement"), nameof(BlockAction), null);
     harmony = patcher;
   }
-  static bool TryPatch(Harmony next, MethodInfo? method, string? prefix, string? postfix) {
+  static bool TryPatch(Harmony patcher, MethodInfo? method, string? prefix, string? postfix) {
     if (method is null) { log?.Warning("Thing player freeze: a player method was missing, so that input stays unchanged."); return false; }
     try {
-      next.Patch(method, prefix is null ? null : new HarmonyMethod(typeof(ThingPlayerFreeze), prefix),
+      patcher.Patch(method, prefix is null ? null : new HarmonyMethod(typeof(ThingPlayerFreeze), prefix),
         postfix is null ? null : new HarmonyMethod(typeof(ThingPlayerFreeze), postfix));
       return true;
     }
