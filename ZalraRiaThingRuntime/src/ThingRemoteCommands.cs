@@ -65,23 +65,23 @@ namespace ZalraRia.Thing.Runtime
 
             // Iterates over a copy because finished tasks are removed from the list inside the
             // loop.
-            foreach (Task<OperationResult<IReadOnlyList<string>>> operation in pending.ToArray())
+            foreach (Task<OperationResult<IReadOnlyList<string>>> task in pending.ToArray())
             {
-                if (!operation.IsCompleted)
+                if (!task.IsCompleted)
                 {
                     continue;
                 }
 
-                pending.Remove(operation);
+                pending.Remove(task);
                 IEnumerable<string> lines;
                 // Faulted and cancelled tasks print the same generic failure.
-                if (operation.Status != TaskStatus.RanToCompletion)
+                if (task.Status != TaskStatus.RanToCompletion)
                 {
                     lines = new[] { ThingText.Format("cmd_remote_failed", "Faulted") };
                 }
                 else
                 {
-                    OperationResult<IReadOnlyList<string>> result = operation.Result;
+                    OperationResult<IReadOnlyList<string>> result = task.Result;
                     if (result.State == OperationState.Succeeded)
                     {
                         lines = result.Reply;
