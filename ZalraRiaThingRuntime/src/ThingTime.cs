@@ -41,11 +41,11 @@ namespace ZalraRia.Thing.Runtime {
                 || !ThingModules.Active(ThingModule.WorldTools) || Plugin.Settings == null) { state.Release(); bound = null; return false; }
             // The release check gets the setter's connection and admin-rights tests as callbacks,
             // plus the release-on-leave setting.
-            bool changed = state.ShouldRelease(id => net.GetPeers().Any(peer => peer != null && peer.IsReady()
+            bool release = state.ShouldRelease(id => net.GetPeers().Any(peer => peer != null && peer.IsReady()
                 && peer.m_rpc != null && peer.m_rpc.IsConnected() && peer.m_socket?.GetHostName() == id),
                 id => net.IsAdmin(id) || AdminPermissions.Covers(ThingAccess.Of(id), ThingAction.GlobalTime),
                 Plugin.Settings.Get(ThingSettings.World.GlobalTimeReleaseOnLeave));
-            if (changed) {
+            if (release) {
                 // The resume is audited under the original setter's id with an empty name, since
                 // that actor is no longer present.
                 ThingServer.Audit(new Actor(state.SetBy, ""), ThingAction.ReleaseTime, default,
