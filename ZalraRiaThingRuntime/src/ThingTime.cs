@@ -78,9 +78,9 @@ namespace ZalraRia.Thing.Runtime {
             double? target = TimeOfDay.Parse(command.Text);
             // The clock time is mapped onto the current day, so a set time never moves the world
             // to another day.
-            double? value = target.HasValue ? TimeOfDay.AtCurrentDay(net.GetTimeSeconds(), env.m_dayLengthSec, target.Value) : null;
-            if (!value.HasValue) return ThingText.Text("time_unavailable");
-            net.SetNetTime(value.Value);
+            double? netTime = target.HasValue ? TimeOfDay.AtCurrentDay(net.GetTimeSeconds(), env.m_dayLengthSec, target.Value) : null;
+            if (!netTime.HasValue) return ThingText.Text("time_unavailable");
+            net.SetNetTime(netTime.Value);
             // A local-authority freeze is recorded with an empty owner id.
             state.Apply(localAuthority ? "" : admin.Id, target.Value, command.Freeze);
             // Binding the instance and the generation here is what lets Maintain detect a later
