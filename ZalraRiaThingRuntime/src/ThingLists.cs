@@ -2,6 +2,7 @@ using ZalraRia.Thing.Admin;
 using ZalraRia.Thing.Commands;
 using ZalraRia.Thing.Config;
 using ZalraRia.Thing.Moderation;
+using ZalraRia.Thing.UI;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -23,7 +24,7 @@ internal static class ThingLists
         // Reads at most 10000 entries, keeps valid ids, removes duplicates and sorts ordinally for
         // stable paging.
         return new ReadOnlyCollection<string>(
-            list.GetList().Take(10000).Where(GameListIdentity.Valid).Distinct(StringComparer.Ordinal)
+            list.GetList().Take(ThingUiPage.MaxTotal).Where(GameListIdentity.Valid).Distinct(StringComparer.Ordinal)
                 .OrderBy(static id => id, StringComparer.Ordinal).ToArray());
     }
     internal static IEnumerable<string> Run(ParsedCommand command, Actor admin, bool localAuthority)
@@ -43,7 +44,7 @@ internal static class ThingLists
             yield return (admins ? "admins" : "permitted") + " " + command.Minutes.ToString(CultureInfo.InvariantCulture) +
                 "/" + rows.Count.ToString(CultureInfo.InvariantCulture);
             // Pages of 12 rows start at that offset.
-            foreach (string row in rows.Skip(command.Minutes).Take(12)) yield return row;
+            foreach (string row in rows.Skip(command.Minutes).Take(ThingUiPage.PageSize)) yield return row;
             ThingServer.Audit(admin, command.Action, default, AuditOutcome.Done, "native list viewed");
             yield break;
         }
