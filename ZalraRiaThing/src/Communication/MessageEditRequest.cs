@@ -31,7 +31,7 @@ namespace ZalraRia.Thing.Communication
         /// <summary>The version token the caller read before the edit.</summary>
         public string Version { get; }
 
-        /// <summary>The entry an announcement action addresses, starting at 1.</summary>
+        /// <summary>The entry an announcement action addresses, starting at 0.</summary>
         public int Index { get; }
 
         /// <summary>The new repeat time an announcement edit sets.</summary>
