@@ -366,11 +366,11 @@ internal static class ThingYamlFiles
                 target + ".thing-remote";
             // Backups are keyed per normalized path, so only the first save of each file in a
             // session is copied.
-            string backupPath =
+            string backupKey =
                 Path.DirectorySeparatorChar == '\\'
                     ? target.ToUpperInvariant()
                     : target;
-            if (!backups.Contains(backupPath))
+            if (!backups.Contains(backupKey))
             {
                 // Passing false means an existing backup name is never overwritten; a name clash
                 // throws and ends as config_failed.
@@ -381,7 +381,7 @@ internal static class ThingYamlFiles
                             DateTime
                                 .UtcNow),
                     false);
-                backups.Add(backupPath);
+                backups.Add(backupKey);
             }
 
             if (!Current(d))
